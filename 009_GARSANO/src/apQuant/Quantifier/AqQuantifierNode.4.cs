@@ -1,0 +1,266 @@
+using GARSANO.apQuant.Core.Interfaces;
+using GARSANO.apQuant.Utils;
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using Thermo.Magellan.BL.Processing;
+using Thermo.Magellan.BL.Processing.Exceptions;
+using Thermo.Magellan.BL.Processing.Interfaces;
+using Thermo.Magellan.EntityDataFramework;
+using Thermo.Magellan.Processing.Messages;
+using Thermo.Magellan.Processing.Parameter;
+using Thermo.Magellan.Processing.Parameters;
+using Thermo.Magellan.Processing.Workflows;
+using Thermo.Magellan.Proteomics;
+using Thermo.Magellan.StudyManagement.DataObjects;
+using Thermo.Magellan.Utilities;
+using Thermo.PD.EntityDataFramework;
+using GARSANO.apQuant.Core;
+
+
+
+namespace GARSANO.apQuant.Quantifier {
+  public partial class AqQuantifierNode : ProcessingNode, IReprocessing, IMessageBroker {
+
+    /// <summary>
+    /// Sums or averages the apQuant areas of each group's results per sample. It also records an
+    /// identification code per sample and the lowest confidence per group, then writes all three
+    /// back to the group table. For peptide groups, areas and codes are also returned keyed by
+    /// group id and sample id.
+    /// </summary>
+    void QuantifyUpperLevel<TGroup, TTargetMatch, TQuanResult>(
+      out Dictionary<Tuple<int, Guid>, double> pepAreaDictionary,
+      out Dictionary<Tuple<int, Guid>, int> pepIDictionary,
+      out List<Sample> mySamples) where TGroup : class where TTargetMatch : class where TQuanResult : aQQuanResultBase {
+      // Links groups, target matches and quantification results, so that ReadAllFlat below can
+      // return each group with its results.
+      EntityDataService.ConnectAllHierarchicalEntityItems<TGroup, TTargetMatch, TQuanResult>(this.ProcessingNodeNumber);
+
+      var confidenceAccessor = this.EntityDataService.GetProperties<TQuanResult>()
+        .FirstOrDefault(p => p.CommonInfo.Guid == PDUtils.GalacticDOGuid);
+      var areaAccessor = EntityDataService.GetProperties<TQuanResult>()
+        .FirstOrDefault(p => p.CommonInfo.Guid == PDUtils.ApQuantAreasGuid);
+      var identificationAccessor = EntityDataService.GetProperties<TQuanResult>()
+        .FirstOrDefault(p => p.CommonInfo.Guid == PDUtils.IdentificationModeGuid);
+      var confAccessor = EntityDataService.GetProperties<TQuanResult>()
+        .FirstOrDefault(p => p.CommonInfo.Guid == PDUtils.ApQuantConfidenceGuid);
+
+      // These maps come from the report file and are identified by fixed Guids. Only the area
+      // map's boxes are used here, to decide which file names are present.
+      var aQQuanResultAreaMap = (DataDistributionMap<double>)EntityDataService.ReportFile.DataDistributionMaps
+        .FirstOrDefault(m => m.CommonInfo.Guid == new System.Guid("bc6bda4c-2cde-48f7-8a6c-2bde302bccb9"));
+      var aQQuanResultIdMap = (DataDistributionMap<int>)EntityDataService.ReportFile.DataDistributionMaps
+        .FirstOrDefault(m => m.CommonInfo.Guid == new System.Guid("fd69000b-9933-4abd-8392-c3780013a1a1"));
+      var aqQuanResultConfMap = (DataDistributionMap<int>)EntityDataService.ReportFile.DataDistributionMaps
+        .FirstOrDefault(m => m.CommonInfo.Guid == new System.Guid("98e39c3b-0c93-4c2a-90ef-e19e6d5b1b1b"));
+
+      pepAreaDictionary = new Dictionary<Tuple<int, Guid>, double>();
+      pepIDictionary = new Dictionary<Tuple<int, Guid>, int>();
+      var studyDefinition = ProcessingServices.CurrentWorkflow.GetWorkflow().AnalysisDefinition.StudyDefinition;
+      //look for a group-factor
+      var factor = studyDefinition.Factors.FirstOrDefault(f => f.IsGroupingFactor);
+      var samples = studyDefinition.Samples;
+      mySamples = new List<Sample>();
+
+      //create sample hierarchy according to grouping factor
+      if (factor != null) {
+        // One synthetic sample is built per option of the grouping factor and named after the
+        // option's value.
+        foreach (FactorOption option in factor.FactorOptions) {
+          var sample = new Sample {
+            Name = option.ValueString,
+            FactorValues = { new FactorValue(factor, option) }
+          };
+
+          // Every virtual sample's files are added to every factor-option sample. The virtual
+          // samples themselves are also appended afterwards, so their files are reached twice.
+          foreach (Sample vSample in samples.Where(s => s.IsVirtual)) {
+            foreach (SampleFile vFile in vSample.FileSet.Files) {
+              sample.FileSet.AddFile(vFile);
+            }
+          }
+
+          mySamples.Add(sample);
+        }
+        foreach (Sample vSample in samples.Where(s => s.IsVirtual)) {
+          mySamples.Add(vSample);
+        }
+      } else {
+        mySamples = samples.ToList();
+      }
+
+      // Master samples are dropped in both branches, whether or not a grouping factor exists.
+      mySamples = mySamples.Where(s => !s.IsMasterSample).ToList();
+      var usedSamples = new List<Sample>();
+      foreach (Sample sample in mySamples) {
+        foreach (SampleFile sampleFile in sample.FileSet.Files) {
+          string name;
+          // For .tdf files the run is named after the enclosing directory, not the file itself.
+          // This must match the labels of the area map boxes, and the same rule is repeated in the
+          // per-group loop.
+          if (Path.GetExtension(sampleFile.FileName) == ".tdf") {
+            name = Path.GetFileNameWithoutExtension(Path.GetDirectoryName(sampleFile.FileName));
+          } else {
+            name = Path.GetFileNameWithoutExtension(sampleFile.FileName);
+          }
+          // A sample is kept only if at least one of its files has a box in the area map.
+          // AddIfNotContains keeps a sample with several matching files from being listed twice.
+          if (aQQuanResultAreaMap.Boxes.Any(b => name == b.Label)) {
+            usedSamples.AddIfNotContains(sample);
+          }
+        }
+      }
+
+      //create data distribution map and matching properties for later reference
+      var hciMap = PDUtils.MakeMap<double>("apQuant Areas", usedSamples.Select(s => s.Name).ToList(), "DataDistribution/Area",
+        EntityDataService.ReportFile, PDUtils.CreateAreaLevels(10000d, 1e10));
+
+      var idMap = PDUtils.MakeEnumMap<PDUtils.Id>("apQuant IDs",
+        usedSamples.Select(s => s.Name).ToList(), typeof(TQuanResult).Name + " apQuant IDs", EntityDataService.ReportFile);
+
+      //collect all defined properties
+      var pepGroupProperties = EntityDataService.GetProperties<TGroup>();
+      var pepGroupAreaProperty = pepGroupProperties.FirstOrDefault(p => p.CommonInfo.Guid == PDUtils.ApQuantAreasGuid);
+      var pepGroupIDProperty = pepGroupProperties.FirstOrDefault(p => p.CommonInfo.Guid == PDUtils.IdentificationModeGuid);
+      var pepGroupConfProperty = pepGroupProperties.FirstOrDefault(p => p.CommonInfo.Guid == PDUtils.ApQuantConfidenceGuid);
+
+      //create properties to associate dataDistributionMaps with their corresponding gui columns
+      if (pepGroupAreaProperty == null) {
+        pepGroupAreaProperty = PDUtils.CreatePropertyForMap<TGroup>(EntityDataService, ProcessingNodeID, hciMap, true,
+          new Guid("1ECB0B61-AD26-4694-ABF3-8D4550248D51"), "apQuant Areas", "Areas as calculated by apQuant", "0.00e0",
+          null, PlotType.Box, 80, GridCellHAlign.Default, columnIndex: 30000);
+      }
+      if (pepGroupIDProperty == null) {
+        pepGroupIDProperty = PDUtils.CreatePropertyForMap<TGroup>(EntityDataService, ProcessingNodeID, idMap, true,
+          new Guid("E4650F34-905E-44B7-9786-8E589DF26B6A"), "Identified by", "Identified by MSMS or MBR", null,
+          null, PlotType.DonutChart, -1, GridCellHAlign.Center, columnIndex: 30100);
+      }
+      if (pepGroupConfProperty == null) {
+        pepGroupConfProperty = PDUtils.CreateChildProperty<TGroup, MatchConfidence>(EntityDataService, ProcessingNodeID, "apQuant Confidence", false, "ResultItemDataPurpose/Annotation", "0.00E+00");
+      }
+
+      var pepAreaPropertyValues = new EntityPropertyValues<TGroup>(EntityDataService, new[] { pepGroupAreaProperty });
+      var pepIdPropertyValues = new EntityPropertyValues<TGroup>(EntityDataService, new[] { pepGroupIDProperty });
+      var pepConfPropertyValues = new EntityPropertyValues<TGroup>(EntityDataService, new[] { pepGroupConfProperty });
+
+      //calculate areas for each group and store them in the associated column
+      foreach (var tupel in EntityDataService.CreateEntityItemReader().ReadAllFlat<TGroup, TQuanResult>()) {
+        var (group, aqqQuanResults) = tupel;
+        var areaDict = new Dictionary<string, double>();
+        var idDict = new Dictionary<string, int>();
+        var confidences = new List<MatchConfidence>();
+
+        // Fresh value holders are made per group, so values from one group never carry into the
+        // next.
+        var pepGroupIdInfo = idMap.CreateValue();
+        var pepGroupAreaInfo = hciMap.CreateValue();
+
+        foreach (var sample in usedSamples) {
+          // These accumulators reset per sample, so each sample gets its own total, count and
+          // identification code.
+          var totalArea = 0d;
+          int boxNumber = 0;
+          int samplesCount = 0;
+
+          foreach (var file in sample.FileSet.Files) {
+            string fileName;
+            if (Path.GetExtension(file.FileName) == ".tdf") {
+              fileName = Path.GetFileNameWithoutExtension(Path.GetDirectoryName(file.FileName));
+            } else {
+              fileName = Path.GetFileNameWithoutExtension(file.FileName);
+            }
+
+            var fileId = PDUtils.FindBoxPosition(aQQuanResultAreaMap.Boxes, fileName);
+            // Files with no box in the area map are left out of both the sum and the file count.
+            if (fileId != -1) {
+              samplesCount++;
+              IList<TQuanResult> resultingAreas;
+              resultingAreas = aqqQuanResults.ToList();
+              // With no confidence property present, each matched file adds the default
+              // confidence. Otherwise it adds the lowest confidence among results that have one.
+              if (confidenceAccessor == null) {
+                confidences.Add(default(MatchConfidence));
+              } else {
+                var confidences1 = aqqQuanResults.Where(p => confidenceAccessor.GetValue(p) != null).Select(p => confidenceAccessor.GetValue(p).Value);
+                confidences.Add(confidences1.Any() ? confidences1.Min() : default(MatchConfidence));
+              }
+              if (InferenceMethod.Value.Equals("NiBAQ")) {
+                var onlyTargets = aqqQuanResults.Where(r => r.IsDecoy);
+                if (ConfidenceCheck.Value == "per run") {
+                  onlyTargets = aqqQuanResults.Where(p => identificationAccessor.GetValue(p) == fileId);
+                }
+                if (onlyTargets.All(r => r.IsDecoy)) {
+                  continue;
+                }
+                onlyTargets = onlyTargets.Where(r => !r.IsDecoy && FilterAcQuantResults(r.IdConfidence,r.GroupingKeyType)).ToList();
+                // Distinct keeps a result listed more than once from being counted twice in the
+                // sum.
+                totalArea += onlyTargets.Distinct().Select(r => areaAccessor.GetValue(r)).Where(a => a.HasValue).Sum(a => a.Value);
+              } else {
+                if (ConfidenceCheck.Value == "per run") {
+                  var peptideAreasInRun = aqqQuanResults.Where(p => identificationAccessor.GetValue(p) == fileId);
+                  resultingAreas = peptideAreasInRun.ToList();
+                } else {
+                  resultingAreas = resultingAreas.Where(p => FilterAcQuantResults(p.IdConfidence, p.GroupingKeyType)).ToList();
+                }
+                // A run whose results are all decoys adds nothing to the area or the
+                // identification code for that file.
+                if (resultingAreas.All(r => r.IsDecoy)) {
+                  continue;
+                }
+                resultingAreas = resultingAreas.Where(r => !r.IsDecoy && FilterAcQuantResults(r.IdConfidence,r.GroupingKeyType)).ToList();
+                // Results with no area value are skipped rather than counted as zero.
+                totalArea += resultingAreas.Distinct().Select(r => areaAccessor.GetValue(r)).Where(a => a.HasValue).Select(a => a.Value).Sum();
+              }
+
+              // Mode 1 outranks mode 2, and mode 2 outranks the 0 fallback. Math.Max keeps the
+              // highest code seen across a sample's files, so a file with mode 2 (code 1) followed
+              // by a file with mode 1 (code 2) leaves boxNumber at 2.
+              if (resultingAreas.Distinct().Any(r => r.IdentificationMode == 1)) {
+                boxNumber = Math.Max(2, boxNumber);
+              } else if (resultingAreas.Distinct().Any(r => r.IdentificationMode == 2)) {
+                boxNumber = Math.Max(1, boxNumber);
+              } else {
+                boxNumber = Math.Max(0, boxNumber);
+              }
+            }
+          }
+          //Normalize area if user wants average instead of total
+          if (CombiningMethod.Value == "average") {
+            totalArea /= samplesCount;
+          }
+          areaDict.Add(sample.Name, totalArea);
+          // Only peptide groups fill the output dictionaries, keyed by the PeptideGroupID read by
+          // reflection plus the sample Id. Dictionary.Add throws if the same pair comes up twice.
+          if (typeof(TGroup) == typeof(TargetPeptideGroup)) {
+            pepAreaDictionary.Add(new Tuple<int, Guid>((int)group.GetType().GetProperty("PeptideGroupID").GetValue(group), sample.Id), totalArea);
+            pepIDictionary.Add(new Tuple<int, Guid>((int)group.GetType().GetProperty("PeptideGroupID").GetValue(group), sample.Id), boxNumber);
+          }
+          idDict.Add(sample.Name, boxNumber);
+        }
+        //store numbers in corresponding GUI column
+        pepConfPropertyValues.Add(group, confidences.Min());
+
+        foreach (var area in areaDict) {
+          PDUtils.SetValue(hciMap, pepGroupAreaInfo, area.Key, area.Value);
+        }
+        pepAreaPropertyValues.Add(group, pepGroupAreaInfo);
+
+        foreach (var id in idDict) {
+          PDUtils.SetValue(idMap, pepGroupIdInfo, id.Key, id.Value);
+        }
+        pepIdPropertyValues.Add(group, pepGroupIdInfo);
+      }
+
+
+      // All three property sets are written only after every group has been processed.
+      SendAndLogMessage("Write data to " + typeof(TGroup).Name + " table", true);
+      EntityDataService.UpdateItems(pepAreaPropertyValues);
+      EntityDataService.UpdateItems(pepIdPropertyValues);
+      EntityDataService.UpdateItems(pepConfPropertyValues);
+    }
+  }
+
+
+}
