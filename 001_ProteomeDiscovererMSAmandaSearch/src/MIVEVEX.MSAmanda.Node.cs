@@ -10,6 +10,7 @@ using System.Text;
 using System.Text.RegularExpressions;
 using log4net;
 using Thermo.Magellan.BL.Data;
+using Thermo.Magellan.EntityDataFramework;
 using Thermo.Magellan.BL.Processing;
 using Thermo.Magellan.BL.Processing.Interfaces;
 using Thermo.Magellan.MassSpec;
@@ -1253,7 +1254,7 @@ namespace ProteomeDiscoverer.MSAmandaSearch
 			amandaSearch.LowRAMMode = false;
 
 			bool successfullySearched = true;
-			List<MSAmanda.Utils.Result> results = amandaSearch.Search(ref successfullySearched);
+			List<MSAmanda.Utils.Result> results = amandaSearch.Search(out successfullySearched);
 
 			if (successfullySearched) {
 				foreach (MSAmanda.Utils.Result result in results) {

@@ -4,7 +4,6 @@ using System.Drawing;
 using System.Linq;
 using System.Windows.Forms;
 using System.Windows.Forms.DataVisualization.Charting;
-using System.Windows.Forms.DataVisualization.Charting.Utilities;
 
 using GARSANO.apQuant.Utils.Xic;
 
@@ -110,7 +109,7 @@ namespace GARSANO.apQuant.Quantifier.CustomValueEditors
             // and the smoothed series is never added.
             try
             {
-                foreach ((double x, double y) in Xic.LeSmoother.SmoothItSoThatGerhardLikesIt(peakList))
+                foreach ((double x, double y) in GARSANO.apQuant.Utils.Xic.Xic.LeSmoother.SmoothItSoThatSyvilinLikesIt(peakList))
                 {
                     lseries.Points.AddXY(x, y);
                 }

@@ -7,10 +7,8 @@ using System.Windows.Data;
 using GARSANO.apQuant.Utils.Forms;
 using GARSANO.apQuant.Utils.Output;
 using Infragistics.Windows.DataPresenter;
-using Infragistics.Windows.Internal;
 using Thermo.Discoverer.EntityDataFramework.Controls.GenericGridControl.CustomValueEditors;
 using Thermo.Magellan.BL.Data;
-using Thermo.Magellan.BL.Data.Constants;
 using Thermo.Magellan.EntityDataFramework;
 using Binding = System.Windows.Data.Binding;
 

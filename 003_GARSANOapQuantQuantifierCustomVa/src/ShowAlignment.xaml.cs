@@ -6,10 +6,8 @@ using System.Windows.Data;
 using GARSANO.apQuant;
 using GARSANO.apQuant.Utils.Forms;
 using Infragistics.Windows.DataPresenter;
-using Infragistics.Windows.Internal;
 using Thermo.Discoverer.EntityDataFramework.Controls.GenericGridControl.CustomValueEditors;
 using Thermo.Magellan.BL.Data;
-using Thermo.Magellan.BL.Data.Constants;
 using Thermo.Magellan.EntityDataFramework;
 using Binding = System.Windows.Data.Binding;
 

@@ -4,7 +4,7 @@ using System.Linq;
 
 using Thermo.Magellan.EntityDataFramework;
 
-using System.Windows;
+using System.Windows.Forms;
 using Thermo.PD.EntityDataFramework;
 using GARSANO.aqQuant.Utils.Xic;
 

@@ -643,8 +643,8 @@ namespace MSAmanda.Core
                         digester.Proteins = proteinsOfFasta.ToArray();
                         digester.SaveName = FastaFileNamePrefix + batch;
                         digester.PathToSave = DatabaseDirectory;
-                        // Offset turns local protein positions into indices across the whole file,
-                        // matching the FASTA block that LoadNextPart reads later.
+                        // Offset is the block's position in the whole file; the protein indices in the
+                        // digest stay local to the block, matching the FASTA block that LoadNextPart reads later.
                         digester.Offset = batch * MaxNumberOfProteins;
                         digester.MissedCleavages = MissedCleavages;
                         digester.Mono = ChemicalData.UseMonoisotopicMass;

@@ -5,7 +5,6 @@ using System.Drawing;
 using System.Linq;
 using Thermo.Magellan.BL.Data;
 using Thermo.Magellan.BL.Processing;
-using Thermo.Magellan.BL.Processing.EntityDataServices;
 using Thermo.Magellan.BL.Processing.Interfaces;
 using Thermo.Magellan.EntityDataFramework;
 using Thermo.Magellan.EntityDataFramework.ReportFile;

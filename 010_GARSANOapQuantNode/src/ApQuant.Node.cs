@@ -12,14 +12,12 @@ using Thermo.Magellan.BL.DomainObjects;
 using Thermo.Magellan.BL.Processing;
 using Thermo.Magellan.BL.Processing.Interfaces;
 using Thermo.Magellan.EntityDataFramework;
-using Thermo.Magellan.Processing.Parameter;
 using Thermo.Magellan.Proteomics;
 using Thermo.Magellan.Services;
 using Thermo.Magellan.Services.Interfaces;
 using Thermo.Magellan.StudyManagement;
 using Thermo.Magellan.Utilities;
 using Thermo.PD.EntityDataFramework;
-using Thermo.Proteomics.Services.Interfaces;
 
 using Thermo.Magellan.Processing.Workflows;
 

@@ -9,7 +9,6 @@ using Thermo.Magellan.BL.Processing;
 using Thermo.Magellan.BL.Processing.Interfaces;
 using Thermo.Magellan.MassSpec;
 using Thermo.Magellan.Processing.Workflows;
-using Thermo.Magellan.Processing.Workflows.ProcessingNodeScores;
 using Thermo.Magellan.Services;
 using Thermo.Magellan.StudyManagement.DataObjects;
 using Peak = GARSANO.apQuant.Utils.FileTypes.Peak;

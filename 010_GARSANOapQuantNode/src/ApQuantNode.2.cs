@@ -18,8 +18,6 @@ using Thermo.Magellan.BL.DomainObjects;
 using Thermo.Magellan.BL.Processing;
 using Thermo.Magellan.BL.Processing.Interfaces;
 using Thermo.Magellan.EntityDataFramework;
-using Thermo.Magellan.Processing.Parameters;
-using Thermo.Magellan.Processing.Parameters.Attributes;
 using Thermo.Magellan.Processing.Workflows;
 using Thermo.PD.EntityDataFramework;
 using Thermo.Magellan.Proteomics;
@@ -51,17 +49,17 @@ namespace GARSANO.apQuant.Node
             if (AlignmentMethodParameter.Value.Equals("Rlm"))
             {
                 tAlign = new AlignmentMethodFactory()
-                    .GetMethod(AlignmentMethod.RlmAlignmentMethod, this);
+                    .GetMethod(AlignmentMethod.Rlm, this);
             }
             else if (AlignmentMethodParameter.Value.Equals("Polynom"))
             {
                 tAlign = new AlignmentMethodFactory()
-                    .GetMethod(AlignmentMethod.PolynomAlignmentMethod, this);
+                    .GetMethod(AlignmentMethod.Polynom, this);
             }
             else
             {
                 tAlign = new AlignmentMethodFactory()
-                    .GetMethod(AlignmentMethod.LoessAlignmentMethod, this);
+                    .GetMethod(AlignmentMethod.Loess, this);
             }
 
 

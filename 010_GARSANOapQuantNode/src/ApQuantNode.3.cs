@@ -12,10 +12,7 @@ using Thermo.Magellan.BL.Processing;
 using Thermo.Magellan.BL.Processing.Interfaces;
 using Thermo.Magellan.EntityDataFramework;
 using Thermo.Magellan.MassSpec;
-using Thermo.Magellan.Processing.Parameters;
-using Thermo.Magellan.Processing.Parameters.Attributes;
 using Thermo.Magellan.Processing.Workflows;
-using Thermo.Magellan.Processing.Workflows.ProcessingNodeScores;
 using Thermo.PD.EntityDataFramework;
 
 namespace GARSANO.apQuant.Node {

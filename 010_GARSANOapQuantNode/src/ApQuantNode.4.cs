@@ -1,40 +1,8 @@
 using Hlxl;
-using GARSANO.apQuant.CLI;
 using GARSANO.apQuant.Core;
-using GARSANO.apQuant.Core.Blackbox.Cropper;
-using GARSANO.apQuant.Core.Collisions;
-using GARSANO.apQuant.Core.Filtering;
 using GARSANO.apQuant.Core.Interfaces;
-using GARSANO.apQuant.Core.Quantifier;
-using GARSANO.apQuant.Core.Refinement;
-using GARSANO.apQuant.Core.Reporting;
-using GARSANO.apQuant.Core.Settings;
-using GARSANO.apQuant.Core.Tools;
-using GARSANO.apQuant.Quantifier.RefinedQuantifier;
-using GARSANO.apQuant.Quantifier.TailEstimation;
 using GARSANO.apQuant.Utils;
-using GARSANO.apQuant.Utils.ApLcmsDB;
-using GARSANO.apQuant.Utils.BasicData;
-using GARSANO.apQuant.Utils.Blackbox;
 using GARSANO.apQuant.Utils.FileTypes;
-using GARSANO.apQuant.Utils.FileTypes.Instrumentation;
-using GARSANO.apQuant.Utils.FileTypes.Output;
-using GARSANO.apQuant.Utils.FileTypes.Static;
-using GARSANO.apQuant.Utils.Illustration;
-using GARSANO.apQuant.Utils.MSFileReaders;
-using GARSANO.apQuant.Utils.MSFileReaders.ThermoRaw;
-using GARSANO.apQuant.Utils.MzIdentReader;
-using GARSANO.apQuant.Utils.PeakListParser;
-using GARSANO.apQuant.Utils.PepXmlReader;
-using GARSANO.apQuant.Utils.Processor;
-using GARSANO.apQuant.Utils.ProgressHandling;
-using GARSANO.apQuant.Utils.Terms;
-using GARSANO.apQuant.Utils.Tools;
-using GARSANO.apQuant.Utils.Xic.Core;
-using GARSANO.apQuant.Utils.Xic.Finder;
-using GARSANO.apQuant.Utils.Xic.ZipStream;
-using GARSANO.apQuant.Utils.XicReconstructor;
-using GARSANO.apQuant.Utils.XiFileReader;
 using MathNet.Numerics.Statistics;
 using System;
 using System.Collections;
@@ -47,18 +15,9 @@ using Thermo.Magellan.BL.DomainObjects;
 using Thermo.Magellan.BL.Processing;
 using Thermo.Magellan.BL.Processing.Interfaces;
 using Thermo.Magellan.EntityDataFramework;
-using Thermo.Magellan.Parameter;
-using Thermo.Magellan.Processing.FeatureDetection;
-using Thermo.Magellan.Processing.FeatureDetection.Interfaces;
-using Thermo.Magellan.Processing.Workflow;
 using Thermo.Magellan.Processing.Workflows;
 using Thermo.Magellan.Proteomics;
-using Thermo.Magellan.QuantificationResultsModel;
-using Thermo.Magellan.Results;
 using Thermo.Magellan.Utilities;
-using Thermo.Magellan.Utils.Parameter;
-using Thermo.Proteomics.Services.Interfaces;
-using Thermo.Magellan.CrosslinkResultAccessor;
 
 
 namespace GARSANO.apQuant.Node
@@ -99,7 +58,7 @@ namespace GARSANO.apQuant.Node
                     compVoltage
                 );
                 // Set after construction because the constructor has no isotope argument.
-                psm.Isotope = Isotope.Monoisotopic; // MS/MS are always monoisotopic
+                psm.Isotope = Static.Isotope.M; // MS/MS are always monoisotopic
                 // Stays empty when PhosphoRs is off, so the later AddPhosphoRsModifications call
                 // still runs, with an empty string.
                 string phosphoRsSites = String.Empty;

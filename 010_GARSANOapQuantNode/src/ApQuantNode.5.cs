@@ -3,46 +3,20 @@ using System.Collections;
 using System.Collections.Generic;
 using System.Linq;
 using System.Security.Cryptography;
-using GARSANO.apQuant.Analysis;
-using GARSANO.apQuant.Analysis.FileWriter;
-using GARSANO.apQuant.Analysis.FileWriter.Feature;
-using GARSANO.apQuant.Analysis.FileWriter.Protein;
-using GARSANO.apQuant.Analysis.Lfq;
-using GARSANO.apQuant.Configuration;
-using GARSANO.apQuant.Configuration.MetaData;
-using GARSANO.apQuant.Configuration.MetaData.Contaminants;
-using GARSANO.apQuant.Configuration.MetaData.Foldchange;
-using GARSANO.apQuant.Configuration.MetaData.Reader;
-using GARSANO.apQuant.Configuration.MetaData.Reader.Fred;
 using GARSANO.apQuant.Core.Interfaces;
-using GARSANO.apQuant.Core.Util;
-using GARSANO.apQuant.FileReader;
-using GARSANO.apQuant.FileReader.PdMsfFile;
-using GARSANO.apQuant.FileReader.TabDelimFile;
-using GARSANO.apQuant.FoldChange.Interfaces;
-using GARSANO.apQuant.PDResultList;
 using GARSANO.apQuant.Quantifier;
 using GARSANO.apQuant.Utils;
 using GARSANO.apQuant.Utils.FileTypes;
-using GARSANO.apQuant.Utils.FileTypes.Static;
-using GARSANO.apQuant.Utils.FileTypes.Static.Patterns;
+using Modification = GARSANO.apQuant.Utils.FileTypes.Modification;
 using GARSANO.apQuant.Utils.Xic;
-using Thermo.Magellan.BL.DataProvider.Proxies;
-using Thermo.Magellan.BL.Domain;
 using Thermo.Magellan.BL.DomainObjects;
 using Thermo.Magellan.BL.Processing;
-using Thermo.Magellan.BL.Processing.Events;
 using Thermo.Magellan.BL.Processing.Interfaces;
-using Thermo.Magellan.BL.Processing.Services;
-using Thermo.Magellan.DataProvider;
 using Thermo.Magellan.EntityDataFramework;
-using Thermo.Magellan.Processing.Parameters;
-using Thermo.Magellan.Processing.Parameters.Attributes;
 using Thermo.Magellan.Processing.Workflows;
 using Thermo.Magellan.Proteomics;
 using Thermo.Magellan.Utilities;
 using Thermo.PD.EntityDataFramework;
-using Thermo.Proteomics.Services.Interfaces;
 
 namespace GARSANO.apQuant.Node {
     public partial class ApQuantNode : ProcessingNode,
@@ -72,7 +46,7 @@ namespace GARSANO.apQuant.Node {
                 Peak p = new Peak(row.RetentionTime, (int)row.ChargeState, row.Mz,
                     row.Sequence, row.SpectrumFileId, 0, 0, row.FirstScan, string.Empty, cs != null ? (double)cs : 0,
                     row.ID, "MS/MS", row.TheoreticalGroupingMass, cv) {
-                        Isotope = Isotope.monoisotopic
+                        Isotope = Static.Isotope.M
                     };
 
                 string ptmrs = String.Empty;
@@ -168,7 +142,7 @@ namespace GARSANO.apQuant.Node {
                             m > 0 ? m : row.MassOverCharge, row.Sequence, row.SpectrumFileId, row.Intensity,
                             0, row.FirstScan, string.Empty, q, row.PeptideID, "MS/MS",
                             row.TheoreticalMass, cv) {
-                                Isotope = Isotope.monoisotopic
+                                Isotope = Static.Isotope.M
                             };
 
                     string ptmrs = String.Empty;

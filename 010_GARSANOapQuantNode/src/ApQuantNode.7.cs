@@ -9,8 +9,6 @@ using System.Text.RegularExpressions;
 using System.Threading.Tasks;
 using Thermo.Magellan.BL.Processing;
 using Thermo.Magellan.BL.Processing.Interfaces;
-using Thermo.Magellan.Processing.Parameters;
-using Thermo.Magellan.Processing.Parameters.Attributes;
 using Thermo.Magellan.Processing.Workflows;
 using GARSANO.apQuant.Core.Alignment;
 using GARSANO.apQuant.Utils;
@@ -196,7 +194,7 @@ namespace GARSANO.apQuant.Node
 
         }
 
-        private bool IsTherePtmRs(IWorkflow workflow) => workflow.ProcessingNodes.Any(nodeInfo => nodeInfo.Name.Contains("PtmRSScorerNode"));
+        private bool IsTherePtmRs(IWorkflow workflow) => workflow.ProcessingNodes.Any(nodeInfo => nodeInfo.Name.Contains("PtmRSScorerNode", StringComparison.OrdinalIgnoreCase));
         
         private List<string> CollectModifications() {
             var mods = new List<string>();
@@ -228,7 +226,7 @@ namespace GARSANO.apQuant.Node
             var tasks = new List<Task>();
             Task persist = null;
             if (persistItems)
-                persist = Task.Factory.StartNew(() => Persist<T>());
+                persist = Task.Factory.StartNew(() => WriteItems<T>(crosslink));
             int processors = WorkingThreads.Value - 1;
             // Splits WorkingThreads - 1 workers by each list's share of all items, with at least
             // one target collector. Example: 8 threads, 300 targets, 100 decoys gives 5 target and
@@ -246,12 +244,12 @@ namespace GARSANO.apQuant.Node
                 // the shared loop variable.
                 int workerId = i;
                 if (workerId < targetCollectors) {
-                    Task t = new Task(() => CollectTracesTask<T>(workerId, items, fileToId, _finishedItems, _calculatedItems, useChargeInfo, collectC13, crosslink));
+                    Task t = new Task(() => ProcessItems(_finishedItems, _calculatedItems, persistItems, workerId, true));
                     tasks.Add(t);
                     t.Start();
                 }
                 else {
-                    Task t = new Task(() => CollectTracesTask<T>(workerId, decoyItems, fileToId, _finishedDecoyItems, _calculatedDecoyItems, useChargeInfo, collectC13, crosslink));
+                    Task t = new Task(() => ProcessItems(_finishedDecoyItems, _calculatedDecoyItems, persistItems, workerId, false));
                     tasks.Add(t);
                     t.Start();
                 }
@@ -287,15 +285,14 @@ namespace GARSANO.apQuant.Node
                 Tuple<FactorOption, FactorOption> tup;
                 // The result of the lookup is not used by the file collectors called below.
                 var ok = fileFractionDictionary.TryGetValue(fileToId[fileName], out tup);
-                var currFile = _currConfig.DataProvider.AcquireSpectrumFile(fileName);
-                if (crosslink) {
-                    // Each file is read on its own parallel iteration. The value 20 is passed
-                    // unchanged to both the cross-link and the plain collector.
-                    CollectTracesForXlFile(currFile, 20, useChargeInfo, collectC13, fileName);
-                }
-                else {
-                    CollectTracesForFile(currFile, 20, useChargeInfo, collectC13, fileName);
-                }
+                // Reads the file's MS1 spectra and collects the traces (per-file body in ApQuantNode.10.cs);
+                // peptide and cross-link items differ only by T.
+                new FileProcessingContext<T>
+                {
+                    Node = this, crosslink = crosslink, persistItems = persistItems, fileToId = fileToId, items = items,
+                    decoyItems = decoyItems, useChargeInfo = useChargeInfo, collectC13 = collectC13,
+                    fileFractionDictionary = fileFractionDictionary
+                }.ProcessSpectrumFile(fileName);
                 
             });
             // The finished queues are closed only after every file's parallel loop has returned,

@@ -8,53 +8,33 @@ using GARSANO.apQuant.Core;
 using GARSANO.apQuant.Core.Interfaces;
 using GARSANO.apQuant.Core.SpectrumRefinement;
 using GARSANO.apQuant.Utils;
-using GARSANO.apQuant.Utils.Utils;
-using GARSANO.apQuant.Core.AbundanceCalc;
 using GARSANO.apQuant.Quantifier;
 using GARSANO.apQuant.Utils.Xic;
-using GARSANO.apQuant.Utils.Xic.Detector;
-using GARSANO.apQuant.Utils.DataObjectExtensions;
 using GARSANO.apQuant.Utils.FileTypes;
 
 using MathNet.Numerics.LinearAlgebra.Double;
 using MathNet.Numerics.LinearAlgebra.Solvers;
 
-using Microsoft.Win32;
 
 using Thermo.Magellan.BL;
-using Thermo.Magellan.BL.Data.Interfaces;
 using Thermo.Magellan.BL.Processing;
 using Thermo.Magellan.BL.Processing.Interfaces;
 using Thermo.Magellan.Proteomics;
 using Thermo.Magellan.Utilities;
 
 using Thermo.Magellan.BL.DomainObjects;
-using Thermo.Magellan.BL.DomainObjects.Enumerations;
-using Thermo.Magellan.BL.Data.Constants;
 using Thermo.Magellan.BL.Data;
-using Thermo.Magellan.BL.Data.Filters;
-using Thermo.Magellan.BL.Configuration;
-using Thermo.Magellan.BL.Configuration.Interfaces;
 
-using Thermo.Magellan.Searching.PeptideSearchingWizard.ViewModel;
 using Thermo.Magellan.MassSpec;
 using Thermo.Magellan.StudyManagement.DataObjects;
 using Thermo.Magellan.Processing.Workflows;
-using Thermo.Magellan.Processing.Parameter;
 using Thermo.PD.EntityDataFramework;
 
-using Thermo.Proteomics.Services.Interfaces;
 using Thermo.Magellan.Services.Interfaces;
-using Thermo.Magellan.Processing.Workflow;
 
-using GARSANO.apQuant.Core.RunApQuant;
-using GARSANO.apQuant.Utils.qpFiles.Ptms;
 using System.Threading;
-using GARSANO.apQuant.Utils.Exceptions;
 using Thermo.Magellan.Services;
 using System.Collections.Concurrent;
-using GARSANO.apQuant.Utils.HelperClasses;
-using GARSANO.apQuant.Utils.qpFiles.Projects;
 
 namespace GARSANO.apQuant.Node
 {
@@ -272,8 +252,8 @@ namespace GARSANO.apQuant.Node
                                 // fixed parameter of 6.
                                 Deisotoping.DeisotopeSpectrum(
                                     spectrum.PeakCentroids,
-                                    ref s1,
-                                    ref s2,
+                                    out s1,
+                                    out s2,
                                     6,
                                     DeisotopingTolerance.Value);
 

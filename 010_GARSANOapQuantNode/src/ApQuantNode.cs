@@ -12,21 +12,14 @@ using GARSANO.apQuant.Core;
 using GARSANO.apQuant.Core.Interfaces;
 using GARSANO.apQuant.Quantifier;
 using GARSANO.apQuant.Utils.FileTypes;
-using GARSANO.apQuant.Utils.IO;
-using GARSANO.apQuant.Utils.IO.PD;
-using GARSANO.apQuant.Utils.Logging;
 using GARSANO.apQuant.Utils.Xic;
 using Thermo.Magellan.BL.DomainObjects;
 using Thermo.Magellan.BL.Processing;
 using Thermo.Magellan.BL.Processing.Interfaces;
 using Thermo.Magellan.EntityDataFramework;
-using Thermo.Magellan.Processing.Parameters;
-using Thermo.Magellan.Processing.Parameters.Attributes;
 using Thermo.Magellan.Processing.Workflows;
 using Thermo.Magellan.Proteomics;
 using Thermo.PD.EntityDataFramework;
-using Thermo.Proteomics.Services.Interfaces;
-using PeakWriter = GARSANO.apQuant.Utils.IO.PeakWriter;
 
 namespace GARSANO.apQuant.Node
 {

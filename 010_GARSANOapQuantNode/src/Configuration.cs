@@ -1,6 +1,7 @@
 using GARSANO.apQuant.Utils;
 using GARSANO.apQuant.Utils.FileTypes;
 using System.Collections.Generic;
+using Thermo.Magellan.BL.Processing;
 using Thermo.Magellan.BL.Processing.Interfaces;
 using Thermo.Magellan.Processing.Workflows;
 
@@ -18,8 +19,8 @@ namespace GARSANO.apQuant.Node
 		public readonly List<ProcessingNodeInfo> ValidateNodesInfos = new List<ProcessingNodeInfo>();
 		
         //the scorename to use for normalization.
-        public object ScoreAccessor;
-        public object DecoyScoreAccessor;
+        public dynamic ScoreAccessor;
+        public dynamic DecoyScoreAccessor;
         public object AreaAccessor;
         public object IdAccessor;
         public object ConfAccessor;

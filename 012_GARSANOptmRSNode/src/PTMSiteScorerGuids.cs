@@ -3,11 +3,8 @@ using System.Collections.Generic;
 using Thermo.Magellan.MassSpec;
 using Thermo.Magellan.BL.Data;
 using Thermo.Magellan.BL.Processing;
-using Thermo.Magellan.BL.ReportingData;
 using Thermo.Magellan.BL.Processing.Interfaces;
 using GARSANO.ptmRS;
-using GARSANO.ptmRS.Data;
-using AnyPTMScorerNode;
 
 namespace GARSANO.ptmRSNode
 {
@@ -28,6 +25,10 @@ namespace GARSANO.ptmRSNode
         ///     Stores the guid for the ptmScore processing node result for one site probability.
         /// </summary>
         private static Dictionary<int, Dictionary<string, Guid>> SiteProbabilities = new Dictionary<int,Dictionary<string,Guid>>();
+
+        private static Dictionary<int, Guid> IsoformGroupReportGuid = new Dictionary<int, Guid>();
+
+        private static Dictionary<int, Guid> BestSiteProbabilityGuid = new Dictionary<int, Guid>();
 
         private PTMSiteScorerGuids()
         {
@@ -63,6 +64,30 @@ namespace GARSANO.ptmRSNode
                     ProbabilityGuid.Add(processingNodeNumber,id);
                 }
 
+                return id;
+            }
+        }
+
+        static public Guid GetIsoformGroupReportGUID(int processingNodeNumber)
+        {
+            return GetGuid(IsoformGroupReportGuid, processingNodeNumber);
+        }
+
+        static public Guid GetBestSiteProbability(int processingNodeNumber)
+        {
+            return GetGuid(BestSiteProbabilityGuid, processingNodeNumber);
+        }
+
+        private static Guid GetGuid(Dictionary<int, Guid> guids, int processingNodeNumber)
+        {
+            lock (guids)
+            {
+                Guid id;
+                if (!guids.TryGetValue(processingNodeNumber, out id))
+                {
+                    id = Guid.NewGuid();
+                    guids.Add(processingNodeNumber, id);
+                }
                 return id;
             }
         }

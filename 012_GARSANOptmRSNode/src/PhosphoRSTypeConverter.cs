@@ -4,12 +4,11 @@ using System.Collections.Generic;
 using Thermo.Magellan.MassSpec;
 using Thermo.Magellan.BL.Data;
 using Thermo.Magellan.BL.Processing;
-using Thermo.Magellan.BL.ReportingData;
 using Thermo.Magellan.BL.Processing.Interfaces;
 using Thermo.Magellan.Utilities;
 using GARSANO.ptmRS;
-using GARSANO.ptmRS.Data;
-using AnyPTMScorerNode;
+using Thermo.Magellan.Proteomics;
+using ptmModificationParameter = GARSANO.ptmRSNode.ptmRSScorerNode.ptmModificationParameter;
 using AminoAcid = GARSANO.ptmRS.AminoAcid;
 
 namespace GARSANO.ptmRSNode
@@ -54,15 +53,15 @@ namespace GARSANO.ptmRSNode
         /// <param name="modifications">Maps each used modification to ptmRS restrictions.</param>
         /// <param name="ptmAAModifications">Maps each Thermo AA modification to an ptmRS modification.</param>
         /// <returns>List of ptmRS modification.</returns>
-        public static List<AminoAcidModification> GetPtmScoreModification(Dictionary<AAModification, ptmModificationParameter> modifications, out Dictionary<AAModification, AminoAcidModification> ptmAAModifications,bool useAVGMass,Dictionary<int,Thermo.Magellan.BL.Data.AminoAcid> converter)
+        public static List<AminoAcidModification> GetPtmScoreModification(Dictionary<AminoAcidModificationDO, ptmModificationParameter> modifications, out Dictionary<AminoAcidModificationDO, AminoAcidModification> ptmAAModifications,bool useAVGMass)
         {
 
             List<AminoAcidModification> modificationResult = new List<AminoAcidModification>(modifications.Count());
-            ptmAAModifications = new Dictionary<AAModification, AminoAcidModification>();
+            ptmAAModifications = new Dictionary<AminoAcidModificationDO, AminoAcidModification>();
             
-            foreach (KeyValuePair<AAModification, ptmModificationParameter> modification in modifications)
+            foreach (KeyValuePair<AminoAcidModificationDO, ptmModificationParameter> modification in modifications)
             {
-                AminoAcidModification thePTMModification = GetPtmScoreModification(modification.Key, modification.Value,useAVGMass,converter);
+                AminoAcidModification thePTMModification = GetPtmScoreModification(modification.Key, modification.Value,useAVGMass);
                 // Add throws on a duplicate key; here the keys come from a dictionary, so each
                 // modification is converted exactly once.
                 ptmAAModifications.Add(modification.Key, thePTMModification);
@@ -77,7 +76,7 @@ namespace GARSANO.ptmRSNode
         /// </summary>
         /// <param name="modificationTargets">Thermo evidences about one modification.</param>
         /// <returns>Formated neutral losses.</returns>
-        static public Dictionary<AminoAcidModification.TargetInformation, List<AminoAcidModification.NeutralLoss>> GetNeutralLossInformation(List<AAModificationTarget> modificationTargets,bool useAvgMass,Dictionary<int,Thermo.Magellan.BL.Data.AminoAcid> converter)
+        static public Dictionary<AminoAcidModification.TargetInformation, List<AminoAcidModification.NeutralLoss>> GetNeutralLossInformation(List<AminoAcidModificationTarget> modificationTargets,bool useAvgMass)
         {
             // Null is returned, not an empty dictionary, when no targets are given; callers pass
             // the value on to the ptmRS modification as is.
@@ -91,9 +90,7 @@ namespace GARSANO.ptmRSNode
             var groupedModificationTarget = modificationTargets.GroupBy(w=>w.AminoAcid);
             foreach(var modificationTarget in groupedModificationTarget)
             {
-                // Every residue key met in the targets has to be present in the converter,
-                // otherwise the indexer throws.
-                Thermo.Magellan.BL.Data.AminoAcid targetAminoAcid = converter[modificationTarget.Key];
+                var targetAminoAcid = modificationTarget.Key;
 
                 // Losses whose mass in the selected mode is zero are dropped, so a target residue
                 // that only has zero-mass losses gets no entry in the result.
@@ -139,9 +136,9 @@ namespace GARSANO.ptmRSNode
         /// <param name="modification">Thermos modification definition.</param>
         /// <param name="parameter">Result of inspecting parameters regarding this modification. </param>
         /// <returns>The ptmRS equivalent of <paramref name="modification"/>.</returns>
-        static public AminoAcidModification GetPtmScoreModification(AAModification modification, ptmModificationParameter parameter, bool useAvgMass,Dictionary<int,Thermo.Magellan.BL.Data.AminoAcid> converter)
+        static public AminoAcidModification GetPtmScoreModification(AminoAcidModificationDO modification, ptmModificationParameter parameter, bool useAvgMass)
         {
-            var neutralLosses = GetNeutralLossInformation(parameter.NeutralLosses, useAvgMass, converter);
+            var neutralLosses = GetNeutralLossInformation(parameter.NeutralLosses, useAvgMass);
             
             // get one letter codes, build amino acids and return modification.
             List<AminoAcid> targets = AminoAcidSequence.ParseAASequence(parameter.targetOneLetter.Distinct().Where(w=>!object.Equals(w,'\0')).ToList());
@@ -153,7 +150,7 @@ namespace GARSANO.ptmRSNode
 
             // The mass mode has to match the one used for the neutral losses, otherwise delta and
             // losses would be in different mass scales.
-            double modificationDelta = useAvgMass ? modification.DeltaAverageMass : modification.DeltaMass;
+            double modificationDelta = useAvgMass ? modification.DeltaAverageMass : modification.DeltaMonoisotopicMass;
 
             return new AminoAcidModification(modification.ID,modification.ModificationName,modification.Abbreviation, modificationDelta, targets, neutralLosses){UnimodAccession = modification.UnimodAccession};
         }
@@ -165,7 +162,7 @@ namespace GARSANO.ptmRSNode
         /// <param name="equivalentMods">To transform terminal assigned modifications to amino acids assigned modifications.</param>
         /// <param name="modificationMap">Maps Thermo abbreviations to ptmRS modifications.</param>
         /// <returns>A ptmRS peptide sequence.</returns>
-        static public AminoAcidSequence GetPtmScorePeptideSequence(PeptideItem peptideItem, ModificationManagement equivalentMods, IDictionary<AAModification, AminoAcidModification> modificationMap )
+        static public AminoAcidSequence GetPtmScorePeptideSequence(PeptideItem peptideItem, ModificationManagement equivalentMods, IDictionary<AminoAcidModificationDO, AminoAcidModification> modificationMap )
         {
             // parse peptide sequence.
             List<AminoAcid> sequence = AminoAcidSequence.ParseAASequence(peptideItem.Sequence);
@@ -179,13 +176,13 @@ namespace GARSANO.ptmRSNode
 
             // Every modification on the peptide needs an entry in the map, or the whole conversion
             // fails at the throw below.
-            foreach (Pair<int, ChemicalModification> modification in peptideItem.GetModificationMap())
+            foreach (Pair<int, AminoAcidModificationDO> modification in peptideItem.GetModificationMap())
             {
-                if (modificationMap.TryGetValue(modification.Second as AAModification, out foundMod))
+                if (modificationMap.TryGetValue(modification.Second, out foundMod))
                 {
                     // Only terminal and Anywhere positions are handled; any other position type is
                     // matched in the map but attached nowhere.
-                    switch ((modification.Second as AAModification).PositionType)
+                    switch (modification.Second.PositionType)
                     {
                         // set modification to specific aa chain
                         case AminoAcidModificationPositionType.ProteinC:
@@ -215,6 +212,27 @@ namespace GARSANO.ptmRSNode
             // Peptide ID and rank are passed through so scored results can be matched back to the
             // source peptide.
             return new AminoAcidSequence(peptideItem.PeptideID, peptideItem.Rank, sequence, nTerminus, cTerminus);
+        }
+
+        /// <summary>
+        ///     Describes how the search modifications are scored ("search modification (ID) -> scored modification (ID)"
+        ///     entries separated by "; "), merged with the node's previous description.
+        /// </summary>
+        static public string WriteModificationManagementToPD(ModificationManagement equivalentMods, AminoAcidModificationDO[] allMods, AminoAcidModificationDO[] usedModsInSearch, bool useAverageMass, string previousMap)
+        {
+            List<string> entries = (previousMap ?? string.Empty).Split(new[] { "; " }, StringSplitOptions.RemoveEmptyEntries).ToList();
+            foreach (AminoAcidModificationDO searchMod in usedModsInSearch)
+            {
+                AminoAcidModification scored = equivalentMods.GetEquivalent(new AminoAcidModification(searchMod.ID, searchMod.ModificationName, searchMod.Abbreviation,
+                    useAverageMass ? searchMod.DeltaAverageMass : searchMod.DeltaMonoisotopicMass, null, null), '\0');
+                if (!equivalentMods.IsScored(scored))
+                    continue;
+                AminoAcidModificationDO scoredMod = allMods.FirstOrDefault(w => w.ModificationName == scored.Name);
+                string entry = string.Format("{0} ({1}) -> {2} ({3})", searchMod.ModificationName, searchMod.ID, scored.Name, scoredMod != null ? scoredMod.ID : scored.ID);
+                if (!entries.Contains(entry))
+                    entries.Add(entry);
+            }
+            return string.Join("; ", entries);
         }
 
         #endregion

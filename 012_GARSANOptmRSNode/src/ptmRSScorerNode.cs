@@ -16,11 +16,9 @@ using System.Xml.Linq;
 
 using GARSANO.ptmRS;
 using Thermo.Magellan.BL.Data;
-using Thermo.Magellan.BL.Data.Constants;
 using Thermo.Magellan.BL.Processing;
 using Thermo.Magellan.BL.Processing.Interfaces;
-using Thermo.Magellan.BL.Reporting.Interfaces;
-using Thermo.Magellan.BL.ReportingData;
+using Thermo.Magellan.EntityDataFramework;
 using Thermo.Magellan.Exceptions;
 using Thermo.Magellan.MassSpec;
 using Thermo.Magellan.Proteomics;
@@ -31,6 +29,7 @@ using AminoAcidSequence = GARSANO.ptmRS.AminoAcidSequence;
 using PeptideSpectrumMatch = GARSANO.ptmRS.PeptideSpectrumMatch;
 using Peak = GARSANO.ptmRS.Peak;
 using SpectrumType = GARSANO.ptmRS.SpectrumType;
+using PTMSiteScorerGuidManagment = GARSANO.ptmRSNode.PTMSiteScorerGuids;
 
 
 
@@ -737,7 +736,6 @@ namespace GARSANO.ptmRSNode
 
         private IWorkflow m_workflow;
 
-        private PTMSiteScorerGuids PTMSiteScorerGuidManagment = new PTMSiteScorerGuids();
         #endregion
 
 
@@ -1026,7 +1024,7 @@ namespace GARSANO.ptmRSNode
                 LoggingText = string.Format("Scoring with {3} ({4}) for {0} ({1}) with a fragment ion mass tolerance of {2} m/z ",
                                         searchNode.DisplayName, searchNode.ProcessingNodeNumber, tolerance, "ptmRS", m_ptmRSVersion);
                 LoggingText += MaxPTMCount.Value == 0 ? "allowing an unlimited number of PTMs with neutral loss " : string.Format("allowing a maximum of {0} PTMs with neutral loss ", MaxPTMCount.Value);
-                LoggingText += MaxIsoformCount.Value == 0 ? "and an unlimited number of isoforms per peptide." : string.Format("and {0} isoforms per peptide.", MaxIsoformCount);
+                LoggingText += MaxIsoformCount.Value == 0 ? "and an unlimited number of isoforms per peptide." : string.Format("and {0} isoforms per peptide.", MaxIsoformCount.Value);
                 SendAndLogMessage(LoggingText, true);
 
                 if (PhosphoRSMode.Value)
@@ -1229,7 +1227,7 @@ namespace GARSANO.ptmRSNode
         private void MapModificationsForPD()
         {
             AminoAcidModificationDO[] allMods = ProcessingServices.AminoAcidModificationService.GetAllModifications();
-            AminoAcidModificationDO[] usedModsInSearch = m_searchNodeInfo.GetParametersForPurpose(ParameterPurpose.AminoAcidModifications).Select(w => w as ModificationParameter).Where(w => w != null && w.Modification.ID != -1).Select(w => w.Modification).ToArray();
+            AminoAcidModificationDO[] usedModsInSearch = m_searchNodeInfo.GetParametersForPurpose(ParameterPurpose.AminoAcidModifications).Select(w => w as ModificationParameter).Where(w => w != null && w.Modification != null && w.Modification.ID != -1).Select(w => w.Modification).ToArray();
 
             CustomDataField modMapping = ProcessingServices.CustomDataService.GetOrCreateCustomDataField(base.WorkflowID,
                                                                                             new Guid("A79F72C8-C6D9-4FC5-B0DE-23CC66E895AE"),

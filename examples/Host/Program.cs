@@ -20,6 +20,12 @@ namespace GARSANO.Examples.Host
         /// <summary>The workflow steps in the host's order; each step is one node (or the viewers).</summary>
         public static readonly List<Action<HostRun>> Steps = new List<Action<HostRun>>
         {
+            SearchStep.Run,
+            PtmRsStep.Run,
+            ApQuantStep.Run,
+            QuantifierStep.Run,
+            NormStep.Run,
+            ViewerStep.Run, // last: opens the viewers only when asked (show-xic=… etc.)
         };
     }
 

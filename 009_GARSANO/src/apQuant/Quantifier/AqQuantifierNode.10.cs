@@ -3,12 +3,9 @@ using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 
-using Thermo.Magellan.ProcessNodes;
-using Thermo.Magellan.Utils;
 
 using Thermo.Magellan;
 using Thermo.Magellan.BL.Processing;
-using Thermo.Magellan.Criteria;
 using Thermo.Magellan.EntityDataFramework;
 using Thermo.Magellan.Processing.Workflows;
 using Thermo.Magellan.Proteomics;

@@ -5,30 +5,17 @@ using System.Linq;
 using System.Xml.Serialization;
 
 using Thermo.Magellan.Proteomics;
-using Thermo.Magellan.Processing.Parameters;
-using Thermo.Magellan.Processing.Parameters.Attributes;
 using Thermo.Magellan.BL.Processing;
 using Thermo.Magellan.Processing.Workflows;
 using Thermo.Magellan.BL.Processing.Interfaces;
-using Thermo.Magellan.Processing.Workflows.Enums;
-using Thermo.Magellan.Processing.Handlers;
 using Thermo.Magellan.Utilities;
-using Thermo.Magellan.BL.Data.Constants;
 using Thermo.Magellan.StudyManagement.DataObjects;
-using Thermo.Magellan.Processing.Workflow;
-using Thermo.Magellan.BL.Processing.Helpers;
-using Thermo.Magellan.Processing.Workflows.Legal;
 using Thermo.Magellan.EntityDataFramework;
-using Thermo.Magellan.Proteomics.Headers;
-using Thermo.Magellan.BL.Processing.ChildNodeQuanHandler;
-using Thermo.Magellan.BL.Data.Utils;
 using Thermo.PD.EntityDataFramework;
-using Thermo.PD.Utils;
 
 using GARSANO.apQuant.Core.Interfaces;
 using GARSANO.apQuant.Utils;
 using GARSANO.apQuant.Utils.FileTypes;
-using Hlxl.MachNet;
 
 namespace GARSANO.apQuant.Quantifier
 {

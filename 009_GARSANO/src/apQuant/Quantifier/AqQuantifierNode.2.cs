@@ -7,18 +7,11 @@ using GARSANO.Tools.Csv;
 using MathNet.Numerics.LinearAlgebra;
 using Thermo.Magellan.BL.Processing;
 using Thermo.Magellan.BL.Processing.Interfaces;
-using Thermo.Magellan.Data.Columns;
 using Thermo.Magellan.EntityDataFramework;
-using Thermo.Magellan.Processing.Parameters;
-using Thermo.Magellan.Processing.Vocabulary;
 using Thermo.Magellan.Processing.Workflows;
-using Thermo.Magellan.Processing.Workflows.Enums;
-using Thermo.Magellan.Processing.Workflows.Legal;
 using Thermo.Magellan.Proteomics;
-using Thermo.Magellan.StudyManagement;
 using Thermo.Magellan.Utilities;
 using ValueTuple = System.ValueTuple;
-using EntityModification = Thermo.Magellan.Proteomics.EntityModification;
 
 namespace GARSANO.apQuant.Quantifier
 {

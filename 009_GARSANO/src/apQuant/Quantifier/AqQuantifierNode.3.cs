@@ -5,18 +5,11 @@ using GARSANO.apQuant.Utils;
 using Thermo.Magellan.BL.Processing;
 using Thermo.Magellan.BL.Processing.Interfaces;
 using Thermo.Magellan.EntityDataFramework;
-using Thermo.Magellan.Processing.Parameters;
-using Thermo.Magellan.Processing.Parameters.Attributes;
 using Thermo.Magellan.Processing.Workflows;
-using Thermo.Magellan.Processing.Workflows.Enums;
-using Thermo.Magellan.Processing.Workflows.Legal;
 using Thermo.Magellan.Proteomics;
 using Thermo.PD.EntityDataFramework;
 using Thermo.Magellan.Utilities;
 using System;
-using GARSANO.apQuant.Core.EntityDataFramework;
-using GARSANO.Tools.Csv.Serialization;
-using GARSANO.apQuant.Core.Utils;
 
 namespace GARSANO.apQuant.Quantifier
 {

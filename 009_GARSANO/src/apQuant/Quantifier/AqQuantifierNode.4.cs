@@ -5,12 +5,8 @@ using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using Thermo.Magellan.BL.Processing;
-using Thermo.Magellan.BL.Processing.Exceptions;
 using Thermo.Magellan.BL.Processing.Interfaces;
 using Thermo.Magellan.EntityDataFramework;
-using Thermo.Magellan.Processing.Messages;
-using Thermo.Magellan.Processing.Parameter;
-using Thermo.Magellan.Processing.Parameters;
 using Thermo.Magellan.Processing.Workflows;
 using Thermo.Magellan.Proteomics;
 using Thermo.Magellan.StudyManagement.DataObjects;
@@ -37,23 +33,24 @@ namespace GARSANO.apQuant.Quantifier {
       // return each group with its results.
       EntityDataService.ConnectAllHierarchicalEntityItems<TGroup, TTargetMatch, TQuanResult>(this.ProcessingNodeNumber);
 
+      // The quan-result columns are found as CalculateQuanResults names them, and each per-file
+      // map by the Id its property refers to (as CalculateQuanResultConfidence does).
       var confidenceAccessor = this.EntityDataService.GetProperties<TQuanResult>()
-        .FirstOrDefault(p => p.CommonInfo.Guid == PDUtils.GalacticDOGuid);
+        .FirstOrDefault(p => p.Name.Equals("Confidence"));
       var areaAccessor = EntityDataService.GetProperties<TQuanResult>()
-        .FirstOrDefault(p => p.CommonInfo.Guid == PDUtils.ApQuantAreasGuid);
+        .FirstOrDefault(p => p.Options.PropertyDescription.DisplayName.StartsWith("apQuant Area"));
       var identificationAccessor = EntityDataService.GetProperties<TQuanResult>()
-        .FirstOrDefault(p => p.CommonInfo.Guid == PDUtils.IdentificationModeGuid);
+        .FirstOrDefault(p => p.Options.PropertyDescription.DisplayName.StartsWith("apQuant IDs"));
       var confAccessor = EntityDataService.GetProperties<TQuanResult>()
-        .FirstOrDefault(p => p.CommonInfo.Guid == PDUtils.ApQuantConfidenceGuid);
+        .FirstOrDefault(p => p.Options.PropertyDescription.DisplayName.StartsWith("apQuant Conf"));
 
-      // These maps come from the report file and are identified by fixed Guids. Only the area
-      // map's boxes are used here, to decide which file names are present.
-      var aQQuanResultAreaMap = (DataDistributionMap<double>)EntityDataService.ReportFile.DataDistributionMaps
-        .FirstOrDefault(m => m.CommonInfo.Guid == new System.Guid("bc6bda4c-2cde-48f7-8a6c-2bde302bccb9"));
-      var aQQuanResultIdMap = (DataDistributionMap<int>)EntityDataService.ReportFile.DataDistributionMaps
-        .FirstOrDefault(m => m.CommonInfo.Guid == new System.Guid("fd69000b-9933-4abd-8392-c3780013a1a1"));
-      var aqQuanResultConfMap = (DataDistributionMap<int>)EntityDataService.ReportFile.DataDistributionMaps
-        .FirstOrDefault(m => m.CommonInfo.Guid == new System.Guid("98e39c3b-0c93-4c2a-90ef-e19e6d5b1b1b"));
+      // The area map's boxes also decide which file names are present.
+      var aQQuanResultAreaMap = EntityDataService.ReportFile.DataDistributionMaps.OfType<DataDistributionMap<double>>()
+        .FirstOrDefault(m => m.Id == areaAccessor.SpecialValueTypeId);
+      var aQQuanResultIdMap = EntityDataService.ReportFile.DataDistributionMaps.OfType<DataDistributionMap<int>>()
+        .FirstOrDefault(m => m.Id == identificationAccessor.SpecialValueTypeId);
+      var aqQuanResultConfMap = EntityDataService.ReportFile.DataDistributionMaps.OfType<DataDistributionMap<int>>()
+        .FirstOrDefault(m => m.Id == confAccessor.SpecialValueTypeId);
 
       pepAreaDictionary = new Dictionary<Tuple<int, Guid>, double>();
       pepIDictionary = new Dictionary<Tuple<int, Guid>, int>();
@@ -121,20 +118,20 @@ namespace GARSANO.apQuant.Quantifier {
 
       //collect all defined properties
       var pepGroupProperties = EntityDataService.GetProperties<TGroup>();
-      var pepGroupAreaProperty = pepGroupProperties.FirstOrDefault(p => p.CommonInfo.Guid == PDUtils.ApQuantAreasGuid);
-      var pepGroupIDProperty = pepGroupProperties.FirstOrDefault(p => p.CommonInfo.Guid == PDUtils.IdentificationModeGuid);
-      var pepGroupConfProperty = pepGroupProperties.FirstOrDefault(p => p.CommonInfo.Guid == PDUtils.ApQuantConfidenceGuid);
+      var pepGroupAreaProperty = pepGroupProperties.FirstOrDefault(p => string.Equals(p.PropertyDescription.UniqueId, "1ECB0B61-AD26-4694-ABF3-8D4550248D51", StringComparison.OrdinalIgnoreCase));
+      var pepGroupIDProperty = pepGroupProperties.FirstOrDefault(p => string.Equals(p.PropertyDescription.UniqueId, "E4650F34-905E-44B7-9786-8E589DF26B6A", StringComparison.OrdinalIgnoreCase));
+      var pepGroupConfProperty = pepGroupProperties.FirstOrDefault(p => p.Name.Equals("apQuantConfidence"));
 
       //create properties to associate dataDistributionMaps with their corresponding gui columns
       if (pepGroupAreaProperty == null) {
         pepGroupAreaProperty = PDUtils.CreatePropertyForMap<TGroup>(EntityDataService, ProcessingNodeID, hciMap, true,
           new Guid("1ECB0B61-AD26-4694-ABF3-8D4550248D51"), "apQuant Areas", "Areas as calculated by apQuant", "0.00e0",
-          null, PlotType.Box, 80, GridCellHAlign.Default, columnIndex: 30000);
+          null, PlotType.Box, 80, GridCellHAlign.Default, visiblePosition: 30000);
       }
       if (pepGroupIDProperty == null) {
         pepGroupIDProperty = PDUtils.CreatePropertyForMap<TGroup>(EntityDataService, ProcessingNodeID, idMap, true,
           new Guid("E4650F34-905E-44B7-9786-8E589DF26B6A"), "Identified by", "Identified by MSMS or MBR", null,
-          null, PlotType.DonutChart, -1, GridCellHAlign.Center, columnIndex: 30100);
+          null, PlotType.DonutChart, -1, GridCellHAlign.Center, visiblePosition: 30100);
       }
       if (pepGroupConfProperty == null) {
         pepGroupConfProperty = PDUtils.CreateChildProperty<TGroup, MatchConfidence>(EntityDataService, ProcessingNodeID, "apQuant Confidence", false, "ResultItemDataPurpose/Annotation", "0.00E+00");
@@ -175,6 +172,10 @@ namespace GARSANO.apQuant.Quantifier {
             // Files with no box in the area map are left out of both the sum and the file count.
             if (fileId != -1) {
               samplesCount++;
+              // Each result's identification (1 = MBR, 2 = MS/MS), confidence and area in this file.
+              int? IdInRun(TQuanResult r) => PDUtils.GetValue(aQQuanResultIdMap, identificationAccessor, fileName, r);
+              double? AreaInRun(TQuanResult r) => PDUtils.GetValue(aQQuanResultAreaMap, areaAccessor, fileName, r);
+              bool FilterAcQuantResults(TQuanResult r) => IsSufficientConfident((MatchConfidence?)PDUtils.GetValue(aqQuanResultConfMap, confAccessor, fileName, r), IdInRun(r));
               IList<TQuanResult> resultingAreas;
               resultingAreas = aqqQuanResults.ToList();
               // With no confidence property present, each matched file adds the default
@@ -182,44 +183,44 @@ namespace GARSANO.apQuant.Quantifier {
               if (confidenceAccessor == null) {
                 confidences.Add(default(MatchConfidence));
               } else {
-                var confidences1 = aqqQuanResults.Where(p => confidenceAccessor.GetValue(p) != null).Select(p => confidenceAccessor.GetValue(p).Value);
+                var confidences1 = aqqQuanResults.Where(p => confidenceAccessor.GetValue(p) != null).Select(p => (MatchConfidence)confidenceAccessor.GetValue(p));
                 confidences.Add(confidences1.Any() ? confidences1.Min() : default(MatchConfidence));
               }
               if (InferenceMethod.Value.Equals("NiBAQ")) {
-                var onlyTargets = aqqQuanResults.Where(r => r.IsDecoy);
+                // Quan results come from target features only.
+                var onlyTargets = aqqQuanResults.AsEnumerable();
                 if (ConfidenceCheck.Value == "per run") {
-                  onlyTargets = aqqQuanResults.Where(p => identificationAccessor.GetValue(p) == fileId);
+                  onlyTargets = aqqQuanResults.Where(p => IdInRun(p).HasValue);
                 }
-                if (onlyTargets.All(r => r.IsDecoy)) {
+                if (!onlyTargets.Any()) {
                   continue;
                 }
-                onlyTargets = onlyTargets.Where(r => !r.IsDecoy && FilterAcQuantResults(r.IdConfidence,r.GroupingKeyType)).ToList();
+                onlyTargets = onlyTargets.Where(r => FilterAcQuantResults(r)).ToList();
                 // Distinct keeps a result listed more than once from being counted twice in the
                 // sum.
-                totalArea += onlyTargets.Distinct().Select(r => areaAccessor.GetValue(r)).Where(a => a.HasValue).Sum(a => a.Value);
+                totalArea += onlyTargets.Distinct().Select(r => AreaInRun(r)).Where(a => a.HasValue).Sum(a => a.Value);
               } else {
                 if (ConfidenceCheck.Value == "per run") {
-                  var peptideAreasInRun = aqqQuanResults.Where(p => identificationAccessor.GetValue(p) == fileId);
+                  var peptideAreasInRun = aqqQuanResults.Where(p => IdInRun(p).HasValue);
                   resultingAreas = peptideAreasInRun.ToList();
                 } else {
-                  resultingAreas = resultingAreas.Where(p => FilterAcQuantResults(p.IdConfidence, p.GroupingKeyType)).ToList();
+                  resultingAreas = resultingAreas.Where(p => FilterAcQuantResults(p)).ToList();
                 }
-                // A run whose results are all decoys adds nothing to the area or the
+                // A run without (confident) results adds nothing to the area or the
                 // identification code for that file.
-                if (resultingAreas.All(r => r.IsDecoy)) {
+                if (!resultingAreas.Any()) {
                   continue;
                 }
-                resultingAreas = resultingAreas.Where(r => !r.IsDecoy && FilterAcQuantResults(r.IdConfidence,r.GroupingKeyType)).ToList();
+                resultingAreas = resultingAreas.Where(r => FilterAcQuantResults(r)).ToList();
                 // Results with no area value are skipped rather than counted as zero.
-                totalArea += resultingAreas.Distinct().Select(r => areaAccessor.GetValue(r)).Where(a => a.HasValue).Select(a => a.Value).Sum();
+                totalArea += resultingAreas.Distinct().Select(r => AreaInRun(r)).Where(a => a.HasValue).Select(a => a.Value).Sum();
               }
 
-              // Mode 1 outranks mode 2, and mode 2 outranks the 0 fallback. Math.Max keeps the
-              // highest code seen across a sample's files, so a file with mode 2 (code 1) followed
-              // by a file with mode 1 (code 2) leaves boxNumber at 2.
-              if (resultingAreas.Distinct().Any(r => r.IdentificationMode == 1)) {
+              // MS/MS (code 2) outranks MBR (code 1), and MBR outranks the 0 fallback. Math.Max keeps
+              // the highest code seen across a sample's files.
+              if (resultingAreas.Distinct().Any(r => IdInRun(r) == 2)) {
                 boxNumber = Math.Max(2, boxNumber);
-              } else if (resultingAreas.Distinct().Any(r => r.IdentificationMode == 2)) {
+              } else if (resultingAreas.Distinct().Any(r => IdInRun(r) == 1)) {
                 boxNumber = Math.Max(1, boxNumber);
               } else {
                 boxNumber = Math.Max(0, boxNumber);

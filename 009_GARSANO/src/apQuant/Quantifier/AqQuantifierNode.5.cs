@@ -6,15 +6,12 @@ using System.Text.RegularExpressions;
 using GARSANO.apQuant.Core;
 using GARSANO.apQuant.Core.Interfaces;
 using GARSANO.apQuant.Utils.Inference;
-using Thermo.Magellan.BL.DomainObjects;
+using Thermo.Magellan.BL.Data;
 using Thermo.Magellan.BL.Processing;
 using Thermo.Magellan.BL.Processing.Interfaces;
-using Thermo.Magellan.BL.ReportingData;
 using Thermo.Magellan.EntityDataFramework;
 using Thermo.Magellan.Proteomics;
 using Thermo.Magellan.Processing.Workflows;
-using Thermo.Magellan.Processing.Workflows.Enums;
-using Thermo.Magellan.Processing.Workflows.Legal;
 using Thermo.Magellan.StudyManagement.DataObjects;
 using Thermo.PD.EntityDataFramework;
 
@@ -73,7 +70,7 @@ namespace GARSANO.apQuant.Quantifier
             if (confProp == null)
             {
                 confProp = PDUtils.CreateChildProperty<TargetProtein, MatchConfidence>(EntityDataService, ProcessingNodeID, "apQuant Confidence",
-                    isFilterable: false, filterGroup: "ResultItemDataPurpose/Annotation");
+                    hidden: false, dataPurpose: "ResultItemDataPurpose/Annotation");
             }
 
             if (dataMap == null)
@@ -84,7 +81,7 @@ namespace GARSANO.apQuant.Quantifier
 
             if (identifiedBy == null)
             {
-                identifiedBy = PDUtils.CreatePropertyForMap<TargetProtein>(EntityDataService, ProcessingNodeID, idMap2, defaultVisible: true, uniqueId: new Guid("F4D2850C-A31A-4509-96E4-F026F977355D"),
+                identifiedBy = PDUtils.CreatePropertyForMap<TargetProtein>(EntityDataService, ProcessingNodeID, idMap2, showProperty: true, guid: new Guid("F4D2850C-A31A-4509-96E4-F026F977355D"),
                     displayName: "Identified by", description: "Identified by MSMS or MBR");
             }
 
@@ -157,7 +154,7 @@ namespace GARSANO.apQuant.Quantifier
                         {
                             // Low-confidence peptides still add a 0 area and an id. This keeps
                             // every row aligned with allPeps.
-                            if (pep.TryGetValue("apQuant Confidence", out object o) &&
+                            if (pep.TryGetValue("apQuantConfidence", out object o) &&
                                 (MatchConfidence)o == MatchConfidence.Low)
                             {
                                 peps.Add(0);
@@ -424,13 +421,13 @@ namespace GARSANO.apQuant.Quantifier
                                 // The inference method receives one row per sample, with areas in
                                 // allPeps order. It fills idList with the chosen peptide indices
                                 // per sample, and this idList is reused across proteins.
-                                inf = method.InferProteinValuesSum(peptideList, cutoffInRows, ref idList);
+                                inf = method.InferProteinValuesSum(peptideList, cutoffInRows, out idList);
                                 break;
                             case "average":
-                                inf = method.InferProteinValuesAverage(peptideList, cutoffInRows, ref idList);
+                                inf = method.InferProteinValuesAverage(peptideList, cutoffInRows, out idList);
                                 break;
                             default:
-                                inf = method.InferProteinValuesMedian(peptideList, cutoffInRows, ref idList);
+                                inf = method.InferProteinValuesMedian(peptideList, cutoffInRows, out idList);
                                 break;
                         }
 
@@ -473,9 +470,9 @@ namespace GARSANO.apQuant.Quantifier
                                 }
                             }
 
-                            // Sample i is written to box i + 1 of the ID map. When no peptide
+                            // Sample i is written to the ID map's box of that sample. When no peptide
                             // qualified, 0 is stored.
-                            idMap2.SetValue(confidenceValuesMap, i + 1,
+                            PDUtils.SetValue(idMap2, confidenceValuesMap, s[i].Name,
                                             identIdValues.Any() ? identIdValues.Max() : 0);
                             // confList is declared outside the sample loop, so for sample i it
                             // holds peptides from samples 0..i. The value added is the lowest
@@ -483,13 +480,13 @@ namespace GARSANO.apQuant.Quantifier
                             confPerProtein.Add(prot, confList.Any() ? confList.Min() : MatchConfidence.Low);
                         }
 
-                        // Only boxes with an inferred value are set. Boxes beyond inf.Count keep
-                        // the map's default value.
-                        for (int i = 0; i < areaMap.Boxes.Length; i++)
+                        // Only samples with an inferred value are set, each into its own box.
+                        // Boxes without a value keep the map's default value.
+                        for (int i = 0; i < s.Count; i++)
                         {
                             if (inf.Count > i)
                             {
-                                PDUtils.SetValue(areaMap, valMap, areaMap.Boxes[i].Name, inf[i]);
+                                PDUtils.SetValue(areaMap, valMap, s[i].Name, inf[i]);
                             }
                         }
 
@@ -543,7 +540,7 @@ namespace GARSANO.apQuant.Quantifier
             // Confidence is written after the areas and IDs, and the same protein may have been
             // added once per sample.
             EntityDataService.UpdateItems(confPerProtein);
-            var peptideDescriptionProperty = EntityDataService.GetProperties<aQFeature>().FirstOrDefault(prop => prop.Name.Equals("Starts in protein(s)"));
+            var peptideDescriptionProperty = EntityDataService.GetProperties<aQFeature>().FirstOrDefault(prop => prop.PropertyDescription.DisplayName.Equals("Starts in protein(s)"));
             if (peptideDescriptionProperty == null)
             {
                 peptideDescriptionProperty = PDUtils.CreateChildProperty<aQFeature, string>(EntityDataService, ProcessingNodeID, "Starts in protein(s)");

@@ -1,19 +1,11 @@
 using System.Linq;
 using Thermo.Magellan.BL.Processing;
 using Thermo.Magellan.BL.Processing.Interfaces;
-using Thermo.Magellan.BL.Processing.Parameters;
-using Thermo.Magellan.DataIO.MSF;
 using Thermo.Magellan.EntityDataFramework;
 using Thermo.Magellan.Processing;
-using Thermo.Magellan.Processing.Parameter;
 using Thermo.Magellan.Processing.Workflows;
-using Thermo.Magellan.Processing.Workflows.Legal;
-using Thermo.Magellan.Processing.Workflows.Enums;
 using Thermo.Magellan.Proteomics;
-using Thermo.Magellan.Proteomics.DataIO;
-using Thermo.Magellan.Proteomics.DataIO.Search;
 //apQuant
-using GARSANO.apQuant.Quantifier.QRunner;
 using GARSANO.apQuant.Utils;
 using GARSANO.apQuant.Core;
 using GARSANO.apQuant.Core.Interfaces;

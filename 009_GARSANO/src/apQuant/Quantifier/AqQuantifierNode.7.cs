@@ -4,14 +4,10 @@ using System.Linq;
 using GARSANO.apQuant.Core.Interfaces;
 using Thermo.Magellan.BL.Processing;
 using Thermo.Magellan.BL.Processing.Interfaces;
-using Thermo.Magellan.BL.ReportingData.ReportingRules;
 using Thermo.Magellan.EntityDataFramework;
-using Thermo.Magellan.Processing.Parameters;
-using Thermo.Magellan.Processing.Parameters.Attributes;
 using Thermo.Magellan.Processing.Workflows;
-using Thermo.Magellan.Processing.Workflows.Enums;
-using Thermo.Magellan.Processing.Workflows.Legal;
 using Thermo.Magellan.Proteomics;
+using MathNet.Numerics.Statistics;
 
 namespace GARSANO.apQuant.Quantifier {
 	public partial class AqQuantifierNode : ProcessingNode, IReprocessing, IMessageBroker {
@@ -24,23 +20,23 @@ namespace GARSANO.apQuant.Quantifier {
 			// features. DefaultIfEmpty makes a mean or sum come out as 0 when no feature has the
 			// value, e.g. widths {2, 4, none} give a mean of 3, and no widths at all give 0.
 			var columns = new[] {
-					(GetOrCreateProperty("2739D252-DCC0-47C3-B3F7-0E9509635521", "FWHM (mean)"), (Func<IEnumerable<T>,double>)(values=>values.Where(v=>v.XicWidth.HasValue).Select(v=>v.XicWidth.Value).DefaultIfEmpty().Average())),
-					(GetOrCreateProperty("B9CD7088-C708-49D6-B49E-6C1E4B4948DC", "FWHM (median)"), (Func<IEnumerable<T>,double>)(values=>values.Where(v=>v.XicWidth.HasValue).Select(v=>v.XicWidth.Value).DefaultIfEmpty().ElementAt((int)(values.Count()/2)))),
+					(GetOrCreateProperty("2739D252-DCC0-47C3-B3F7-0E9509635521", "FWHM (mean)"), (Func<IEnumerable<T>,double>)(values=>values.Where(v=>v.FWHM.HasValue).Select(v=>v.FWHM.Value).DefaultIfEmpty().Average())),
+					(GetOrCreateProperty("B9CD7088-C708-49D6-B49E-6C1E4B4948DC", "FWHM (median)"), (Func<IEnumerable<T>,double>)(values=>values.Where(v=>v.FWHM.HasValue).Select(v=>v.FWHM.Value).DefaultIfEmpty().Median())),
 					(GetOrCreateProperty("553F08B8-3D5A-4FD8-BAF2-31FEECA1CD87", "CustomPeakWidth (mean)"), (Func<IEnumerable<T>,double>)(values=>values.Where(v=>v.CustomPeakWidth.HasValue).Select(v=>v.CustomPeakWidth.Value).DefaultIfEmpty().Average())),
-					(GetOrCreateProperty("962E77A7-1C3C-4689-84AB-77D27F25A295", "CustomPeakWidth (median)"), (Func<IEnumerable<T>,double>)(values=>values.Where(v=>v.CustomPeakWidth.HasValue).Select(v=>v.CustomPeakWidth.Value).DefaultIfEmpty().ElementAt((int)(values.Count()/2)))),
-					(GetOrCreateProperty("B0A469BC-E393-4E9D-A173-5FB0EF9AFDDA", "RMSD"), (Func<IEnumerable<T>,double>)(values=>values.Average(v=>v.Rmsd))),
-					(GetOrCreateProperty("8006C054-D447-4385-A12E-EEA8C3BC8903", "Skewness"), (Func<IEnumerable<T>,double>)(values=>values.Average(v=>v.NormSkewness))),
-					(GetOrCreateProperty("9D7CF936-9999-45F9-A27A-C9C8A6E8E2D4", "Kurtosis"), (Func<IEnumerable<T>,double>)(values=>values.Average(v=>v.NormKurtosis))),
-					(GetOrCreateProperty("1AD58197-09D2-43DA-9666-94C01D27F4B3", "Area (mean)", "0.0e0"), (Func<IEnumerable<T>,double>)(values=>values.Where(v=>v.FitQuality.HasValue).Select(v=>v.Area).DefaultIfEmpty().Average())),
-					(GetOrCreateProperty("4A58D8A7-0B36-4D1F-A00E-BBC7E12779B7", "Area (median)", "0.0e0"), (Func<IEnumerable<T>,double>)(values=>values.Where(v=>v.FitQuality.HasValue).Select(v=>v.Area).DefaultIfEmpty().ElementAt((int)(values.Count()/2)))),
-					(GetOrCreateProperty("4EF203C1-29E5-451A-A4A9-DC66CA934493", "Area (sum)", "0.0e0"), (Func<IEnumerable<T>,double>)(values=>values.Where(v=>v.FitQuality.HasValue).Select(v=>v.Area).DefaultIfEmpty().Sum()))
+					(GetOrCreateProperty("962E77A7-1C3C-4689-84AB-77D27F25A295", "CustomPeakWidth (median)"), (Func<IEnumerable<T>,double>)(values=>values.Where(v=>v.CustomPeakWidth.HasValue).Select(v=>v.CustomPeakWidth.Value).DefaultIfEmpty().Median())),
+					(GetOrCreateProperty("B0A469BC-E393-4E9D-A173-5FB0EF9AFDDA", "RMSD"), (Func<IEnumerable<T>,double>)(values=>values.Average(v=>v.RMSD) ?? 0)),
+					(GetOrCreateProperty("8006C054-D447-4385-A12E-EEA8C3BC8903", "Skewness"), (Func<IEnumerable<T>,double>)(values=>values.Average(v=>v.Skewness) ?? 0)),
+					(GetOrCreateProperty("9D7CF936-9999-45F9-A27A-C9C8A6E8E2D4", "Kurtosis"), (Func<IEnumerable<T>,double>)(values=>values.Average(v=>v.Kurtosis) ?? 0)),
+					(GetOrCreateProperty("1AD58197-09D2-43DA-9666-94C01D27F4B3", "Area (mean)", "0.0e0"), (Func<IEnumerable<T>,double>)(values=>values.Where(v=>v.RMSD.HasValue).Select(v=>v.Area).DefaultIfEmpty().Average())),
+					(GetOrCreateProperty("4A58D8A7-0B36-4D1F-A00E-BBC7E12779B7", "Area (median)", "0.0e0"), (Func<IEnumerable<T>,double>)(values=>values.Where(v=>v.RMSD.HasValue).Select(v=>v.Area).DefaultIfEmpty().Median())),
+					(GetOrCreateProperty("4EF203C1-29E5-451A-A4A9-DC66CA934493", "Area (sum)", "0.0e0"), (Func<IEnumerable<T>,double>)(values=>values.Where(v=>v.RMSD.HasValue).Select(v=>v.Area).DefaultIfEmpty().Sum()))
 			};
 
 			//group fit features by fileID
 			var n = EntityDataService.CreateEntityItemReader();
-			// Only features with a fit quality take part. The lookup yields an empty sequence for
+			// Only features with a fitted peak (an RMSD) take part. The lookup yields an empty sequence for
 			// a file ID that has no such features, so the indexing below needs no key check.
-			var fittingFeatures = n.ReadAll<T>().Where(v=>v.FitQuality!=null).ToLookup(v=>v.FileID);
+			var fittingFeatures = n.ReadAll<T>().Where(v=>v.RMSD!=null).ToLookup(v=>v.SpectrumFileID);
 
 			var pvt = new EntityPropertyValues<WorkflowInputFile>(EntityDataService, columns.Select(v=>v.Item1).ToArray());
 

@@ -1,36 +1,16 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using Thermo.Magellan.Utils;
-using Thermo.Magellan.Processing.Parameters;
-using Thermo.Magellan.BL.Data.Constants;
-using Thermo.Magellan.BL.Data.Queries;
-using Thermo.Magellan.BL.PSM_Identification;
 using Thermo.Magellan.BL.Processing;
 using Thermo.Magellan.BL.Processing.Interfaces;
-using Thermo.Magellan.BL.Processing.PackageHandling;
-using Thermo.Magellan.BL.Processing.Services;
 using Thermo.Magellan.EntityDataFramework;
 using Thermo.Magellan.Proteomics;
-using Thermo.Magellan.Processing.Parameter;
 using Thermo.Magellan.Processing.Workflows;
-using Thermo.Magellan.Processing.Workflows.Enums;
-using Thermo.Magellan.Processing.Workflows.Legal;
-using Thermo.Magellan.BL.Processing.Interfaces.SequestQuan;
 using Thermo.Magellan.Utilities;
-using GARSANO.Data;
 using GARSANO.apQuant.Core;
-using GARSANO.apQuant.Quantifier.Handler;
 using GARSANO.apQuant.Core.Interfaces;
 using GARSANO.apQuant.Utils.FileTypes;
-using Thermo.Magellan.Proteomics.ExperimentalDesigns;
-using GARSANO.apQuant.Quantifier.QuantEvents;
 using GARSANO.apQuant.Utils;
-using Thermo.Magellan.BL.PSM_Identification.Queries;
-using Thermo.Magellan.BL.Data.Utils;
-using GARSANO.apQuant.Core.Utils;
-using Thermo.Magellan.BL.PSM_Quan;
-using GARSANO.apQuant.Core.Constants;
 
 namespace GARSANO.apQuant.Quantifier
 {

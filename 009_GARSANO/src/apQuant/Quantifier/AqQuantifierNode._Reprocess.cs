@@ -7,23 +7,11 @@ using System.IO;
 using System.Linq;
 using System.Threading.Tasks;
 using Thermo.Magellan;
-using Thermo.Magellan.BL.Data.Constants;
-using Thermo.Magellan.BL.DomainObjects;
-using Thermo.Magellan.BL.NoSql.Proteomics;
 using Thermo.Magellan.BL.Processing;
-using Thermo.Magellan.Data.Exceptions;
 using Thermo.Magellan.EntityDataFramework;
 using Thermo.Magellan.EntityDataFramework.ReportFile;
-using Thermo.Magellan.EntityDataFramework.ReportFile.Diagram;
-using Thermo.Magellan.EntityDataFramework.Rows;
 using Thermo.Magellan.Proteomics;
-using Thermo.Magellan.Storage;
-using Thermo.Magellan.StudyManagement;
-using Thermo.Magellan.StudyManagement.DataObjects;
 using Thermo.Magellan.Utilities;
-using Thermo.Magellan.Utils;
-using Thermo.Magellan.Utils.Extensions;
-using Thermo.Magellan.Utils.Mathematics;
 
 namespace GARSANO.apQuant.Quantifier
 {
@@ -144,7 +132,7 @@ namespace GARSANO.apQuant.Quantifier
             // The area map and the id map are reused when the report already has one with the same
             // semantic term. The confidence map is always newly made.
             var areaDataMap = EntityDataService.ReportFile.DataDistributionMaps.FirstOrDefault(m => m.SemanticTerms.Equals("DataDistribution/Area")) == null
-                     ? PDUtils.MakeMap("apQuant Areas", files, "DataDistribution/Area", EntityDataService.ReportFile, binningIntervals)
+                     ? PDUtils.MakeMap<double>("apQuant Areas", files, "DataDistribution/Area", EntityDataService.ReportFile, binningIntervals)
                      : (DataDistributionMap<double>)EntityDataService.ReportFile.DataDistributionMaps.FirstOrDefault(m => m.SemanticTerms.Equals("DataDistribution/Area"));
 
             var idDataMap = EntityDataService.ReportFile.DataDistributionMaps.FirstOrDefault(m => m.SemanticTerms.Equals(typeof(TQuanResult).Name + " apQuant IDs")) == null

@@ -3,34 +3,17 @@ using System.Collections.Generic;
 using System.Linq;
 using GARSANO.apQuant.Core;
 using GARSANO.apQuant.Core.Interfaces;
+using Thermo.Magellan.BL.Data;
 using Thermo.Magellan.BL.Processing;
 using Thermo.Magellan.BL.Processing.Interfaces;
-using Thermo.Magellan.Data.Services;
 using Thermo.Magellan.Proteomics;
-using Thermo.Magellan.Proteomics.Calculations;
-using Thermo.Magellan.Processing.Parameters;
-using Thermo.Magellan.Processing.Parameters.Attributes;
 using Thermo.Magellan.Processing.Workflows;
-using Thermo.Magellan.Processing.Workflows.Legal;
 using System.Reflection;
-using GARSANO.apQuant.Core.Quantification;
-using Thermo.Magellan.BL.Data.Constants;
-using Thermo.Magellan.BL.Data.ReportingData;
-using DataType = Thermo.Magellan.BL.Data.Constants.DataType;
-using MassType = Thermo.Magellan.Proteomics.MassType;
 using Thermo.PD.EntityDataFramework;
-using Modification = Thermo.Magellan.Proteomics.Modification;
-using UsageConstraint = Thermo.Magellan.Processing.Workflows.Enums.UsageConstraint;
 using System.Diagnostics;
-using GARSANO.apQuant.Core.DataTypes;
-using Thermo.Magellan.BL.ReportingData;
 using Hlxl.tables;
-using Thermo.Magellan.StudyManagement.DataObjects;
 using Thermo.Magellan.Processing;
-using ValueType = Thermo.Magellan.BL.Data.Constants.ValueType;
 using Thermo.Magellan.Utilities;
-using Thermo.Magellan.Data.Log;
-using Thermo.Magellan.Data.Validations;
 using GARSANO.Tools.Csv;
 
 namespace GARSANO.apQuant.Quantifier
@@ -304,11 +287,10 @@ namespace GARSANO.apQuant.Quantifier
             if (scoreComponentsToUse != null)
             {
             	// Fills the multi-select with the defaults taken from the attribute's DefaultValue
-            	// string. Splitting on ';' keeps the space after each semicolon, so "DeltaT1;
-            	// DeltaT2" yields "DeltaT1" and " DeltaT2".
+            	// string, split on ';' and trimmed, so "DeltaT1; DeltaT2" yields "DeltaT1" and "DeltaT2".
             	var attr = GetType().GetField("ScoreComponentsToUse").GetCustomAttribute(typeof(ParameterAttribute)) as ParameterAttribute;
             	scoreComponentsToUse.Values = 
-                    attr.DefaultValue.Split(';');
+                    attr.DefaultValue.Split(';').Select(v => v.Trim()).ToArray();
             }
         }
 

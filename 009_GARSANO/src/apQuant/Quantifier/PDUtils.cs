@@ -8,7 +8,6 @@ using GARSANO.apQuant.Core;
 using GARSANO.apQuant.Core.Percolator;
 using GARSANO.apQuant.Utils;
 
-using Thermo.Magellan.BL.ReportingData;
 using Thermo.Magellan.EntityDataFramework;
 using Thermo.Magellan.EntityDataFramework.ReportFile;
 using Thermo.Magellan.Proteomics;

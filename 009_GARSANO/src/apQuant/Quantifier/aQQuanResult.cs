@@ -1,6 +1,5 @@
 using System;
 
-using Thermo.Magellan.BL.Data.Constants;
 using Thermo.Magellan.EntityDataFramework;
 using Thermo.Magellan.Proteomics;
 

@@ -88,7 +88,7 @@ namespace GARSANO.apQuant.Core.Alignment
                     {
                         var fp = Fit.Line(new double[] { xS[i], xS[i + 1] }, new double[] { result[i], result[i + 1] });
                         // Fit.Line returns (intercept, slope), which matches the coefficient order
-                        // Evaluate.Polynomial expects.
+                        // Polynomial.Evaluate expects.
                         resultparams.Add(new Tuple<double, double[]>(xS[i], new double[] { fp.Item1, fp.Item2 }));
                     }
 
@@ -147,7 +147,7 @@ namespace GARSANO.apQuant.Core.Alignment
             }
 
             // With {c0, c1} this gives c0 + c1*rtFrom.
-            return Evaluate.Polynomial(rtFrom, parameters.Item2);
+            return Polynomial.Evaluate(rtFrom, parameters.Item2);
         }
 
         public void SetMaxTime(int file, double maxTime)

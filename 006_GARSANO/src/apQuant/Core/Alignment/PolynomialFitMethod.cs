@@ -134,7 +134,7 @@ namespace GARSANO.apQuant.Core.Alignment
         public double CalcOtherRt(int from, int to, double rtFrom)
         {
             // Evaluates c0 + c1*x + c2*x² and throws for a pair that Init never fitted.
-            return Evaluate.Polynomial(rtFrom, _parameters[new Tuple<int, int>(from, to)]);
+            return Polynomial.Evaluate(rtFrom, _parameters[new Tuple<int, int>(from, to)]);
         }
 
         public void SetMaxTime(int file, double maxTime)

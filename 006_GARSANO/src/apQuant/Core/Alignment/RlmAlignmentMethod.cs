@@ -157,7 +157,7 @@ namespace GARSANO.apQuant.Core.Alignment
                         // rlm returns the intercept first and the slope second. For example,
                         // coeffs {0.5, 1.02} maps 20 to 20.9.
                         var yEstimated = x.Select(xx => coeffs[0] + xx * coeffs[1]).ToArray();
-                        var r2 = Tools.Determination(y, yEstimated);
+                        var r2 = Accord.Statistics.Tools.Determination(y, yEstimated);
 
                         var rmse = System.Math.Sqrt(y.Select((yy, ii) => System.Math.Pow(yy - yEstimated[ii], 2)).Average());
                         parameters = new Coefficients()

@@ -35,7 +35,7 @@ namespace GARSANO.apQuant.Core.Percolator
             {
                 StartInfo =
                 {
-                    FileName = "\"" + PercolatorPath + "\"",
+                    FileName = PercolatorPath,
                     Arguments = string.Join(" ", arguments),
                     RedirectStandardOutput = true,
                     RedirectStandardError = true,

@@ -1,4 +1,5 @@
 using GARSANO.apQuant.Utils;
+using FileTypes = GARSANO.apQuant.Utils.FileTypes;
 using Thermo.Magellan.MassSpec;
 using Thermo.Magellan.Utilities;
 using System;

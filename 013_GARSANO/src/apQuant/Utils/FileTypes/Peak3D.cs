@@ -181,7 +181,7 @@ namespace GARSANO.apQuant.Utils.FileTypes {
                         // the peak is from a Gaussian shape.
                         polynomial = Fit.Polynomial(logpeaks.Select(q => (double)q.Time).ToArray(), logpeaks.Select(q => Math.Log(q.Intensity)).ToArray(), 2, DirectRegressionMethod.QR);
 
-                        var rmsd = logpeaks.Sum(q => Math.Pow(Evaluate.Polynomial(q.Time, polynomial) - Math.Log(q.Intensity), 2));
+                        var rmsd = logpeaks.Sum(q => Math.Pow(Polynomial.Evaluate(q.Time, polynomial) - Math.Log(q.Intensity), 2));
                         Rmsd = Math.Sqrt(rmsd / logpeaks.Count);
                     } else {
                         Rmsd = double.NaN;

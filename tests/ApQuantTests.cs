@@ -1,0 +1,266 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using GARSANO.apQuant;
+using GARSANO.apQuant.Core.Alignment;
+using GARSANO.apQuant.Core.Interfaces;
+using GARSANO.apQuant.Core.Percolator;
+using GARSANO.apQuant.Quantifier;
+using GARSANO.apQuant.Utils.FileTypes;
+using GARSANO.aqQuant.Utils.Xic;
+using GARSANO.Examples.Host;
+using Xunit;
+
+namespace GARSANO.Tests
+{
+    public class ApQuantTests
+    {
+        // ---- the job: the apQuant node after the search, as the example host joins it ----
+
+        /// <summary>The example data (examples/data/README.md): peptide, charge, true area (intensity × s), runs with an MS2.</summary>
+        private static readonly (string Peptide, int Charge, double Area, string Ms2In)[] Truth =
+        {
+            ("LVNELTEFAK", 2, 4e6, "run1 run2"), ("AEFVEVTK", 2, 2.5e6, "run1 run2"), ("QTALVELLK", 2, 3e6, "run1 run2"),
+            ("YLYEIAR", 2, 1.5e6, "run1"), ("DAFLGSFLYEYSR", 2, 2e6, "run1 run2"), ("VGAHAGEYGAEALER", 3, 1.2e6, "run1 run2"),
+            ("LLVVYPWTQR", 2, 2.2e6, "run2"), ("AGEPLSPGLEAR", 2, 1.8e6, "run1 run2"), ("VLDSGAPTPAEK", 2, 1.6e6, "run1 run2"),
+            ("HPYFYAPELLFFAK", 3, 1e6, "run1 run2"),
+        };
+
+        [Fact]
+        public void ApQuantStepQuantifiesEveryPeptideIonInBothRunsWithMatchBetweenRuns()
+        {
+            var run = HostRun.FromArguments(new string[0]);
+            run.Out = new StringWriter();
+            SearchStep.Run(run);
+            PtmRsStep.Run(run);
+            ApQuantStep.Run(run);
+
+            var reader = run.EntityDataService.CreateEntityItemReader();
+            var features = reader.ReadAll<aQFeature>().ToList();
+            foreach (var t in Truth)
+                foreach (var file in new[] { "run1", "run2" })
+                {
+                    var f = features.Single(x => x.Sequence.ToUpperInvariant() == t.Peptide && x.charge == t.Charge && x.RawFile == file + ".mgf");
+                    Assert.Equal(t.Ms2In.Contains(file) ? "MS/MS" : "MBR", f.IdentifiedBy);
+                    Assert.InRange(f.Area, 0.9 * t.Area, 1.1 * t.Area);
+                    Assert.True(f.PeakStart < f.PeakApex && f.PeakApex < f.PeakEnd);
+                    Assert.NotEmpty(f.Intensities_Compressed_v2024_09);
+                }
+            // run2 elutes 30 s later
+            foreach (var t in Truth)
+            {
+                var apex = features.Where(x => x.Sequence.ToUpperInvariant() == t.Peptide).ToDictionary(x => x.RawFile, x => x.PeakApex.Value);
+                Assert.Equal(0.5, apex["run2.mgf"] - apex["run1.mgf"], 1);
+            }
+            // ptmRS's best site is fixed in the sequence (lower case)
+            Assert.Contains(features, x => x.Sequence == "AGEPLsPGLEAR");
+            // one decoy per target feature, far from the target (+5 min)
+            var decoys = reader.ReadAll<aQDecoyFeature>().ToList();
+            Assert.Equal(features.Count, decoys.Count);
+            // the consensus flags for the quantifier
+            var flags = reader.ReadAll<KeyValueEntity>().ToDictionary(k => k.Key, k => k.BoolValue);
+            Assert.True(flags["hasSearchNodes"]);
+            Assert.False(flags["hasCsMs"]);
+        }
+
+        // ---- alignment methods ----
+
+        private sealed class Broker : IMessageBroker
+        {
+            public readonly List<string> Warnings = new List<string>();
+            public void SendAndLogErrorMessage(string message, params object[] args) { }
+            public void SendAndLogMessage(string message, params object[] args) { }
+            public void SendAndLogVerboseMessage(string message, params object[] args) { }
+            public void SendAndLogWarningMessage(string message, params object[] args) => Warnings.Add(message);
+            public void SendAndLogTemporaryMessage(string message, params object[] args) { }
+        }
+
+        /// <summary>Items identified (MS/MS) in files 1 and 2, apex RTs t and k·t + d.</summary>
+        private static Dictionary<Tuple<int, int>, List<SearchItem>> Pairs(int count, double k, double d)
+        {
+            var items = new List<SearchItem>();
+            for (int i = 0; i < count; i++)
+            {
+                double t = 3 + i * 0.5 + (i % 3) * 0.07;
+                var item = new SearchItem { Features = new Dictionary<int, Feature>() };
+                foreach (var (file, rt) in new[] { (1, t), (2, k * t + d) })
+                    item.Features[file] = new Feature(file, 500 + i, 2, "MS/MS", new List<int>())
+                        { ApexC12 = new Peak3D(new List<ChromPoint>(), false, new PeakParameters()) { ApexRetentionTime = rt } };
+                items.Add(item);
+            }
+            return new Dictionary<Tuple<int, int>, List<SearchItem>> { { Tuple.Create(1, 2), items } };
+        }
+
+        private static IRtAlignmentMethod Aligned(AlignmentMethod method, int count, Broker broker)
+        {
+            var alignment = new AlignmentMethodFactory().GetMethod(method, broker);
+            alignment.SetMaxTime(1, 15);
+            alignment.SetMaxTime(2, 15);
+            alignment.Init(new Dictionary<int, string> { { 1, "run1" }, { 2, "run2" } }, Pairs(count, 1.02, 0.5));
+            return alignment;
+        }
+
+        [Theory]
+        [InlineData(AlignmentMethod.Rlm)]
+        [InlineData(AlignmentMethod.Polynom)]
+        [InlineData(AlignmentMethod.Loess)]
+        public void AlignmentRecoversTheShiftBetweenRuns(AlignmentMethod method)
+        {
+            var alignment = Aligned(method, 15, new Broker());
+            Assert.Equal(1.02 * 6.0 + 0.5, alignment.CalcOtherRt(1, 2, 6.0), 2);
+            Assert.Single(alignment.GetXML());
+        }
+
+        [Fact]
+        public void RlmGivesSlopeAndOffsetAndFallsBackToIdentityWithTenPairsOrFewer()
+        {
+            var c = ((RlmAlignmentMethod)Aligned(AlignmentMethod.Rlm, 15, new Broker())).GetCoefficients()[Tuple.Create(1, 2)];
+            Assert.Equal(1.02, c.K, 3);
+            Assert.Equal(0.5, c.D, 3);
+            Assert.Equal(1.0, c.R2, 3);
+
+            var broker = new Broker();
+            var few = Aligned(AlignmentMethod.Rlm, 10, broker);
+            Assert.Equal(6.0, few.CalcOtherRt(1, 2, 6.0), 6);
+            Assert.Contains(broker.Warnings, w => w.Contains(">10 peptides"));
+        }
+
+        // ---- peak detection and area ----
+
+        private static List<ChromPoint> Gaussian(double apex, double sigma, double height, double from, double to, double step, double mz)
+        {
+            var points = new List<ChromPoint>();
+            for (double t = from; t <= to + 1e-9; t += step)
+                points.Add(new ChromPoint(t, height * Math.Exp(-(t - apex) * (t - apex) / (2 * sigma * sigma)), mz));
+            return points;
+        }
+
+        private static PeakParameters Parameters(bool loess) => new PeakParameters
+        {
+            LoessSmoothing = loess, LoessFactor = 0.2, MaxMissedPeaks = 2, RtTolerance = 0.5, MinTime = 0.15, MinIntensity = 1e4,
+            PercentageCutoff = 5, NumberOfCheckedPeaks = 5,
+        };
+
+        [Theory]
+        [InlineData(true)]
+        [InlineData(false)]
+        public void PeakApexAndAreaOfAGaussianTrace(bool loess)
+        {
+            // sigma 0.1 min = 6 s, apex 1e6: area = 1e6 · 6 s · √(2π) ≈ 1.504e7 (intensity × seconds)
+            var peak = new Peak3D(Gaussian(5.0, 0.1, 1e6, 4.0, 6.0, 1.0 / 30, 600.3), false, Parameters(loess));
+            peak.CalculateStartAndEnd(5.02);
+            Assert.True(peak.CalculatePeakParameters(0, 0, false, true, 0.5));
+
+            Assert.Equal(5.0, peak.ApexRetentionTime, 1);
+            Assert.True(peak.PeakStart < peak.ApexRetentionTime && peak.ApexRetentionTime < peak.PeakEnd);
+            Assert.InRange(peak.Area, 0.9 * 1.504e7, 1.1 * 1.504e7);
+            Assert.InRange(peak.Fwhm.Value, 12, 16); // 2.355 σ, in seconds
+        }
+
+        [Fact]
+        public void PeakBoundsStopAtTheNoiseLevel()
+        {
+            // a second, separate peak 1.5 min later must not be integrated into the first
+            var points = Gaussian(5.0, 0.1, 1e6, 4.0, 7.5, 1.0 / 30, 600.3);
+            var second = Gaussian(6.5, 0.1, 1e6, 4.0, 7.5, 1.0 / 30, 600.3);
+            var both = points.Select((p, i) => new ChromPoint(p.Time, p.Intensity + second[i].Intensity, p.Mass)).ToList();
+            var peak = new Peak3D(both, false, Parameters(true));
+            peak.CalculateStartAndEnd(5.0);
+            peak.CalculatePeakParameters(0, 0, false, true, 0.5);
+            Assert.True(peak.PeakEnd < 6.2);
+            Assert.InRange(peak.Area, 0.9 * 1.504e7, 1.1 * 1.504e7);
+        }
+
+        // ---- LOESS ----
+
+        [Fact]
+        public void LoessReproducesALineAndSmoothsNoise()
+        {
+            var x = Enumerable.Range(0, 50).Select(i => i * 0.1).ToArray();
+            var line = x.Select(v => 2 * v + 1).ToArray();
+            var smoothLine = new LoessInterpolator(0.3, 0).Smooth(x, line);
+            for (int i = 0; i < x.Length; i++)
+                Assert.Equal(line[i], smoothLine[i], 9);
+
+            // alternating noise of ±1 around the line shrinks
+            var noisy = line.Select((v, i) => v + (i % 2 == 0 ? 1.0 : -1.0)).ToArray();
+            var smoothed = new LoessInterpolator(0.3, 0).Smooth(x, noisy);
+            Assert.True(Enumerable.Range(5, 40).All(i => Math.Abs(smoothed[i] - line[i]) < 0.25));
+        }
+
+        [Fact]
+        public void LoessRobustnessIterationsDiscountAnOutlier()
+        {
+            var x = Enumerable.Range(0, 40).Select(i => (double)i).ToArray();
+            var y = x.Select(v => 0.5 * v + 0.1 * Math.Sin(v * 1.7)).ToArray();
+            y[20] += 50;
+            var plain = new LoessInterpolator(0.3, 0).Smooth(x, y);
+            var robust = new LoessInterpolator(0.3, 2).Smooth(x, y);
+            Assert.True(Math.Abs(robust[19] - 9.5) < 0.2);
+            Assert.True(Math.Abs(plain[19] - 9.5) > 1);
+            Assert.Throws<ArgumentException>(() => new LoessInterpolator(0.3, 0).Smooth(new[] { 2.0, 1.0, 3.0 }, new[] { 1.0, 1.0, 1.0 }));
+        }
+
+        // ---- XIC compression ----
+
+        [Fact]
+        public void XicCompressionRoundTripKeepsTimesAndIntensities()
+        {
+            var points = Gaussian(5.0, 0.1, 2e6, 4.4, 5.7, 1.0 / 30, 600.3);
+            var times = points.Select(p => p.Time).ToList();
+            var intensities = points.Select(p => p.Intensity < 1 ? 0f : p.Intensity).ToList();
+            var (timeBytes, intensityBytes) = XicCompressor.JointCompressXicToBytesWithBoringDataElimination(times, intensities, 0.05f);
+            var decodedTimes = XicCompressor.DecompressTime(timeBytes);
+            var decodedIntensities = XicCompressor.DecompressIntensity(intensityBytes);
+
+            Assert.Equal(decodedTimes.Count, decodedIntensities.Count);
+            Assert.True(timeBytes.Length + intensityBytes.Length < times.Count * 8);
+            // every kept point decodes to its time and to its intensity within half precision (3 significant digits)
+            foreach (var (t, v) in decodedTimes.Zip(decodedIntensities, (t, v) => (t, v)))
+            {
+                int i = times.FindIndex(x => Math.Abs(x - t) < 0.002);
+                Assert.True(i >= 0);
+                Assert.InRange(v, intensities[i] * 0.999 - 1, intensities[i] * 1.001 + 1);
+            }
+            Assert.Equal(intensities.Max(), decodedIntensities.Max(), 2e6 * 1e-3);
+        }
+
+        [Fact]
+        public void HalfPrecisionIsBitExact()
+        {
+            Assert.Equal((ushort)0x3C00, Half.GetBits((Half)1.0f));
+            Assert.Equal((ushort)0x7BFF, Half.GetBits((Half)65504f));
+            Assert.Equal((ushort)0x3555, Half.GetBits((Half)(1f / 3)));   // round to nearest
+            Assert.Equal(0.333251953125f, (float)Half.ToHalf(0x3555));
+        }
+
+        // ---- CSV reading ----
+
+        [Fact]
+        public void CsvSerializerReadsColumnsByHeaderName()
+        {
+            var path = Path.Combine(Path.GetTempPath(), "apquant-perco-" + Guid.NewGuid().ToString("N") + ".txt");
+            File.WriteAllText(path,
+                "PSMId\tscore\tq-value\tposterior_error_prob\tpeptide\tproteinIds\n" +
+                "12\t1.25\t0.001\t1e-4\t-.ABC.-\tP1\tP2\n" +
+                "13\t-0.5\tNA\t0.9\t-.DEF.-\tP3\n");
+            try
+            {
+                var rows = GARSANO.Tools.Csv.Serializer.Read<PercolatorResult>(path,
+                    new GARSANO.Tools.Csv.Options { HasHeader = true, Separator = '\t', UseQuotes = false }).ToList();
+                Assert.Equal(2, rows.Count);
+                Assert.Equal("12", rows[0].PsmId);
+                Assert.Equal(1.25, rows[0].Score);
+                Assert.Equal(0.001, rows[0].QValue);
+                Assert.Equal(-0.5, rows[1].Score);
+                Assert.True(double.IsNaN(rows[1].QValue));
+                Assert.False(rows[0].Target);
+            }
+            finally
+            {
+                File.Delete(path);
+            }
+        }
+    }
+}
