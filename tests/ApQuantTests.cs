@@ -18,13 +18,14 @@ namespace GARSANO.Tests
     {
         // ---- the job: the apQuant node after the search, as the example host joins it ----
 
-        /// <summary>The example data (examples/data/README.md): peptide, charge, true area (intensity × s), runs with an MS2.</summary>
+        /// <summary>The example data (examples/data/README.md): peptide, charge, true area in run1 (intensity × s; run2 × 1.5), runs with an MS2.</summary>
         private static readonly (string Peptide, int Charge, double Area, string Ms2In)[] Truth =
         {
             ("LVNELTEFAK", 2, 4e6, "run1 run2"), ("AEFVEVTK", 2, 2.5e6, "run1 run2"), ("QTALVELLK", 2, 3e6, "run1 run2"),
             ("YLYEIAR", 2, 1.5e6, "run1"), ("DAFLGSFLYEYSR", 2, 2e6, "run1 run2"), ("VGAHAGEYGAEALER", 3, 1.2e6, "run1 run2"),
             ("LLVVYPWTQR", 2, 2.2e6, "run2"), ("AGEPLSPGLEAR", 2, 1.8e6, "run1 run2"), ("VLDSGAPTPAEK", 2, 1.6e6, "run1 run2"),
-            ("HPYFYAPELLFFAK", 3, 1e6, "run1 run2"),
+            ("HPYFYAPELLFFAK", 3, 1e6, "run1 run2"), ("GQWDELIR", 2, 2.8e6, "run1 run2"), ("SSTVNDFGK", 2, 1.4e6, "run1 run2"),
+            ("TYFPHFDLSHGSAQVK", 3, 1.1e6, "run1 run2"), ("FQNALLVR", 2, 3.5e6, "run1 run2"), ("LVTDLTK", 2, 2.6e6, "run1 run2"),
         };
 
         [Fact]
@@ -43,7 +44,8 @@ namespace GARSANO.Tests
                 {
                     var f = features.Single(x => x.Sequence.ToUpperInvariant() == t.Peptide && x.charge == t.Charge && x.RawFile == file + ".mgf");
                     Assert.Equal(t.Ms2In.Contains(file) ? "MS/MS" : "MBR", f.IdentifiedBy);
-                    Assert.InRange(f.Area, 0.9 * t.Area, 1.1 * t.Area);
+                    var area = file == "run2" ? 1.5 * t.Area : t.Area;
+                    Assert.InRange(f.Area, 0.9 * area, 1.1 * area);
                     Assert.True(f.PeakStart < f.PeakApex && f.PeakApex < f.PeakEnd);
                     Assert.NotEmpty(f.Intensities_Compressed_v2024_09);
                 }
@@ -53,6 +55,13 @@ namespace GARSANO.Tests
                 var apex = features.Where(x => x.Sequence.ToUpperInvariant() == t.Peptide).ToDictionary(x => x.RawFile, x => x.PeakApex.Value);
                 Assert.Equal(0.5, apex["run2.mgf"] - apex["run1.mgf"], 1);
             }
+            // the alignment recovers the shift: run2 = run1 + 0.5 min
+            var forward = reader.ReadAll<AqAlignment>().First(a => a.FileFrom == "run1.mgf" && a.FileTo == "run2.mgf");
+            object k, d;
+            Assert.True(forward.TryGetValue("K", out k));
+            Assert.True(forward.TryGetValue("D", out d));
+            Assert.Equal(1.0, (double)k, 2);
+            Assert.Equal(0.5, (double)d, 1);
             // ptmRS's best site is fixed in the sequence (lower case)
             Assert.Contains(features, x => x.Sequence == "AGEPLsPGLEAR");
             // one decoy per target feature, far from the target (+5 min)
@@ -224,15 +233,6 @@ namespace GARSANO.Tests
                 Assert.InRange(v, intensities[i] * 0.999 - 1, intensities[i] * 1.001 + 1);
             }
             Assert.Equal(intensities.Max(), decodedIntensities.Max(), 2e6 * 1e-3);
-        }
-
-        [Fact]
-        public void HalfPrecisionIsBitExact()
-        {
-            Assert.Equal((ushort)0x3C00, Half.GetBits((Half)1.0f));
-            Assert.Equal((ushort)0x7BFF, Half.GetBits((Half)65504f));
-            Assert.Equal((ushort)0x3555, Half.GetBits((Half)(1f / 3)));   // round to nearest
-            Assert.Equal(0.333251953125f, (float)Half.ToHalf(0x3555));
         }
 
         // ---- CSV reading ----

@@ -30,8 +30,8 @@ namespace GARSANO.Tests
         /// What the processing workflow leaves for the consensus step: raw files A (sample S1) and B (sample S2), PSMs with
         /// their proteins, and the apQuant node's tables: key values, target features (areas, score components in the
         /// "apQuant Scores" map) and decoy features. Protein 1 (four tryptic peptides of 8 residues) has AAAAAAAK and
-        /// LLLLLLLK in both runs, GGGGGGGR identified in A and matched (MBR) in B, and WWWWWWWK in A with poor score
-        /// components; protein 2 has TTTTTTTR in both runs.
+        /// LLLLLLLK in both runs, GGGGGGGR identified in A and matched (MBR) in B, and WWWWWWWK in A with score
+        /// components as poor as the decoys'; protein 2 has TTTTTTTR in both runs.
         /// </summary>
         static HostRun ProcessingResult()
         {
@@ -71,7 +71,7 @@ namespace GARSANO.Tests
             // feature id, sequence, file, identified by, PSM ids, area, score component level
             var features = new[] { (1, "AAAAAAAK", 1, "MS/MS", "1", 1e6, 0.10), (2, "AAAAAAAK", 2, "MS/MS", "2", 3e6, 0.11), (3, "GGGGGGGR", 1, "MS/MS", "3", 2e6, 0.12),
                                    (4, "GGGGGGGR", 2, "MBR", "3", 4e6, 0.13), (5, "LLLLLLLK", 1, "MS/MS", "4", 5e5, 0.14), (6, "LLLLLLLK", 2, "MS/MS", "5", 1.5e6, 0.15),
-                                   (7, "TTTTTTTR", 1, "MS/MS", "6", 8e5, 0.16), (8, "TTTTTTTR", 2, "MS/MS", "7", 6e5, 0.17), (9, "WWWWWWWK", 1, "MS/MS", "8", 9e5, 1.0) };
+                                   (7, "TTTTTTTR", 1, "MS/MS", "6", 8e5, 0.16), (8, "TTTTTTTR", 2, "MS/MS", "7", 6e5, 0.17), (9, "WWWWWWWK", 1, "MS/MS", "8", 9e5, 3.7) };
             eds.RegisterEntity<aQFeature>(2);
             var targetMap = PDUtils.MakeMap<double>("apQuant Scores", Components, "aQFeature apQuant Scores", eds.ReportFile);
             var targetScores = PDUtils.CreatePropertyForMap<aQFeature>(eds, 2, targetMap, false);
@@ -120,19 +120,23 @@ namespace GARSANO.Tests
             var run = ProcessingResult();
             run.Overrides["reprocess-InferenceMethod"] = "top x per sample";
             QuantifierStep.Run(run);
-            var output = run.Out.ToString(); File.WriteAllText("/tmp/quantifier/out.txt", output + string.Join("\n", run.Quantifier.Messages.Select(m => m.Item1 + " " + m.Item2)));
+            var output = run.Out.ToString();
             var eds = run.EntityDataService;
             var reader = eds.CreateEntityItemReader();
             Assert.DoesNotContain("Error", output);
 
-            // Scoring: confident targets beat the decoys; the poorest target sits at the 1% cut-off and stays Low.
+            // Scoring: the good targets beat every decoy (q-value 0, High, the lowest of them at the 1% cut-off too);
+            // WWWWWWWK scores below two of the six decoys: q-value 2/9, Low.
             var features = reader.ReadAll<aQFeature>().ToDictionary(f => f.Id);
             var decoys = reader.ReadAll<aQDecoyFeature>().ToList();
-            Assert.All(features.Values.Where(f => f.Id <= 8), f => Assert.Equal(MatchConfidence.High, f.Confidence));
+            var good = features.Values.Where(f => f.Id <= 8).ToList();
+            Assert.True(good.Min(f => f.Score) > decoys.Max(d => d.Score));
+            Assert.All(good, f => Assert.Equal(MatchConfidence.High, f.Confidence));
+            Assert.All(good, f => Assert.Equal(0, f.QValue));
+            Assert.Equal(2, decoys.Count(d => d.Score > features[9].Score));
             Assert.Equal(MatchConfidence.Low, features[9].Confidence);
-            Assert.True(features.Values.Min(f => f.Score) > decoys.Max(d => d.Score));
-            Assert.All(features.Values, f => Assert.Equal(0, f.QValue));
-            Assert.All(decoys, d => Assert.True(d.QValue > 0));
+            Assert.Equal(2 / 9.0, features[9].QValue, 12);
+            Assert.All(decoys, d => Assert.True(d.QValue >= 1 / 8.0));
 
             // Quan results: one per search name, carrying the features' areas and identification per raw file.
             var results = reader.ReadAll<aQQuanResult>().ToDictionary(q => q.Sequence);
@@ -198,6 +202,9 @@ namespace GARSANO.Tests
             // top x over all samples: the x peptides largest over all samples, the same ones in every sample.
             Assert.Equal(new[] { 6e6, 12e6 }, new Top3RowsumInference().InferProteinValuesSum(Areas, 2, out var overAll));
             Assert.Equal(overAll[0], overAll[1]);
+            // ... a sample without any of them (a protein seen in one sample only) gets 0.
+            var oneSample = new List<List<double>> { new List<double> { 1e6, 2e6 }, new List<double> { 0, 0 } };
+            Assert.Equal(new[] { 1.5e6, 0 }, new Top3RowsumInference().InferProteinValuesAverage(oneSample, 3, out _));
 
             // iBAQ + median ratio: the total intensity split by the median share of each sample.
             var medR = new IbaqMedRInference().InferProteinValuesAverage(Areas, 1, out _);

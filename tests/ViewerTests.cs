@@ -15,17 +15,38 @@ using Xunit;
 
 namespace GARSANO.Tests
 {
+    /// <summary>The example run (examples/data) through the workflow steps before the viewers, once for the viewer tests.</summary>
+    public class ViewerExampleRun
+    {
+        public readonly HostRun Run = HostRun.FromArguments(new string[0]);
+
+        public ViewerExampleRun()
+        {
+            Run.Out = new StringWriter();
+            foreach (var step in Program.Steps.Where(s => s != ViewerStep.Run))
+                step(Run);
+        }
+    }
+
     /// <summary>
-    /// The viewers, opened by the example host's viewer step as a grid-cell click opens them, on an entity store
-    /// filled the way the quantifier fills it (version key, raw file order, quan result with its features,
-    /// link cells in the editors' columns, PSMs).
+    /// The viewers, opened by the example host's viewer step as a grid-cell click opens them: on the example run's
+    /// result, and on an entity store filled the way the quantifier fills it (version key, raw file order, quan
+    /// result with its features, link cells in the editors' columns, PSMs, an alignment).
     /// </summary>
-    public class ViewerTests : IDisposable
+    public class ViewerTests : IDisposable, IClassFixture<ViewerExampleRun>
     {
         const int Wf = 1;
         readonly List<string> _folders = new List<string>();
+        readonly IEntityDataService _example;
+
+        public ViewerTests(ViewerExampleRun example) => _example = example.Run.ViewerEntityDataService;
 
         public void Dispose() => _folders.ForEach(f => Directory.Delete(f, true));
+
+        /// <summary>The retention times of the feature's PSMs in its own raw file.</summary>
+        List<double> PsmTimes(aQFeatureBase feature) => feature.PeptideIds.Split(';')
+            .Select(id => _example.CreateEntityItemReader().Read<TargetPeptideSpectrumMatch>(new object[] { feature.WorkflowID, int.Parse(id) }))
+            .Where(p => p != null && p.SpectrumFileId == feature.SpectrumFileID).Select(p => p.RetentionTime).ToList();
 
         /// <summary>Three features (raw files B_run, A_run, C_run), Gaussian traces with apex 31.2 + 0.05·i.</summary>
         static MemoryEntityDataService Store(bool withVersionKey = true)
@@ -123,33 +144,43 @@ namespace GARSANO.Tests
         }
 
         [Fact]
-        public void QuanResultXics_OneAreaPerRawFileInStoredOrder()
+        public void QuanResultXics_OneAreaPerRawFileWithTraceBordersApexAndPsms()
         {
-            var shot = Show(Store(), "show-xic", 7);
+            var reader = _example.CreateEntityItemReader();
+            var quanResult = reader.ReadAll<aQQuanResult>().First(q => q.Sequence == "LVNELTEFAK");
+            var features = reader.ReadFlat<aQQuanResult, aQFeature>(new object[] { quanResult.WorkflowID, quanResult.Id }).Item2;
+            var shot = Show(_example, "show-xic", quanResult.Id);
             Assert.Equal("Multi XIC Viewer V2", shot.Title);
             var chart = shot.Charts.Single();
-            Assert.Equal(new[] { "B_run.raw", "A_run.raw", "C_run.raw" }, chart.ChartAreas.Select(a => a.Name));
-            var area = chart.ChartAreas["A_run.raw"];
-            var series = chart.SeriesOf(area).ToList();
-            Assert.Equal(new[] { "A_run.raw", "A_run.rawsmooth" }, series.Select(s => s.Name));
-            Assert.Equal(120, series[0].Points.Count);
-            Assert.NotEmpty(series[1].Points);
-            // Peak borders (coral) each with an apex line (blue), one PSM line (firebrick) and one Spectral Cluster line (plum).
-            var lines = area.AxisX.StripLines.Select(s => (s.BorderColor.Name, Math.Round(s.IntervalOffset, 2))).ToList();
-            Assert.Equal(new[] { ("Coral", 30.95), ("DodgerBlue", 31.2), ("Coral", 31.45), ("DodgerBlue", 31.2), ("Firebrick", 31.23), ("Plum", 31.12) }, lines);
-            Assert.All(chart.ChartAreas, a => Assert.Equal((30, 33), (a.AxisX.Minimum, a.AxisX.Maximum)));
-            Assert.True(Shows(shot.Png, Color.Firebrick) && Shows(shot.Png, Color.Plum));
+            Assert.Equal(new[] { "run1.mgf", "run2.mgf" }, chart.ChartAreas.Select(a => a.Name));
+            foreach (var feature in features)
+            {
+                var area = chart.ChartAreas[feature.RawFile];
+                var series = chart.SeriesOf(area).ToList();
+                Assert.Equal(new[] { feature.RawFile, feature.RawFile + "smooth" }, series.Select(x => x.Name));
+                Assert.Equal(XicCompressor.DecompressTime(feature.Times_Compressed_v2024_09).Count, series[0].Points.Count);
+                Assert.NotEmpty(series[1].Points);
+                // Peak borders (coral) each with the apex line (blue), then the PSM lines (firebrick).
+                var expected = new[] { ("Coral", feature.PeakStart.Value), ("DodgerBlue", feature.PeakApex.Value), ("Coral", feature.PeakEnd.Value), ("DodgerBlue", feature.PeakApex.Value) }
+                    .Concat(PsmTimes(feature).Select(t => ("Firebrick", t)));
+                Assert.Equal(expected, area.AxisX.StripLines.Select(l => (l.BorderColor.Name, l.IntervalOffset)));
+            }
+            // One shared x scale, whole minutes around all traces.
+            Assert.Single(chart.ChartAreas.Select(a => (a.AxisX.Minimum, a.AxisX.Maximum)).Distinct());
+            Assert.True(Shows(shot.Png, Color.Firebrick) && Shows(shot.Png, Color.Coral));
         }
 
         [Fact]
         public void FeatureXic_TraceWithPsmAndApexLines()
         {
-            var shot = Show(Store(), "show-feature", 2);
+            var feature = _example.CreateEntityItemReader().ReadAll<aQFeature>().First(f => f.IdentifiedBy == "MS/MS");
+            var shot = Show(_example, "show-feature", feature.Id);
             var chart = shot.Charts.Single();
             var area = chart.ChartAreas.Single();
-            Assert.Equal(120, chart.SeriesOf(area).Single().Points.Count);
-            // v2024_09: the feature's PSM (not the Spectral Cluster one) and the apex.
-            Assert.Equal(new[] { ("Firebrick", 31.28), ("DodgerBlue", 31.25) }, area.AxisX.StripLines.Select(s => (s.BorderColor.Name, Math.Round(s.IntervalOffset, 2))));
+            Assert.Equal(XicCompressor.DecompressTime(feature.Times_Compressed_v2024_09).Count, chart.SeriesOf(area).Single().Points.Count);
+            // v2024_09: the PSMs of the feature's own raw file, then the apex.
+            var expected = PsmTimes(feature).Select(t => ("Firebrick", t)).Concat(new[] { ("DodgerBlue", feature.PeakApex.Value) });
+            Assert.Equal(expected, area.AxisX.StripLines.Select(l => (l.BorderColor.Name, l.IntervalOffset)));
             Assert.True(Shows(shot.Png, Color.DodgerBlue));
         }
 

@@ -292,12 +292,12 @@ namespace GARSANO.apQuant.Node
                         // Finished is shared across files processed in parallel, hence the atomic
                         // increment. An item that was skipped for this file through the fraction
                         // rule is also counted once.
-                        Interlocked.Increment(ref f.Item1.Finished);
+                        var finishedFiles = Interlocked.Increment(ref f.Item1.Finished);
                         searchItems.Remove(f);
                         // An item counts as finished only after every file in fileToId has
                         // incremented Finished once. Before that it stays out of the result queues
                         // even though this file is done with it.
-                        if (f.Item1.Finished >= fileToId.Keys.Count)
+                        if (finishedFiles >= fileToId.Keys.Count)
                         {
                             // Fully finished keys are taken out, so the queue limit below only
                             // waits on keys that other files still have to finish.
@@ -371,9 +371,9 @@ namespace GARSANO.apQuant.Node
             // so Finished still reaches the file count and the item is still handed on.
             foreach (var q in searchItems.Select(q => q.Key).ToList())
             {
-                Interlocked.Increment(ref q.Item1.Finished);
+                var finishedFiles = Interlocked.Increment(ref q.Item1.Finished);
                 searchItems.Remove(q);
-                if (q.Item1.Finished >= fileToId.Keys.Count)
+                if (finishedFiles >= fileToId.Keys.Count)
                 {
                     //Search finished
                     if (q.Item2)

@@ -1227,7 +1227,7 @@ namespace GARSANO.ptmRSNode
         private void MapModificationsForPD()
         {
             AminoAcidModificationDO[] allMods = ProcessingServices.AminoAcidModificationService.GetAllModifications();
-            AminoAcidModificationDO[] usedModsInSearch = m_searchNodeInfo.GetParametersForPurpose(ParameterPurpose.AminoAcidModifications).Select(w => w as ModificationParameter).Where(w => w != null && w.Modification != null && w.Modification.ID != -1).Select(w => w.Modification).ToArray();
+            AminoAcidModificationDO[] usedModsInSearch = m_searchNodeInfo.GetParametersForPurpose(ParameterPurpose.AminoAcidModifications).Select(w => w as ModificationParameter).Where(w => w != null && w.Modification.ID != -1).Select(w => w.Modification).ToArray();
 
             CustomDataField modMapping = ProcessingServices.CustomDataService.GetOrCreateCustomDataField(base.WorkflowID,
                                                                                             new Guid("A79F72C8-C6D9-4FC5-B0DE-23CC66E895AE"),

@@ -52,6 +52,9 @@ namespace GARSANO.Examples.Host
             var services = run.Services;
             var workflow = services.CurrentWorkflow.Workflow;
             services.PeptideSpectrumMatchService.EntityStore = run.EntityDataService;
+            // The result file of the run lives in the run's folder (apQuant keeps its per-result state by this name).
+            if (!Path.IsPathRooted(workflow.ResultFileName ?? ""))
+                workflow.ResultFileName = Path.Combine(run.WorkDirectory, (workflow.ResultFileName ?? "result") + ".pdResult");
 
             var node = new ApQuantNode
             {

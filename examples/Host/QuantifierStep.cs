@@ -8,6 +8,7 @@ using Thermo.Magellan.BL.Data;
 using Thermo.Magellan.BL.Processing;
 using Thermo.Magellan.EntityDataFramework;
 using Thermo.Magellan.Proteomics;
+using Thermo.Magellan.StudyManagement.DataObjects;
 using Thermo.PD.EntityDataFramework;
 
 namespace GARSANO.Examples.Host
@@ -31,6 +32,7 @@ namespace GARSANO.Examples.Host
                 run.Out.WriteLine("Quantifier: no apQuant features, consensus step skipped.");
                 return;
             }
+            DefineStudy(run);
             GroupPsms(eds, run.Services);
 
             run.Quantifier = RunNode(run, run.Overrides, false);
@@ -80,6 +82,27 @@ namespace GARSANO.Examples.Host
             node.IsReprocessing = reprocessing;
             node.OnAllParentNodesFinished();
             return node;
+        }
+
+        /// <summary>The study of the run as the host keeps it, where the earlier steps left none: one sample per raw file
+        /// (named after the file), the input files in the order of the run, and the table of input files.</summary>
+        public static void DefineStudy(HostRun run)
+        {
+            var analysis = run.Services.CurrentWorkflow.Workflow.AnalysisDefinition;
+            if (!analysis.StudyDefinition.Samples.Any())
+                foreach (var raw in run.RawFiles)
+                {
+                    var sample = new Sample { Name = Path.GetFileNameWithoutExtension(raw.Path) };
+                    sample.FileSet.AddFile(new SampleFile { FileName = raw.Path });
+                    analysis.StudyDefinition.Samples.Add(sample);
+                    analysis.InputSampleFiles.Add(sample.FileSet);
+                }
+            if (!run.EntityDataService.ContainsEntity<WorkflowInputFile>())
+            {
+                run.EntityDataService.RegisterEntity<WorkflowInputFile>(0);
+                run.EntityDataService.InsertItems(run.RawFiles.Select(raw => new WorkflowInputFile
+                    { WorkflowID = run.Services.CurrentWorkflow.Workflow.ID, FileID = raw.FileID, FileName = raw.Path }).ToList());
+            }
         }
 
         /// <summary>

@@ -46,26 +46,31 @@ namespace GARSANO.Examples.Host
                 switch (key)
                 {
                     case "show-xic":
-                        ShowXic(run, services, Cell<aQQuanResult>(eds, id, QuanResultEditor, q => q.Id), key, id, (cell, e) => XicViewer_v2024_09.ShowFrom(cell, e));
+                        ShowXic(run, services, Cell<aQQuanResult>(run, eds, id, QuanResultEditor, q => q.Id), key, id, (cell, e) => XicViewer_v2024_09.ShowFrom(cell, e));
                         break;
                     case "show-feature":
-                        ShowXic(run, services, Cell<aQFeature>(eds, id, FeatureEditor, f => f.Id), key, id, (cell, e) => XicViewer_v2024_09_Single.ShowFrom(cell, e, false));
+                        ShowXic(run, services, Cell<aQFeature>(run, eds, id, FeatureEditor, f => f.Id), key, id, (cell, e) => XicViewer_v2024_09_Single.ShowFrom(cell, e, false));
                         break;
                     case "show-decoy":
-                        ShowXic(run, services, Cell<aQDecoyFeature>(eds, id, DecoyFeatureEditor, f => f.Id), key, id, (cell, e) => XicViewer_v2024_09_Single.ShowFrom(cell, e, true));
+                        ShowXic(run, services, Cell<aQDecoyFeature>(run, eds, id, DecoyFeatureEditor, f => f.Id), key, id, (cell, e) => XicViewer_v2024_09_Single.ShowFrom(cell, e, true));
                         break;
                     case "show-alignment":
-                        ShowAlignmentChart(run, eds, Cell<AqAlignment>(eds, id, AlignmentChartEditor, a => a.Id), key, id);
+                        ShowAlignmentChart(run, eds, Cell<AqAlignment>(run, eds, id, AlignmentChartEditor, a => a.Id), key, id);
                         break;
                 }
             }
         }
 
         /// <summary>The value of the item's cell in the column drawn by the given grid-cell control, or null.</summary>
-        static string Cell<T>(IEntityDataService eds, int id, string editorGuid, Func<T, int> idOf) where T : class
+        static string Cell<T>(HostRun run, IEntityDataService eds, int id, string editorGuid, Func<T, int> idOf) where T : class
         {
-            var column = eds.GetProperties<T>().FirstOrDefault(p => string.Equals(p.GridDisplayOptions?.GridCellControlGuid, editorGuid, StringComparison.OrdinalIgnoreCase));
-            var item = eds.CreateEntityItemReader().ReadAll<T>().FirstOrDefault(x => idOf(x) == id);
+            var column = eds.ContainsEntity<T>() ? eds.GetProperties<T>().FirstOrDefault(p => string.Equals(p.GridDisplayOptions?.GridCellControlGuid, editorGuid, StringComparison.OrdinalIgnoreCase)) : null;
+            var items = eds.ContainsEntity<T>() ? eds.CreateEntityItemReader().ReadAll<T>().ToList() : new List<T>();
+            var item = items.FirstOrDefault(x => idOf(x) == id);
+            if (item == null)
+                run.Out.WriteLine($"  no {typeof(T).Name} with id {id}; ids: " + (items.Count == 0 ? "none" : string.Join(", ", items.Select(idOf))));
+            else if (column == null)
+                run.Out.WriteLine($"  no link column in {typeof(T).Name}");
             return column == null || item == null ? null : column.GetValue(item) as string;
         }
 
@@ -73,10 +78,7 @@ namespace GARSANO.Examples.Host
         static void ShowXic(HostRun run, Dictionary<string, IEntityDataService> services, string cell, string key, int id, Action<string, IEntityDataService> show)
         {
             if (cell == null)
-            {
-                run.Out.WriteLine("  no such row, or no link cell in it");
                 return;
-            }
             var (mode, eds) = XicViewerHelper.ParseForXicDisplay(services, cell);
             run.Out.WriteLine($"  cell \"{cell}\": value binding mode {mode}");
             if (mode != XicViewerValuePassingMode.v2024_09)
@@ -91,10 +93,7 @@ namespace GARSANO.Examples.Host
         static void ShowAlignmentChart(HostRun run, IEntityDataService eds, string cell, string key, int id)
         {
             if (cell == null)
-            {
-                run.Out.WriteLine("  no such row, or no link cell in it");
                 return;
-            }
             run.Out.WriteLine($"  cell \"{cell}\"");
             var ids = cell.Split('|').Last().Split(';');
             var keys = ids.Take(2).Select(s => (object)Convert.ToInt32(s)).ToArray();

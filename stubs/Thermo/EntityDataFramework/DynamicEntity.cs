@@ -42,7 +42,7 @@ namespace Thermo.Magellan.EntityDataFramework
     }
 
     /// <summary>Reflection facts of one entity class: key properties and typed columns.</summary>
-    internal sealed class EntityTypeInfo
+    internal sealed partial class EntityTypeInfo
     {
         static readonly Dictionary<Type, EntityTypeInfo> Cache = new Dictionary<Type, EntityTypeInfo>();
         public readonly Type Type;

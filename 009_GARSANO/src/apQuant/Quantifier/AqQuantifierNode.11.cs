@@ -63,11 +63,11 @@ namespace GARSANO.apQuant.Quantifier
                     {
                         conf = noAreaLow ? MatchConfidence.Low : MatchConfidence.Unknown;
                     }
-                    else if (feature.Score > scoreCutoffHigh)
+                    else if (feature.Score >= scoreCutoffHigh)
                     {
                         conf = MatchConfidence.High;
                     }
-                    else if (feature.Score > scoreCutoffMedium)
+                    else if (feature.Score >= scoreCutoffMedium)
                     {
                         conf = MatchConfidence.Medium;
                     }

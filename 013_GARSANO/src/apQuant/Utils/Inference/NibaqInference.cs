@@ -128,7 +128,10 @@ namespace GARSANO.apQuant.Utils.Inference
                         #region Regression
                         // The design matrix has no intercept column, so there is one coefficient
                         // per kept run.
-                        var regressionResult = MultipleRegression.DirectMethod(equation_row, ys);
+                        // The equations fix only differences between runs (rank one less than the number of runs), so the
+                        // minimum-norm least-squares solution is taken; the scaling below makes it unique.
+                        var regressionResult = (MathNet.Numerics.LinearAlgebra.Matrix<double>.Build.DenseOfRowArrays(equation_row).PseudoInverse()
+                            * MathNet.Numerics.LinearAlgebra.Vector<double>.Build.DenseOfArray(ys)).ToArray();
 
                         // coefficients are scaled relative to the last one
                         for (var i = 0; i < regressionResult.Length - 1; i++)

@@ -31,8 +31,8 @@ namespace GARSANO.apQuant.Utils.Inference
             for (var i = 0; i < nRows; ++i)
             {
                 // Within the chosen columns only positive entries reach the reducer; a row with
-                // none passes an empty sequence, on which Average throws.
-                ret[i] = reducer(sortedIndices.Where(j => values[i][j] > 0).Select(j => values[i][j]));
+                // none gives 0 (as in Top3ColsumInference).
+                ret[i] = reducer(sortedIndices.Where(j => values[i][j] > 0).Select(j => values[i][j]).DefaultIfEmpty());
             }
 
             // Every row gets the same index list object, so changing one list changes them all.
