@@ -124,50 +124,14 @@ namespace GARSANO.Tests
     /// features get are those the external programs wrote (no fall-back to "sum").</summary>
     public class FeatureScoringPathTests
     {
-        /// <summary>
-        /// The example data with an MS1 background: every MS1 spectrum also holds low peaks (1e4..4e4) at each precursor's
-        /// first four isotope m/z + 50 ppm, where apQuant's decoy features look. Real spectra have signal there; without it
-        /// every decoy score component is -Infinity, the quantifier drops the decoys and neither learner has any.
-        /// </summary>
-        static string DataWithBackground()
-        {
-            var source = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "data");
-            var folder = Path.Combine(Path.GetTempPath(), "FeatureScoringPathTests-" + Guid.NewGuid().ToString("N"));
-            Directory.CreateDirectory(folder);
-            foreach (var fasta in Directory.GetFiles(source, "*.fasta"))
-                File.Copy(fasta, Path.Combine(folder, Path.GetFileName(fasta)));
-            var random = new Random(5);
-            foreach (var mgf in Directory.GetFiles(source, "*.mgf"))
-            {
-                var blocks = File.ReadAllText(mgf).Split(new[] { "END IONS" }, StringSplitOptions.RemoveEmptyEntries)
-                    .Where(b => b.Trim().Length > 0).Select(b => b.Trim().Split('\n').Select(l => l.Trim()).ToList()).ToList();
-                double Value(List<string> block, string key) => double.Parse(block.First(l => l.StartsWith(key + "=")).Substring(key.Length + 1).Split(' ')[0].TrimEnd('+'), CultureInfo.InvariantCulture);
-                var background = blocks.Where(b => b.Contains("MSLEVEL=2")).Select(b => (mz: Value(b, "PEPMASS"), z: Value(b, "CHARGE"))).Distinct()
-                    .SelectMany(p => Enumerable.Range(0, 4).Select(k => (p.mz + k * 1.003355 / p.z) * (1 + 50e-6))).ToList();
-                using (var writer = new StreamWriter(Path.Combine(folder, Path.GetFileName(mgf))))
-                    foreach (var block in blocks)
-                    {
-                        var peaks = block.Where(l => l.Length > 0 && char.IsDigit(l[0])).ToList();
-                        if (block.Contains("MSLEVEL=1"))
-                            peaks = peaks.Concat(background.Select(mz => FormattableString.Invariant($"{mz:0.00000} {1e4 + 3e4 * random.NextDouble():0.0}")))
-                                .OrderBy(l => double.Parse(l.Split(' ')[0], CultureInfo.InvariantCulture)).ToList();
-                        foreach (var line in block.Where(l => l.Length > 0 && !char.IsDigit(l[0])).Concat(peaks).Concat(new[] { "END IONS", "" }))
-                            writer.WriteLine(line);
-                    }
-            }
-            return folder;
-        }
-
         /// <summary>Runs the example host's workflow with the given scoring method; returns the quantifier node and the
         /// target and decoy features' scores by the ids the quantifier hands the programs (T&lt;id&gt;, D&lt;id&gt;).</summary>
         static (AqQuantifierNode node, Dictionary<string, double> scores) RunWorkflow(string method)
         {
-            var folder = DataWithBackground();
-            var run = HostRun.FromArguments(new[] { folder, "ScoringMethod=" + method });
+            var run = HostRun.FromArguments(new[] { "ScoringMethod=" + method });
             run.Out = new StringWriter();
             foreach (var step in Program.Steps)
                 step(run);
-            Directory.Delete(folder, true);
             var reader = run.EntityDataService.CreateEntityItemReader();
             var scores = reader.ReadAll<aQFeature>().ToDictionary(f => "T" + f.Id, f => f.Score);
             foreach (var d in reader.ReadAll<aQDecoyFeature>())

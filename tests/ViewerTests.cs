@@ -29,13 +29,11 @@ namespace GARSANO.Tests
     }
 
     /// <summary>
-    /// The viewers, opened by the example host's viewer step as a grid-cell click opens them: on the example run's
-    /// result, and on an entity store filled the way the quantifier fills it (version key, raw file order, quan
-    /// result with its features, link cells in the editors' columns, PSMs, an alignment).
+    /// The viewers, opened by the example host's viewer step as a grid-cell click opens them, on the example run's
+    /// result; the value-binding modes of XicViewerHelper.
     /// </summary>
     public class ViewerTests : IDisposable, IClassFixture<ViewerExampleRun>
     {
-        const int Wf = 1;
         readonly List<string> _folders = new List<string>();
         readonly IEntityDataService _example;
 
@@ -43,82 +41,12 @@ namespace GARSANO.Tests
 
         public void Dispose() => _folders.ForEach(f => Directory.Delete(f, true));
 
-        /// <summary>The retention times of the feature's PSMs in its own raw file.</summary>
-        List<double> PsmTimes(aQFeatureBase feature) => feature.PeptideIds.Split(';')
-            .Select(id => _example.CreateEntityItemReader().Read<TargetPeptideSpectrumMatch>(new object[] { feature.WorkflowID, int.Parse(id) }))
-            .Where(p => p != null && p.SpectrumFileId == feature.SpectrumFileID).Select(p => p.RetentionTime).ToList();
+        /// <summary>The retention times of a feature's PSMs in its own raw file.</summary>
+        List<double> PsmTimes(string peptideIds, int workflowId, int spectrumFileId) => peptideIds.Split(';')
+            .Select(id => _example.CreateEntityItemReader().Read<TargetPeptideSpectrumMatch>(new object[] { workflowId, int.Parse(id) }))
+            .Where(p => p != null && p.SpectrumFileId == spectrumFileId).Select(p => p.RetentionTime).ToList();
 
-        /// <summary>Three features (raw files B_run, A_run, C_run), Gaussian traces with apex 31.2 + 0.05·i.</summary>
-        static MemoryEntityDataService Store(bool withVersionKey = true)
-        {
-            var eds = new MemoryEntityDataService();
-            eds.RegisterEntity<KeyValueEntity>(1);
-            var keys = new List<KeyValueEntity> { new KeyValueEntity { WorkflowID = Wf, ID = 1, Key = "ApQuantAreaBoxNames", StringValue = "B_run;A_run;C_run" } };
-            if (withVersionKey)
-                keys.Add(new KeyValueEntity { WorkflowID = Wf, ID = 2, Key = GlobalConfig.apQuantXicStorageVersionKey, StringValue = GlobalConfig.apQuantXicStorageVersion_2024_09 });
-            eds.InsertItems(keys);
-
-            eds.RegisterEntity<TargetPeptideSpectrumMatch>(1);
-            eds.RegisterEntity<aQFeature>(1);
-            eds.RegisterEntity<aQDecoyFeature>(1);
-            eds.RegisterEntity<aQQuanResult>(1);
-            eds.RegisterEntity<AqAlignment>(1);
-            eds.RegisterEntityConnection<aQQuanResult, aQFeature>(1);
-            var features = new List<aQFeature>();
-            var psms = new List<TargetPeptideSpectrumMatch>();
-            var raws = new[] { "A_run", "B_run", "C_run" };
-            for (int i = 0; i < 3; i++)
-            {
-                double apex = 31.2 + 0.05 * i;
-                var times = Enumerable.Range(0, 120).Select(k => (float)(30.0 + 0.02 * k)).ToList();
-                var intensities = times.Select(t => (float)(5e5 * (i + 1) * Math.Exp(-Math.Pow(t - apex, 2) / 0.01))).ToList();
-                psms.Add(new TargetPeptideSpectrumMatch { WorkflowID = Wf, PeptideID = 100 + 2 * i, RetentionTime = apex + 0.03, SpectrumFileId = i + 1, IdentifyingNodeName = "Search" });
-                psms.Add(new TargetPeptideSpectrumMatch { WorkflowID = Wf, PeptideID = 101 + 2 * i, RetentionTime = apex - 0.08, SpectrumFileId = i + 1, IdentifyingNodeName = "Spectral Cluster" });
-                features.Add(new aQFeature
-                {
-                    WorkflowID = Wf, Id = i + 1, RawFile = raws[i] + ".raw", SpectrumFileID = i + 1, PeptideIds = $"{100 + 2 * i};{101 + 2 * i}",
-                    PeakStart = apex - 0.25, PeakEnd = apex + 0.25, PeakApex = apex,
-                    Times_Compressed_v2024_09 = XicCompressor.CompressTimeToBytes(times),
-                    Intensities_Compressed_v2024_09 = XicCompressor.CompressIntensityToBytes(intensities),
-                });
-            }
-            eds.InsertItems(psms);
-            eds.InsertItems(features);
-            var quanResult = new aQQuanResult { WorkflowID = Wf, Id = 7, PeptideIds = "100;101;102;103;104;105" };
-            eds.InsertItems(new[] { quanResult });
-            var connection = new EntityConnectionItemList<aQQuanResult, aQFeature>(quanResult);
-            foreach (var f in features)
-                connection.AddConnection(f);
-            eds.ConnectItems(new[] { connection });
-            eds.InsertItems(new[] { new aQDecoyFeature
-            {
-                WorkflowID = Wf, Id = 3, RawFile = "A_run.raw", SpectrumFileID = 1, PeptideIds = "100", PeakStart = 31.0, PeakEnd = 31.4, PeakApex = 31.2,
-                Times_Compressed_v2024_09 = features[0].Times_Compressed_v2024_09, Intensities_Compressed_v2024_09 = features[0].Intensities_Compressed_v2024_09,
-            } });
-            var fit = Enumerable.Range(0, 20).Select(k => Tuple.Create(20.0 + k, 20.5 + 1.01 * k)).ToList();
-            eds.InsertItems(new[] { new AqAlignment
-            {
-                WorkflowID = Wf, Id = 5,
-                HtmlString = GARSANO.apQuant.Utils.Output.PlotTools.PlotToStringChart(fit.Select(p => Tuple.Create(p.Item1, p.Item2 + (p.Item1 % 2 - 0.5))).ToList(), fit, "A_run", "B_run"),
-            } });
-            // The link cells, as AqQuantifierNode.AddButtons writes them.
-            Links<aQFeature>(eds, "2C84728A-4D52-49A3-9D57-61FBBCF39360", f => f.WorkflowID, f => f.Id);
-            Links<aQDecoyFeature>(eds, "2D1E1FB1-7593-494F-B9A8-2942EB3BCB59", f => f.WorkflowID, f => f.Id);
-            Links<aQQuanResult>(eds, "29A165CF-BF94-4D23-AFC8-472C7A9D2397", f => f.WorkflowID, f => f.Id);
-            Links<AqAlignment>(eds, "C1A2C43D-0769-40B3-8E11-F41A66AD60BC", f => f.WorkflowID, f => f.Id);
-            return eds;
-        }
-
-        static void Links<T>(IEntityDataService eds, string editor, Func<T, int> wf, Func<T, int> id) where T : class
-        {
-            var column = PropertyAccessorFactory.CreateDynamicPropertyAccessor<T, string>(new PropertyDescription { DisplayName = "Show Spectrum" }, null);
-            column.GridDisplayOptions.GridCellControlGuid = editor;
-            eds.RegisterProperties(1, column);
-            var values = new EntityPropertyValues<T>(eds, column);
-            foreach (var item in eds.CreateEntityItemReader().ReadAll<T>())
-                values.Add(item, eds.ReportFile.ReportGuid + "|" + wf(item) + ";" + id(item));
-            eds.UpdateItems(values);
-        }
+        List<double> PsmTimes(aQFeatureBase f) => PsmTimes(f.PeptideIds, f.WorkflowID, f.SpectrumFileID);
 
         ViewerShot Show(IEntityDataService eds, string key, int id)
         {
@@ -187,19 +115,25 @@ namespace GARSANO.Tests
         [Fact]
         public void DecoyFeatureXic_ReadFromTheDecoyTable()
         {
-            var shot = Show(Store(), "show-decoy", 3);
-            var area = shot.Charts.Single().ChartAreas.Single();
-            Assert.Equal(new[] { 31.23, 31.2 }, area.AxisX.StripLines.Select(s => Math.Round(s.IntervalOffset, 2)));
+            var decoy = _example.CreateEntityItemReader().ReadAll<aQDecoyFeature>().Last();
+            var shot = Show(_example, "show-decoy", decoy.Id);
+            var chart = shot.Charts.Single();
+            var area = chart.ChartAreas.Single();
+            Assert.Equal(XicCompressor.DecompressTime(decoy.Times_Compressed_v2024_09).Count, chart.SeriesOf(area).Single().Points.Count);
+            Assert.Equal(PsmTimes(decoy.PeptideIds, decoy.WorkflowID, decoy.SpectrumFileID).Concat(new[] { decoy.PeakApex }), area.AxisX.StripLines.Select(l => l.IntervalOffset));
         }
 
         [Fact]
         public void AlignmentChart_PointsAndFittedLine()
         {
-            var shot = Show(Store(), "show-alignment", 5);
+            var alignment = _example.CreateEntityItemReader().ReadAll<AqAlignment>().First();
+            var model = Newtonsoft.Json.JsonConvert.DeserializeObject<GARSANO.aqQuant.Utils.Models.ChartModel>(alignment.HtmlString);
+            var shot = Show(_example, "show-alignment", alignment.Id);
             var chart = shot.Charts.Single();
             var area = chart.ChartAreas.Single();
-            Assert.Equal(("A_run", "B_run"), (area.AxisX.Title, area.AxisY.Title));
-            Assert.Equal(new[] { ("DataPoints", 20), ("LinePoints", 20) }, chart.Series.Select(s => (s.Name, s.Points.Count)));
+            Assert.Equal((model.TitleX, model.TitleY), (area.AxisX.Title, area.AxisY.Title));
+            Assert.Equal(new[] { ("DataPoints", model.DataPoints.Count), ("LinePoints", model.LinePoints.Count) }, chart.Series.Select(x => (x.Name, x.Points.Count)));
+            Assert.Equal(model.LinePoints.Select(p => (p.X, p.Y)), chart.Series["LinePoints"].Points.Select(p => (p.XValue, p.YValues[0])));
             Assert.True(Shows(shot.Png, Color.Firebrick) && Shows(shot.Png, Color.SteelBlue));
         }
 
@@ -225,13 +159,15 @@ namespace GARSANO.Tests
         [Fact]
         public void ValueBindingModes()
         {
-            var eds = Store();
-            var guid = eds.ReportFile.ReportGuid.ToString();
-            var services = new Dictionary<string, IEntityDataService> { [guid] = eds };
-            // The stored version key decides first, whatever the cell looks like.
-            Assert.Equal((XicViewerValuePassingMode.v2024_09, (IEntityDataService)eds), XicViewerHelper.ParseForXicDisplay(services, guid + "|1;7"));
+            var guid = _example.ReportFile.ReportGuid.ToString();
+            var services = new Dictionary<string, IEntityDataService> { [guid] = _example };
+            // The version key the quantifier stores decides first, whatever the cell looks like.
+            Assert.Equal((XicViewerValuePassingMode.v2024_09, _example), XicViewerHelper.ParseForXicDisplay(services, guid + "|1;7"));
+            Assert.Equal((XicViewerValuePassingMode.v2024_09, _example), XicViewerHelper.ParseForXicDisplay(services, guid + "|x"));
 
-            var legacy = Store(withVersionKey: false);
+            // A report without the key: the cell's form decides.
+            var legacy = new MemoryEntityDataService();
+            legacy.RegisterEntity<KeyValueEntity>(1);
             var legacyGuid = legacy.ReportFile.ReportGuid.ToString();
             var legacyServices = new Dictionary<string, IEntityDataService> { [legacyGuid] = legacy };
             Assert.Equal(XicViewerValuePassingMode.LegacyMulti, XicViewerHelper.ParseForXicDisplay(legacyServices, legacyGuid + "|1;7").Item1);
