@@ -127,27 +127,38 @@ namespace GARSANO.Examples.Host
                     if (form == null)
                         return;
                     timer.Stop();
-                    var shot = new ViewerShot { Key = key, Id = id, Title = form.Text, Charts = ChartsOf(form).ToList() };
-                    Directory.CreateDirectory(folder);
-                    shot.Png = Path.Combine(folder, $"{key}-{id}.png");
-                    form.Refresh();
-                    Application.DoEvents();
-                    var bounds = form.RectangleToScreen(form.ClientRectangle);
-                    using (var bitmap = new Bitmap(bounds.Width, bounds.Height))
+                    // Whatever happens while saving, the window is closed, so the run goes on.
+                    try
                     {
-                        using (var g = Graphics.FromImage(bitmap))
-                            g.CopyFromScreen(bounds.Location, Point.Empty, bounds.Size);
-                        bitmap.Save(shot.Png, System.Drawing.Imaging.ImageFormat.Png);
+                        var shot = new ViewerShot { Key = key, Id = id, Title = form.Text, Charts = ChartsOf(form).ToList() };
+                        Directory.CreateDirectory(folder);
+                        shot.Png = Path.Combine(folder, $"{key}-{id}.png");
+                        form.Refresh();
+                        Application.DoEvents();
+                        var bounds = form.RectangleToScreen(form.ClientRectangle);
+                        using (var bitmap = new Bitmap(bounds.Width, bounds.Height))
+                        {
+                            using (var g = Graphics.FromImage(bitmap))
+                                g.CopyFromScreen(bounds.Location, Point.Empty, bounds.Size);
+                            bitmap.Save(shot.Png, System.Drawing.Imaging.ImageFormat.Png);
+                        }
+                        run.ViewerShots.Add(shot);
+                        run.Out.WriteLine($"  window \"{shot.Title}\" saved to {shot.Png}");
+                        foreach (var chart in shot.Charts)
+                            foreach (var area in chart.ChartAreas)
+                                run.Out.WriteLine($"    area {area.Name}: " + string.Join(", ", chart.SeriesOf(area).Select(x => $"{x.Name} ({x.Points.Count} points)"))
+                                    + $"; {area.AxisX.StripLines.Count} vertical lines");
+                        foreach (var text in form.Controls.OfType<Control>().Where(c => c is Label || c is TextBox).Select(c => c.Text))
+                            run.Out.WriteLine("    " + text);
                     }
-                    run.ViewerShots.Add(shot);
-                    run.Out.WriteLine($"  window \"{shot.Title}\" saved to {shot.Png}");
-                    foreach (var chart in shot.Charts)
-                        foreach (var area in chart.ChartAreas)
-                            run.Out.WriteLine($"    area {area.Name}: " + string.Join(", ", chart.SeriesOf(area).Select(x => $"{x.Name} ({x.Points.Count} points)"))
-                                + $"; {area.AxisX.StripLines.Count} vertical lines");
-                    foreach (var text in form.Controls.OfType<Control>().Where(c => c is Label || c is TextBox).Select(c => c.Text))
-                        run.Out.WriteLine("    " + text);
-                    form.Close();
+                    catch (Exception ex)
+                    {
+                        run.Out.WriteLine("  screenshot failed: " + ex.Message);
+                    }
+                    finally
+                    {
+                        form.Close();
+                    }
                 };
                 timer.Start();
             }
