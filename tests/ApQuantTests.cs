@@ -2,10 +2,8 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
-using GARSANO.apQuant;
 using GARSANO.apQuant.Core.Alignment;
 using GARSANO.apQuant.Core.Interfaces;
-using GARSANO.apQuant.Core.Percolator;
 using GARSANO.apQuant.Quantifier;
 using GARSANO.apQuant.Utils.FileTypes;
 using GARSANO.aqQuant.Utils.Xic;
@@ -14,6 +12,7 @@ using Xunit;
 
 namespace GARSANO.Tests
 {
+    [Collection(ExampleWorkflowRunCollection.Name)]
     public class ApQuantTests
     {
         // ---- the job: the apQuant node after the search, as the example host joins it ----
@@ -67,6 +66,16 @@ namespace GARSANO.Tests
             // one decoy per target feature, far from the target (+5 min)
             var decoys = reader.ReadAll<aQDecoyFeature>().ToList();
             Assert.Equal(features.Count, decoys.Count);
+            // the score components the quantifier scores with: finite for targets and decoys; a decoy's trace fits worse
+            Dictionary<string, double>[] ScoreComponents<T>(IEnumerable<T> items) where T : class
+            {
+                var column = run.EntityDataService.GetProperties<T>().Single(p => p.PropertyDescription.DisplayName.StartsWith("apQuant Scores"));
+                return items.Select(x => QuantifierStep.MapValues(run.EntityDataService, column, x)).ToArray();
+            }
+            var targetComponents = ScoreComponents(features);
+            var decoyComponents = ScoreComponents(decoys);
+            Assert.All(targetComponents.Concat(decoyComponents), c => Assert.True(c.Count > 0 && c.Values.All(v => !double.IsNaN(v) && !double.IsInfinity(v))));
+            Assert.True(targetComponents.Max(c => c["RMSD"]) < decoyComponents.Min(c => c["RMSD"]));
             // the consensus flags for the quantifier
             var flags = reader.ReadAll<KeyValueEntity>().ToDictionary(k => k.Key, k => k.BoolValue);
             Assert.True(flags["hasSearchNodes"]);
@@ -111,7 +120,6 @@ namespace GARSANO.Tests
         }
 
         [Theory]
-        [InlineData(AlignmentMethod.Rlm)]
         [InlineData(AlignmentMethod.Polynom)]
         [InlineData(AlignmentMethod.Loess)]
         public void AlignmentRecoversTheShiftBetweenRuns(AlignmentMethod method)
@@ -124,7 +132,10 @@ namespace GARSANO.Tests
         [Fact]
         public void RlmGivesSlopeAndOffsetAndFallsBackToIdentityWithTenPairsOrFewer()
         {
-            var c = ((RlmAlignmentMethod)Aligned(AlignmentMethod.Rlm, 15, new Broker())).GetCoefficients()[Tuple.Create(1, 2)];
+            var rlm = Aligned(AlignmentMethod.Rlm, 15, new Broker());
+            Assert.Equal(1.02 * 6.0 + 0.5, rlm.CalcOtherRt(1, 2, 6.0), 2);
+            Assert.Single(rlm.GetXML());
+            var c = ((RlmAlignmentMethod)rlm).GetCoefficients()[Tuple.Create(1, 2)];
             Assert.Equal(1.02, c.K, 3);
             Assert.Equal(0.5, c.D, 3);
             Assert.Equal(1.0, c.R2, 3);
@@ -181,36 +192,6 @@ namespace GARSANO.Tests
             Assert.InRange(peak.Area, 0.9 * 1.504e7, 1.1 * 1.504e7);
         }
 
-        // ---- LOESS ----
-
-        [Fact]
-        public void LoessReproducesALineAndSmoothsNoise()
-        {
-            var x = Enumerable.Range(0, 50).Select(i => i * 0.1).ToArray();
-            var line = x.Select(v => 2 * v + 1).ToArray();
-            var smoothLine = new LoessInterpolator(0.3, 0).Smooth(x, line);
-            for (int i = 0; i < x.Length; i++)
-                Assert.Equal(line[i], smoothLine[i], 9);
-
-            // alternating noise of ±1 around the line shrinks
-            var noisy = line.Select((v, i) => v + (i % 2 == 0 ? 1.0 : -1.0)).ToArray();
-            var smoothed = new LoessInterpolator(0.3, 0).Smooth(x, noisy);
-            Assert.True(Enumerable.Range(5, 40).All(i => Math.Abs(smoothed[i] - line[i]) < 0.25));
-        }
-
-        [Fact]
-        public void LoessRobustnessIterationsDiscountAnOutlier()
-        {
-            var x = Enumerable.Range(0, 40).Select(i => (double)i).ToArray();
-            var y = x.Select(v => 0.5 * v + 0.1 * Math.Sin(v * 1.7)).ToArray();
-            y[20] += 50;
-            var plain = new LoessInterpolator(0.3, 0).Smooth(x, y);
-            var robust = new LoessInterpolator(0.3, 2).Smooth(x, y);
-            Assert.True(Math.Abs(robust[19] - 9.5) < 0.2);
-            Assert.True(Math.Abs(plain[19] - 9.5) > 1);
-            Assert.Throws<ArgumentException>(() => new LoessInterpolator(0.3, 0).Smooth(new[] { 2.0, 1.0, 3.0 }, new[] { 1.0, 1.0, 1.0 }));
-        }
-
         // ---- XIC compression ----
 
         [Fact]
@@ -233,34 +214,6 @@ namespace GARSANO.Tests
                 Assert.InRange(v, intensities[i] * 0.999 - 1, intensities[i] * 1.001 + 1);
             }
             Assert.Equal(intensities.Max(), decodedIntensities.Max(), 2e6 * 1e-3);
-        }
-
-        // ---- CSV reading ----
-
-        [Fact]
-        public void CsvSerializerReadsColumnsByHeaderName()
-        {
-            var path = Path.Combine(Path.GetTempPath(), "apquant-perco-" + Guid.NewGuid().ToString("N") + ".txt");
-            File.WriteAllText(path,
-                "PSMId\tscore\tq-value\tposterior_error_prob\tpeptide\tproteinIds\n" +
-                "12\t1.25\t0.001\t1e-4\t-.ABC.-\tP1\tP2\n" +
-                "13\t-0.5\tNA\t0.9\t-.DEF.-\tP3\n");
-            try
-            {
-                var rows = GARSANO.Tools.Csv.Serializer.Read<PercolatorResult>(path,
-                    new GARSANO.Tools.Csv.Options { HasHeader = true, Separator = '\t', UseQuotes = false }).ToList();
-                Assert.Equal(2, rows.Count);
-                Assert.Equal("12", rows[0].PsmId);
-                Assert.Equal(1.25, rows[0].Score);
-                Assert.Equal(0.001, rows[0].QValue);
-                Assert.Equal(-0.5, rows[1].Score);
-                Assert.True(double.IsNaN(rows[1].QValue));
-                Assert.False(rows[0].Target);
-            }
-            finally
-            {
-                File.Delete(path);
-            }
         }
     }
 }

@@ -122,16 +122,27 @@ namespace GARSANO.Tests
 
     /// <summary>The quantifier's "XGBoost" and "percolator" scoring, with the example host's workflow: the scores the
     /// features get are those the external programs wrote (no fall-back to "sum").</summary>
+    [Collection(ExampleWorkflowRunCollection.Name)]
     public class FeatureScoringPathTests
     {
-        /// <summary>Runs the example host's workflow with the given scoring method; returns the quantifier node and the
-        /// target and decoy features' scores by the ids the quantifier hands the programs (T&lt;id&gt;, D&lt;id&gt;).</summary>
-        static (AqQuantifierNode node, Dictionary<string, double> scores) RunWorkflow(string method)
+        readonly HostRun _xgboost;
+
+        public FeatureScoringPathTests(ExampleWorkflowRun example) => _xgboost = example.Run;
+
+        /// <summary>Runs the example host's workflow with the given scoring method.</summary>
+        static HostRun RunWorkflow(string method)
         {
             var run = HostRun.FromArguments(new[] { "ScoringMethod=" + method });
             run.Out = new StringWriter();
             foreach (var step in Program.Steps)
                 step(run);
+            return run;
+        }
+
+        /// <summary>The quantifier node of a run and the target and decoy features' scores by the ids the quantifier hands
+        /// the programs (T&lt;id&gt;, D&lt;id&gt;).</summary>
+        static (AqQuantifierNode node, Dictionary<string, double> scores) Scores(HostRun run)
+        {
             var reader = run.EntityDataService.CreateEntityItemReader();
             var scores = reader.ReadAll<aQFeature>().ToDictionary(f => "T" + f.Id, f => f.Score);
             foreach (var d in reader.ReadAll<aQDecoyFeature>())
@@ -147,7 +158,7 @@ namespace GARSANO.Tests
         [Fact]
         public void XGBoostScoresComeFromFeatureScorer()
         {
-            var (node, scores) = RunWorkflow("XGBoost");
+            var (node, scores) = Scores(_xgboost);
             AssertNoFallback(node);
 
             var output = File.ReadAllLines(Path.Combine(node.NodeScratchDirectory, "feature-scorer-output.csv")).Skip(1)
@@ -162,7 +173,7 @@ namespace GARSANO.Tests
         [Fact]
         public void PercolatorScoresComeFromPercolator()
         {
-            var (node, scores) = RunWorkflow("percolator");
+            var (node, scores) = Scores(RunWorkflow("percolator"));
             AssertNoFallback(node);
             Assert.Contains(node.Messages, m => m.Item2 == "Finished Percolator");
 

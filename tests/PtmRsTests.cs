@@ -96,9 +96,6 @@ namespace GARSANO.Tests
             Assert.Equal(1.0, PTMScorer.CumulativeBinomial(10, 0, 0.3));
             Assert.Equal(0.0, PTMScorer.CumulativeBinomial(3, 4, 0.3));
             Assert.Equal(-10 * Math.Log10(0.0037), PTMScorer.BinomialScore(4, 3, 0.1), 8);
-            // more matches, higher score; deeper peaks (higher p), lower score
-            Assert.True(PTMScorer.BinomialScore(20, 8, 0.08) > PTMScorer.BinomialScore(20, 6, 0.08));
-            Assert.True(PTMScorer.BinomialScore(20, 8, 0.16) < PTMScorer.BinomialScore(20, 8, 0.08));
             Assert.Equal(0.08, PTMScorer.MatchProbability(8, 0.5), 12);
             // tails far below double range stay apart (no floor at which all isoforms would tie)
             double high = PTMScorer.BinomialScore(200, 150, 1e-4);

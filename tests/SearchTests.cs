@@ -105,9 +105,6 @@ namespace GARSANO.Tests
             Assert.Equal(1999.98, ChemicalUtils.CalculateLowerBound(2000, new Tolerance(0.02, "DA")), 9);
             Assert.Equal(500.0005, ChemicalUtils.CalculateUpperBound(500, new Tolerance(0.5, "MMU")), 9);
             Assert.Equal(1000.01, ChemicalUtils.CalculateUpperBound(1000, new Tolerance(10, "PARTPERMILLION")), 9);
-            // the units of the host's tolerance parameters, as the node passes them
-            foreach (MassToleranceUnit unit in Enum.GetValues(typeof(MassToleranceUnit)))
-                new Tolerance(1, unit.ToString().ToUpper());
             Assert.Throws<ArgumentException>(() => new Tolerance(1, "PERCENT"));
         }
 

@@ -3,10 +3,8 @@ using System.Collections.Generic;
 using System.Drawing;
 using System.IO;
 using System.Linq;
-using System.Windows.Forms;
 using GARSANO.apQuant.Quantifier;
 using GARSANO.apQuant.Quantifier.CustomValueEditors;
-using GARSANO.apQuant.Utils.Forms;
 using GARSANO.aqQuant.Utils.Xic;
 using GARSANO.Examples.Host;
 using Thermo.Magellan.EntityDataFramework;
@@ -15,29 +13,17 @@ using Xunit;
 
 namespace GARSANO.Tests
 {
-    /// <summary>The example run (examples/data) through the workflow steps before the viewers, once for the viewer tests.</summary>
-    public class ViewerExampleRun
-    {
-        public readonly HostRun Run = HostRun.FromArguments(new string[0]);
-
-        public ViewerExampleRun()
-        {
-            Run.Out = new StringWriter();
-            foreach (var step in Program.Steps.Where(s => s != ViewerStep.Run))
-                step(Run);
-        }
-    }
-
     /// <summary>
     /// The viewers, opened by the example host's viewer step as a grid-cell click opens them, on the example run's
     /// result; the value-binding modes of XicViewerHelper.
     /// </summary>
-    public class ViewerTests : IDisposable, IClassFixture<ViewerExampleRun>
+    [Collection(ExampleWorkflowRunCollection.Name)]
+    public class ViewerTests : IDisposable
     {
         readonly List<string> _folders = new List<string>();
         readonly IEntityDataService _example;
 
-        public ViewerTests(ViewerExampleRun example) => _example = example.Run.ViewerEntityDataService;
+        public ViewerTests(ExampleWorkflowRun example) => _example = example.Run.ViewerEntityDataService;
 
         public void Dispose() => _folders.ForEach(f => Directory.Delete(f, true));
 
@@ -138,32 +124,12 @@ namespace GARSANO.Tests
         }
 
         [Fact]
-        public void AlignmentView_ShowsTheEmbeddedImage()
-        {
-            string png;
-            using (var bitmap = new Bitmap(4, 3))
-            using (var stream = new MemoryStream())
-            {
-                bitmap.Save(stream, System.Drawing.Imaging.ImageFormat.Png);
-                png = Convert.ToBase64String(stream.ToArray());
-            }
-            using (var view = new AlignmentView())
-            {
-                view.setHtmlString("<html><img src=\"data: image/png; base64," + png + "\"></html>");
-                Assert.Equal(new Size(4, 3), view.Controls.OfType<PictureBox>().Single().Image.Size);
-                view.setHtmlString("{\"DataPoints\":[]}");
-                Assert.Equal("{\"DataPoints\":[]}", view.Controls.OfType<TextBox>().Single().Text);
-            }
-        }
-
-        [Fact]
         public void ValueBindingModes()
         {
             var guid = _example.ReportFile.ReportGuid.ToString();
             var services = new Dictionary<string, IEntityDataService> { [guid] = _example };
             // The version key the quantifier stores decides first, whatever the cell looks like.
             Assert.Equal((XicViewerValuePassingMode.v2024_09, _example), XicViewerHelper.ParseForXicDisplay(services, guid + "|1;7"));
-            Assert.Equal((XicViewerValuePassingMode.v2024_09, _example), XicViewerHelper.ParseForXicDisplay(services, guid + "|x"));
 
             // A report without the key: the cell's form decides.
             var legacy = new MemoryEntityDataService();

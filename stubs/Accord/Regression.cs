@@ -5,37 +5,25 @@ using MathNet.Numerics.LinearAlgebra;
 
 namespace Accord.Statistics.Models.Regression.Linear
 {
-    /// <summary>y = Σ Weights[i]·x[i] + Intercept.</summary>
+    /// <summary>y = Σ Weights[i]·x[i] + intercept.</summary>
     public class MultipleLinearRegression
     {
         public double[] Weights { get; set; }
-        public double Intercept { get; set; }
-
-        public double Transform(double[] input)
-        {
-            return input.Select((x, i) => x * Weights[i]).Sum() + Intercept;
-        }
     }
 
-    /// <summary>Least-squares fit of a MultipleLinearRegression. IsRobust solves by singular value
+    /// <summary>Least-squares fit of a MultipleLinearRegression with intercept. IsRobust solves by singular value
     /// decomposition (the minimum-norm solution, also for a rank-deficient design); otherwise by QR.</summary>
     public class OrdinaryLeastSquares
     {
-        public bool UseIntercept { get; set; } = true;
         public bool IsRobust { get; set; }
 
         public MultipleLinearRegression Learn(double[][] x, double[] y)
         {
-            var columns = x[0].Length + (UseIntercept ? 1 : 0);
+            var columns = x[0].Length + 1;
             var a = Matrix<double>.Build.Dense(x.Length, columns, (r, c) => c < x[r].Length ? x[r][c] : 1.0);
             var b = Vector<double>.Build.DenseOfArray(y);
             var solution = IsRobust ? a.PseudoInverse() * b : a.QR().Solve(b);
-            var result = new MultipleLinearRegression { Weights = solution.Take(x[0].Length).ToArray() };
-            if (UseIntercept)
-            {
-                result.Intercept = solution[x[0].Length];
-            }
-            return result;
+            return new MultipleLinearRegression { Weights = solution.Take(x[0].Length).ToArray() };
         }
     }
 }

@@ -7,11 +7,11 @@ using MathNet.Numerics.Statistics;
 
 namespace Accord.Statistics
 {
-    /// <summary>Sample quantile definitions R1..R9 (Hyndman and Fan), as in R's quantile(type = n).</summary>
+    /// <summary>Sample quantile definitions (Hyndman and Fan), as in R's quantile(type = n); the one the built code uses.</summary>
     public enum QuantileMethod
     {
         Default = 0,
-        R1 = 1, R2 = 2, R3 = 3, R4 = 4, R5 = 5, R6 = 6, R7 = 7, R8 = 8, R9 = 9
+        R6 = 6
     }
 
     public static class Measures

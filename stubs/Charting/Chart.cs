@@ -47,9 +47,9 @@ namespace System.Windows.Forms.DataVisualization.Charting
             // Titles not docked to an area go above everything.
             foreach (var title in Titles.Where(t => string.IsNullOrEmpty(t.DockedToChartArea) || ChartAreas.FindByName(t.DockedToChartArea) == null))
             {
-                var size = g.MeasureString(title.Text ?? "", title.Font ?? font);
+                var size = g.MeasureString(title.Text ?? "", font);
                 using (var brush = new SolidBrush(title.ForeColor))
-                    g.DrawString(title.Text ?? "", title.Font ?? font, brush, bounds.Left + (bounds.Width - size.Width) / 2, top + 2);
+                    g.DrawString(title.Text ?? "", font, brush, bounds.Left + (bounds.Width - size.Width) / 2, top + 2);
                 top += size.Height + 4;
             }
             var autoAreas = ChartAreas.Where(a => a.Position.Auto).ToList();
@@ -79,9 +79,9 @@ namespace System.Windows.Forms.DataVisualization.Charting
             float top = rect.Top + 2;
             foreach (var title in Titles.Where(t => t.DockedToChartArea == area.Name))
             {
-                var size = g.MeasureString(title.Text ?? "", title.Font ?? font);
+                var size = g.MeasureString(title.Text ?? "", font);
                 using (var brush = new SolidBrush(title.ForeColor))
-                    g.DrawString(title.Text ?? "", title.Font ?? font, brush, rect.Left + (rect.Width - size.Width) / 2, top);
+                    g.DrawString(title.Text ?? "", font, brush, rect.Left + (rect.Width - size.Width) / 2, top);
                 top += size.Height + 2;
             }
             var series = SeriesOf(area).ToList();
@@ -165,9 +165,6 @@ namespace System.Windows.Forms.DataVisualization.Charting
                         offsets.Add(x);
                 foreach (var x in offsets)
                 {
-                    if (strip.StripWidth > 0)
-                        using (var brush = new SolidBrush(strip.BackColor))
-                            g.FillRectangle(brush, X(x), plot.Top, X(x + strip.StripWidth) - X(x), plot.Height);
                     if (strip.BorderWidth > 0)
                         using (var pen = new Pen(strip.BorderColor, strip.BorderWidth))
                             g.DrawLine(pen, X(x), plot.Top, X(x), plot.Bottom);

@@ -10,7 +10,7 @@ namespace System.Windows.Forms.DataVisualization.Charting
 {
     public enum SeriesChartType { Point, Line }
 
-    public enum Docking { Top, Right, Bottom, Left }
+    public enum Docking { Top }
 
     public abstract class ChartNamedElement
     {
@@ -57,7 +57,6 @@ namespace System.Windows.Forms.DataVisualization.Charting
         public Axis AxisX { get; } = new Axis();
         public Axis AxisY { get; } = new Axis();
         public Cursor CursorX { get; } = new Cursor();
-        public Cursor CursorY { get; } = new Cursor();
         public ElementPosition Position { get; set; } = new ElementPosition();
     }
 
@@ -157,13 +156,12 @@ namespace System.Windows.Forms.DataVisualization.Charting
 
     public class StripLinesCollection : Collection<StripLine> { }
 
-    /// <summary>A vertical line (StripWidth 0) or band at IntervalOffset, repeated every Interval when Interval &gt; 0.</summary>
+    /// <summary>A vertical line at IntervalOffset, repeated every Interval when Interval &gt; 0.</summary>
     public class StripLine
     {
         public double Interval { get; set; }
         public double IntervalOffset { get; set; }
         public double StripWidth { get; set; }
-        public Color BackColor { get; set; } = Color.Transparent;
         public Color BorderColor { get; set; } = Color.Black;
         public int BorderWidth { get; set; } = 1;
         public Color ForeColor { get; set; } = Color.Black;
@@ -208,8 +206,6 @@ namespace System.Windows.Forms.DataVisualization.Charting
 
     public class Title : ChartNamedElement
     {
-        public Title() { }
-
         public Title(string text, Docking docking)
         {
             Text = text;
@@ -220,7 +216,6 @@ namespace System.Windows.Forms.DataVisualization.Charting
         public Docking Docking { get; set; } = Docking.Top;
         public string DockedToChartArea { get; set; } = "";
         public bool IsDockedInsideChartArea { get; set; } = true;
-        public Font Font { get; set; }
         public Color ForeColor { get; set; } = Color.Black;
     }
 

@@ -9,18 +9,9 @@ using Thermo.Magellan.EntityDataFramework;
 
 namespace Thermo.Discoverer.EntityDataFramework.Controls.GenericGridControl.CustomValueEditors
 {
-    /// <summary>A grid cell editor: a content control whose Value is the cell's value.</summary>
+    /// <summary>A grid cell editor: a content control the grid puts into a cell.</summary>
     public partial class CustomValueEditor : ContentControl
     {
-        public static readonly DependencyProperty ValueProperty =
-            DependencyProperty.Register(nameof(Value), typeof(object), typeof(CustomValueEditor));
-
-        public object Value
-        {
-            get => GetValue(ValueProperty);
-            set => SetValue(ValueProperty, value);
-        }
-
         public bool IsToolTipEnabled { get; set; } = true;
 
         /// <summary>Makes the field's cells use this editor: a style for T with this editor's template.</summary>

@@ -7,9 +7,9 @@ using Thermo.Magellan.Utilities;
 
 namespace Thermo.Magellan.BL.Data
 {
-    public enum IdentificationTarget { PSM, Peptide, Protein }
+    public enum IdentificationTarget { PSM }
 
-    public enum SequenceOrigin { Unique, All }
+    public enum SequenceOrigin { Unique }
 
     /// <summary>A spectrum that has PSMs: its ID, activation, precursor charge and m/z.</summary>
     public partial class MassPeakQueryItem

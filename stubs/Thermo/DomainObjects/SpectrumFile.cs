@@ -7,6 +7,5 @@ namespace Thermo.Magellan.BL.DomainObjects
         public int ID { get; set; }
         public int SpectrumFileID { get => ID; set => ID = value; }
         public string FullPhysicalFileName { get; set; }
-        public string FileName => System.IO.Path.GetFileName(FullPhysicalFileName);
     }
 }

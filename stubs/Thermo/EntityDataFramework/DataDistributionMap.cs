@@ -14,7 +14,6 @@ namespace Thermo.Magellan.EntityDataFramework
         protected DataDistributionMap()
         {
             Id = System.Threading.Interlocked.Increment(ref _nextId);
-            CommonInfo = new DataDistributionMapCommonInfo { Guid = Guid.NewGuid() };
         }
 
         public int Id { get; set; }
@@ -22,7 +21,6 @@ namespace Thermo.Magellan.EntityDataFramework
         public string Description { get; set; }
         public string SemanticTerms { get; set; }
         public CustomDataType CustomDataType { get; set; }
-        public DataDistributionMapCommonInfo CommonInfo { get; set; }
         public abstract Type ValueType { get; }
 
         /// <summary>The boxes in order; Position is 1-based.</summary>
@@ -37,11 +35,6 @@ namespace Thermo.Magellan.EntityDataFramework
         /// <summary>A new empty value of this map (the value of one item).</summary>
         public DataDistributionValue CreateValue() => new DataDistributionValue(Id);
         public DataDistributionValue CreateValue(int itemId) => new DataDistributionValue(Id) { ItemId = itemId };
-    }
-
-    public partial class DataDistributionMapCommonInfo
-    {
-        public Guid Guid { get; set; }
     }
 
     public partial class DataDistributionMap<T> : DataDistributionMap where T : struct

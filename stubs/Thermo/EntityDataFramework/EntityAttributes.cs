@@ -90,7 +90,7 @@ namespace Thermo.Magellan.EntityDataFramework
     public enum GridCellHAlign { Default, Left, Center, Right }
 
     /// <summary>Kind of data of a distribution map or custom data column.</summary>
-    public enum CustomDataType { Default, SingleColorHeatMap, PercentageBarChart, MultiState, Numeric, Double, Int, String, SerializedEntities }
+    public enum CustomDataType { Default, SingleColorHeatMap, PercentageBarChart, MultiState, Numeric, Double, Int, String }
 
     /// <summary>Data purposes of entity columns (used as strings).</summary>
     public static partial class EntityPropertyDataPurpose

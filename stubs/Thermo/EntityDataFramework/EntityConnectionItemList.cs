@@ -29,7 +29,6 @@ namespace Thermo.Magellan.EntityDataFramework
             _values = values == null ? new Dictionary<string, object>() : new Dictionary<string, object>(values);
         }
         public object GetValue(string name) => _values.TryGetValue(name, out var v) ? v : null;
-        public IEnumerable<string> Names => _values.Keys;
     }
 
     /// <summary>An item read together with the properties of the connection it was reached through.</summary>

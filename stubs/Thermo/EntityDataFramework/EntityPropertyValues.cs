@@ -24,9 +24,6 @@ namespace Thermo.Magellan.EntityDataFramework
             _accessors = accessors;
         }
 
-        public IReadOnlyList<PropertyAccessor<T>> Accessors => _accessors;
-        public int Count => _items.Count;
-
         public void Add(T item, params object[] values)
         {
             if (values.Length != _accessors.Length)

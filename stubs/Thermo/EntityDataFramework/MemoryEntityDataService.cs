@@ -35,7 +35,6 @@ namespace Thermo.Magellan.EntityDataFramework
         }
 
         public string Name => Type.Name;
-        public int Count => Order.Count;
         public IEnumerable<PropertyAccessor> GetProperties() => Typed.Concat(Dynamic).ToList();
 
         internal string KeyOf(object item) => EntityTypeInfo.KeyString(Info.GetKey(item));

@@ -16,7 +16,6 @@ namespace Thermo.Magellan.EntityDataFramework
         public bool IsDynamic { get; protected set; }
         public PropertyDescription PropertyDescription { get; set; } = new PropertyDescription();
         public PropertyAccessorOptions Options => new PropertyAccessorOptions { PropertyDescription = PropertyDescription };
-        public PropertyAccessorCommonInfo CommonInfo => new PropertyAccessorCommonInfo { Guid = PropertyDescription.Guid };
         public GridDisplayOptions GridDisplayOptions { get; set; } = new GridDisplayOptions();
         public PlottingOptions PlottingOptions { get; set; } = new PlottingOptions();
         public string SpecialValueTypeName { get; set; }
@@ -33,11 +32,6 @@ namespace Thermo.Magellan.EntityDataFramework
     public partial class PropertyAccessorOptions
     {
         public PropertyDescription PropertyDescription { get; set; }
-    }
-
-    public partial class PropertyAccessorCommonInfo
-    {
-        public Guid Guid { get; set; }
     }
 
     public partial class PropertyAccessor<T> : PropertyAccessor

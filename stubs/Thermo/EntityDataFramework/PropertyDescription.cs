@@ -11,6 +11,5 @@ namespace Thermo.Magellan.EntityDataFramework
         public string DataPurpose { get; set; }
         /// <summary>Unique id of the column (a GUID as text); a new one unless set.</summary>
         public string UniqueId { get; set; } = Guid.NewGuid().ToString();
-        public Guid Guid => Guid.TryParse(UniqueId, out var g) ? g : Guid.Empty;
     }
 }

@@ -6,6 +6,5 @@ namespace Thermo.Magellan.Exceptions
     public partial class MagellanProcessingException : Exception
     {
         public MagellanProcessingException(string message) : base(message) { }
-        public MagellanProcessingException(string message, Exception inner) : base(message, inner) { }
     }
 }

@@ -6,10 +6,10 @@ using Thermo.Magellan.EntityDataFramework;
 
 namespace Thermo.Magellan.BL.Data
 {
-    public enum CustomDataTarget { PeptideSpectrumMatch, DecoyPeptideSpectrumMatch, Peptide, Protein, FilterGroup, UniquePeptide, Spectrum, ProcessingNode }
-    public enum CustomDataAccessMode { Editable, ReadWrite, ReadOnly }
-    public enum DataVisibility { Visible, Invisible, Hidden, InternalUse, User }
-    public enum GroupVisibility { Invisible, Visible, NoGroups, All, AllowFiltering }
+    public enum CustomDataTarget { PeptideSpectrumMatch, DecoyPeptideSpectrumMatch, FilterGroup, UniquePeptide }
+    public enum CustomDataAccessMode { Editable, ReadWrite }
+    public enum DataVisibility { Visible, Invisible, InternalUse, User }
+    public enum GroupVisibility { Invisible, NoGroups, All, AllowFiltering }
 
     /// <summary>A custom data column and its values by item ID.</summary>
     public partial class CustomDataField
@@ -46,9 +46,6 @@ namespace Thermo.Magellan.BL.Data
                 return f;
             }
         }
-
-        /// <summary>The field of the given target and name, or null.</summary>
-        public CustomDataField Find(CustomDataTarget target, string name) => Fields.FirstOrDefault(f => f.Target == target && f.Name == name);
 
         private static void Write<T>(CustomDataField field, IDictionary<int, T> values)
         {

@@ -9,6 +9,5 @@ namespace Thermo.Magellan.BL.Processing
     public static partial class StandardLicenseTypes
     {
         public const string ClosedSource = "ClosedSource";
-        public const string OpenSource = "OpenSource";
     }
 }

@@ -75,7 +75,6 @@ namespace Thermo.Magellan.BL.Processing
         public void SendAndLogTemporaryMessage(string message, bool writeToLog = false) => Log(MessageLevel.Temporary, message);
         public void SendAndLogTemporaryMessage(string format, params object[] args) => Log(MessageLevel.Temporary, Format(format, args));
         public void SendAndLogHintMessage(string message, bool writeToLog = false) => Log(MessageLevel.Hint, message);
-        public void SendAndLogVersion() => Log(MessageLevel.Info, DisplayName + " " + ProcessingNodeInfo?.MainVersion + "." + ProcessingNodeInfo?.MinorVersion);
         public void SendAndLogTotalExecutionTime(TimeSpan time) => Log(MessageLevel.Info, "Total execution time: " + time);
         public void ReportTotalProgress(double progress) { }
         public void ReportSingleStepProgress(double progress, string message) { }

@@ -1,5 +1,5 @@
 // Stand-in of the host SDK (not the host's code): the services the host hands a node (one set per workflow run),
-// plus Get<T>() for services registered by type.
+// plus Get<T>() for a service by its type.
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -12,8 +12,6 @@ namespace Thermo.Magellan.BL.Processing
 {
     public partial class ProcessingServices
     {
-        private readonly Dictionary<Type, object> m_services = new Dictionary<Type, object>();
-
         public PeptideSpectrumMatchService PeptideSpectrumMatchService { get; set; } = new PeptideSpectrumMatchService();
         public CustomDataService CustomDataService { get; set; } = new CustomDataService();
         public AminoAcidService AminoAcidService { get; set; } = new AminoAcidService();
@@ -21,19 +19,14 @@ namespace Thermo.Magellan.BL.Processing
         public SpectrumProcessingService SpectrumProcessingService { get; set; } = new SpectrumProcessingService();
         public CurrentWorkflowService CurrentWorkflow { get; set; } = new CurrentWorkflowService();
 
-        /// <summary>A service registered with Register&lt;T&gt;, or one of the properties above of that type.</summary>
+        /// <summary>The property above (or in another part of this class) of that type.</summary>
         public T Get<T>()
         {
-            object s;
-            if (m_services.TryGetValue(typeof(T), out s))
-                return (T)s;
             var prop = GetType().GetProperties().FirstOrDefault(p => typeof(T).IsAssignableFrom(p.PropertyType));
             if (prop != null)
                 return (T)prop.GetValue(this);
             throw new InvalidOperationException("No service " + typeof(T).Name + " registered");
         }
-
-        public void Register<T>(T service) => m_services[typeof(T)] = service;
     }
 
     /// <summary>The workflow being run and the node parameters written back to it.</summary>
