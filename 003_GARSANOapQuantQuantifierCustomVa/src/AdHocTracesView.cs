@@ -109,7 +109,7 @@ namespace GARSANO.apQuant.Quantifier.CustomValueEditors
             // and the smoothed series is never added.
             try
             {
-                foreach ((double x, double y) in GARSANO.apQuant.Utils.Xic.Xic.LeSmoother.SmoothItSoThatSyvilinLikesIt(peakList))
+                foreach ((double x, double y) in Utils.Xic.Xic.LeSmoother.SmoothItSoThatSyvilinLikesIt(peakList))
                 {
                     lseries.Points.AddXY(x, y);
                 }

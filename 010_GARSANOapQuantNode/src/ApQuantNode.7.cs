@@ -194,7 +194,7 @@ namespace GARSANO.apQuant.Node
 
         }
 
-        private bool IsTherePtmRs(IWorkflow workflow) => workflow.ProcessingNodes.Any(nodeInfo => nodeInfo.Name.Contains("PtmRSScorerNode", StringComparison.OrdinalIgnoreCase));
+        private bool IsTherePtmRs(IWorkflow workflow) => workflow.ProcessingNodes.Any(nodeInfo => nodeInfo.Name.IndexOf("PtmRSScorerNode", StringComparison.OrdinalIgnoreCase) >= 0);
         
         private List<string> CollectModifications() {
             var mods = new List<string>();

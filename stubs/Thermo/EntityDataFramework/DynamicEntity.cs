@@ -12,10 +12,12 @@ namespace Thermo.Magellan.EntityDataFramework
         /// <summary>Values of the run-time (dynamic) columns, by column name.</summary>
         public EntityAdditionalValues AdditionalValues { get; } = new EntityAdditionalValues();
 
-        /// <summary>The value of a column by name: a dynamic column, else a typed property of that name.</summary>
+        /// <summary>The value of a column by name (the code also asks by display name, e.g. "apQuant Confidence" for
+        /// the column named apQuantConfidence): a dynamic column, else a typed property of that name.</summary>
         public bool TryGetValue(string name, out object value)
         {
-            if (AdditionalValues.Values.TryGetValue(name, out value))
+            if (AdditionalValues.Values.TryGetValue(name, out value) ||
+                AdditionalValues.Values.TryGetValue(PropertyAccessor.MakeName(new PropertyDescription { DisplayName = name }, null), out value))
                 return true;
             var property = GetType().GetProperty(name, BindingFlags.Public | BindingFlags.Instance);
             if (property != null && property.GetIndexParameters().Length == 0)

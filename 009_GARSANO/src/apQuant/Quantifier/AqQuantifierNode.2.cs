@@ -10,6 +10,7 @@ using Thermo.Magellan.BL.Processing.Interfaces;
 using Thermo.Magellan.EntityDataFramework;
 using Thermo.Magellan.Processing.Workflows;
 using Thermo.Magellan.Proteomics;
+using Thermo.Magellan.StudyManagement;
 using Thermo.Magellan.Utilities;
 using ValueTuple = System.ValueTuple;
 

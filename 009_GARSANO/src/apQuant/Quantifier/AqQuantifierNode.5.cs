@@ -6,6 +6,7 @@ using System.Text.RegularExpressions;
 using GARSANO.apQuant.Core;
 using GARSANO.apQuant.Core.Interfaces;
 using GARSANO.apQuant.Utils.Inference;
+using Thermo.Magellan.BL.DomainObjects;
 using Thermo.Magellan.BL.Data;
 using Thermo.Magellan.BL.Processing;
 using Thermo.Magellan.BL.Processing.Interfaces;
@@ -154,7 +155,7 @@ namespace GARSANO.apQuant.Quantifier
                         {
                             // Low-confidence peptides still add a 0 area and an id. This keeps
                             // every row aligned with allPeps.
-                            if (pep.TryGetValue("apQuantConfidence", out object o) &&
+                            if (pep.TryGetValue("apQuant Confidence", out object o) &&
                                 (MatchConfidence)o == MatchConfidence.Low)
                             {
                                 peps.Add(0);
@@ -470,9 +471,9 @@ namespace GARSANO.apQuant.Quantifier
                                 }
                             }
 
-                            // Sample i is written to the ID map's box of that sample. When no peptide
+                            // Sample i is written to box i + 1 of the ID map. When no peptide
                             // qualified, 0 is stored.
-                            PDUtils.SetValue(idMap2, confidenceValuesMap, s[i].Name,
+                            idMap2.SetValue(confidenceValuesMap, i + 1,
                                             identIdValues.Any() ? identIdValues.Max() : 0);
                             // confList is declared outside the sample loop, so for sample i it
                             // holds peptides from samples 0..i. The value added is the lowest
@@ -480,13 +481,13 @@ namespace GARSANO.apQuant.Quantifier
                             confPerProtein.Add(prot, confList.Any() ? confList.Min() : MatchConfidence.Low);
                         }
 
-                        // Only samples with an inferred value are set, each into its own box.
-                        // Boxes without a value keep the map's default value.
-                        for (int i = 0; i < s.Count; i++)
+                        // Only boxes with an inferred value are set. Boxes beyond inf.Count keep
+                        // the map's default value.
+                        for (int i = 0; i < areaMap.Boxes.Length; i++)
                         {
                             if (inf.Count > i)
                             {
-                                PDUtils.SetValue(areaMap, valMap, s[i].Name, inf[i]);
+                                PDUtils.SetValue(areaMap, valMap, areaMap.Boxes[i].Name, inf[i]);
                             }
                         }
 
@@ -540,7 +541,7 @@ namespace GARSANO.apQuant.Quantifier
             // Confidence is written after the areas and IDs, and the same protein may have been
             // added once per sample.
             EntityDataService.UpdateItems(confPerProtein);
-            var peptideDescriptionProperty = EntityDataService.GetProperties<aQFeature>().FirstOrDefault(prop => prop.PropertyDescription.DisplayName.Equals("Starts in protein(s)"));
+            var peptideDescriptionProperty = EntityDataService.GetProperties<aQFeature>().FirstOrDefault(prop => prop.Name.Equals("Starts in protein(s)"));
             if (peptideDescriptionProperty == null)
             {
                 peptideDescriptionProperty = PDUtils.CreateChildProperty<aQFeature, string>(EntityDataService, ProcessingNodeID, "Starts in protein(s)");

@@ -7,10 +7,13 @@ using System.IO;
 using System.Linq;
 using System.Threading.Tasks;
 using Thermo.Magellan;
+using Thermo.Magellan.BL.DomainObjects;
 using Thermo.Magellan.BL.Processing;
 using Thermo.Magellan.EntityDataFramework;
 using Thermo.Magellan.EntityDataFramework.ReportFile;
 using Thermo.Magellan.Proteomics;
+using Thermo.Magellan.StudyManagement;
+using Thermo.Magellan.StudyManagement.DataObjects;
 using Thermo.Magellan.Utilities;
 
 namespace GARSANO.apQuant.Quantifier

@@ -12,6 +12,7 @@ using System.Reflection;
 using Thermo.PD.EntityDataFramework;
 using System.Diagnostics;
 using Hlxl.tables;
+using Thermo.Magellan.StudyManagement.DataObjects;
 using Thermo.Magellan.Processing;
 using Thermo.Magellan.Utilities;
 using GARSANO.Tools.Csv;

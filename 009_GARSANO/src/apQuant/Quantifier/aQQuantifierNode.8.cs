@@ -12,6 +12,7 @@ using CsvHelper;
 using GARSANO.apQuant.Core;
 using GARSANO.apQuant.Utils.Normalizing;
 using GARSANO.Tools.Csv;
+using Thermo.Magellan.BL.DomainObjects;
 using Thermo.Magellan.Utilities;
 
 namespace GARSANO.apQuant.Quantifier
