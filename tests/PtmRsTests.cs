@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Globalization;
 using System.IO;
 using System.Linq;
 using GARSANO.Examples.Host;
@@ -61,6 +62,41 @@ namespace GARSANO.Tests
             }
             // the PSM table shows the column apQuant reads
             Assert.Contains(run.EntityDataService.GetProperties<Thermo.PD.EntityDataFramework.TargetPeptideSpectrumMatch>(), p => p.PropertyDescription.DisplayName == "ptmRS: Best Site Probabilities");
+        }
+
+        [Fact]
+        public void TheSearchsStaticModificationsAreInItsPsmsInPtmRsFragmentsAndInTheTheoreticalMass()
+        {
+            // one HCD spectrum (b and y ions) of TCVADESHAGCEK with Carbamidomethyl on both C (static) and Phospho on S7
+            const string peptide = "TCVADESHAGCEK";
+            const double proton = 1.007276466812, water = 18.0105646837;
+            var residues = peptide.Select(c => Thermo.Magellan.BL.Data.AminoAcids.Get(c).MonoisotopicMass + (c == 'C' ? 57.021464 : 0)).ToArray();
+            residues[6] += 79.966331;
+            double mh = residues.Sum() + water + proton;
+            var ions = Enumerable.Range(1, peptide.Length - 1).SelectMany(i => new[] { residues.Take(i).Sum() + proton, residues.Skip(i).Sum() + water + proton });
+            var dir = Path.Combine(Path.GetTempPath(), "ptmrs-static-" + Guid.NewGuid().ToString("N"));
+            Directory.CreateDirectory(dir);
+            File.WriteAllText(Path.Combine(dir, "proteins.fasta"), ">1 CYS_EXAMPLE\nMKTCVADESHAGCEKLLYCSNGGHFLR\n");
+            File.WriteAllLines(Path.Combine(dir, "run.mgf"), new[] { "BEGIN IONS", "TITLE=run scan 1", "SCANS=1", "RTINSECONDS=300", "MSLEVEL=2",
+                    "PEPMASS=" + ((mh + proton) / 2).ToString(CultureInfo.InvariantCulture), "CHARGE=2+", "ACTIVATION=HCD" }
+                .Concat(ions.OrderBy(m => m).Select(m => m.ToString("F5", CultureInfo.InvariantCulture) + " 10000")).Concat(new[] { "END IONS" }));
+
+            var run = HostRun.FromArguments(new[] { dir });
+            run.Out = new StringWriter();
+            SearchStep.Run(run);
+            PtmRsStep.Run(run);
+            Directory.Delete(dir, true);
+
+            var psm = run.Services.PeptideSpectrumMatchService.TargetPsms.Single(p => p.Match.SearchEngineRank == 1);
+            Assert.Equal("C2(Carbamidomethyl); S7(Phospho); C11(Carbamidomethyl)", Thermo.Magellan.BL.Processing.PeptideSpectrumMatchService.ModificationsText(psm.Match));
+            // ptmRS counts the static masses in the fragments and localises only the dynamic Phospho
+            var best = (string)PtmRsStep.Columns(run.Services, run.PtmRsNode)["ptmRS: Best Site Probabilities"][psm.Match.PeptideID];
+            Assert.StartsWith("S7(Phospho): ", best);
+            Assert.True(double.Parse(best.Substring("S7(Phospho): ".Length), CultureInfo.InvariantCulture) >= 99.0, best);
+            // the PSM table's theoretical MH+ (apQuant's DeltaM1 compares it with the MS1 m/z) is the peptide's
+            var row = run.EntityDataService.CreateEntityItemReader().ReadAll<Thermo.PD.EntityDataFramework.TargetPeptideSpectrumMatch>()
+                .Single(p => p.PeptideID == psm.Match.PeptideID);
+            Assert.Equal(mh, row.TheoreticalMass, 4);
         }
 
         [Fact]

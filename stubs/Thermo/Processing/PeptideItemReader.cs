@@ -90,7 +90,7 @@ namespace Thermo.Magellan.BL.Processing
                 item.Modifications.Add(new Pair<int, AminoAcidModificationDO>(cTerminal ? match.Sequence.Length - 1 : 0, modification));
             }
             foreach (var m in match.Modifications)
-                item.Modifications.Add(new Pair<int, AminoAcidModificationDO>(m.Location, Modifications.GetById(m.ModificationID)));
+                item.Modifications.Add(new Pair<int, AminoAcidModificationDO>(m.Location, Modifications.GetById(m.ModificationID, m.Kind)));
             return item;
         }
 

@@ -85,17 +85,28 @@ namespace Thermo.Magellan.BL.Processing
                 psms.PeptideMatches.Where(m => m.DeltaScore <= MaximumDeltaCn).ToList());
         }
 
+        /// <summary>Keeps the node's PSMs. As the host does, each match gets the node's static residue modifications
+        /// (parameters of purpose FixedModification; the first one set for a residue) on every such residue, kind Fixed.</summary>
         public void Persist(ProcessingNode node, PeptideSpectrumMatchesCollection psms, bool isDecoy)
         {
+            var statics = (node.ProcessingNodeInfo?.GetParametersForPurpose(ParameterPurpose.FixedModification) ?? Enumerable.Empty<Parameter>())
+                .OfType<ModificationParameter>().Where(p => p.Modification != null && p.Modification.ID != -1)
+                .SelectMany(p => p.Acids.Select(a => Tuple.Create(a.OneLetterCode, p.Modification.ID)))
+                .GroupBy(t => t.Item1).ToDictionary(g => g.Key, g => g.First().Item2);
             var list = isDecoy ? DecoyPsms : TargetPsms;
             lock (list)
                 foreach (var group in psms)
                     foreach (var m in group.PeptideMatches)
+                    {
+                        for (int i = 0; i < m.Sequence.Length; i++)
+                            if (statics.ContainsKey(m.Sequence[i]))
+                                m.AddModification(new PeptideModification(statics[m.Sequence[i]], i) { Kind = ModificationKind.Fixed });
                         list.Add(new PersistedPsm
                         {
                             WorkflowID = node.WorkflowID, ProcessingNodeNumber = node.ProcessingNodeNumber, SpectrumID = group.SpectrumID,
                             NumberOfPeptideCandidates = group.NumberOfPeptideCandidates, IsDecoy = isDecoy, Match = m,
                         });
+                    }
         }
 
         /// <summary>Links proteins (by their numeric FASTA identifier) to the PSMs of the given peptide IDs.</summary>

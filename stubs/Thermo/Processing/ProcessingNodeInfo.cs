@@ -6,6 +6,7 @@ using System.Linq;
 using System.Reflection;
 using Thermo.Magellan.BL.Data;
 using Thermo.Magellan.Processing.Workflows;
+using Thermo.Magellan.Proteomics;
 
 namespace Thermo.Magellan.BL.Processing
 {
@@ -27,12 +28,13 @@ namespace Thermo.Magellan.BL.Processing
         public List<ProcessingNodeInfo> ParentNodes { get; set; } = new List<ProcessingNodeInfo>();
         public List<ConnectionPointDataContractAttribute> DataContracts { get; set; } = new List<ConnectionPointDataContractAttribute>();
 
-        /// <summary>Parameters with the given IntendedPurpose; the group purpose AminoAcidModifications gives all
-        /// modification parameters.</summary>
+        /// <summary>Parameters with the given IntendedPurpose; the group purpose AminoAcidModifications gives the
+        /// dynamic modification parameters (a static one sits on every residue it names: nothing to choose).</summary>
         public IEnumerable<Parameter> GetParametersForPurpose(string purpose)
         {
             if (purpose == ParameterPurpose.AminoAcidModifications)
-                return Parameters.Values.Where(p => p is ModificationParameter);
+                return Parameters.Values.Where(p => p is ModificationParameter &&
+                                                    (p.Attribute as ModificationParameterAttribute)?.ModificationType != ModificationType.Static);
             return Parameters.Values.Where(p => p.IntendedPurpose == purpose);
         }
 

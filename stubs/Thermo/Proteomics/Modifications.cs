@@ -39,6 +39,8 @@ namespace Thermo.Magellan.Proteomics
         public int ModificationID { get; }
         public int Location { get; }
         public bool IsSubstitution { get; }
+        /// <summary>Fixed for a static modification of the search's parameters (added by the PSM service).</summary>
+        public ModificationKind Kind { get; set; }
     }
 
     public partial class PeptideTerminalModification
@@ -99,5 +101,24 @@ namespace Thermo.Magellan.Proteomics
         }
 
         public static AminoAcidModificationDO GetById(int id) => All.FirstOrDefault(x => x.ID == id);
+
+        private static readonly Dictionary<int, AminoAcidModificationDO> FixedById = new Dictionary<int, AminoAcidModificationDO>();
+
+        /// <summary>The entry as the given kind: a Fixed one is a copy with ModificationKind.Fixed, one per ID.</summary>
+        public static AminoAcidModificationDO GetById(int id, ModificationKind kind)
+        {
+            var m = GetById(id);
+            if (m == null || kind != ModificationKind.Fixed)
+                return m;
+            lock (FixedById)
+            {
+                AminoAcidModificationDO copy;
+                if (!FixedById.TryGetValue(id, out copy))
+                    FixedById[id] = copy = new AminoAcidModificationDO(m.Name, m.DeltaMonoisotopicMass, m.DeltaAverageMass, m.Composition,
+                        m.Description, m.ModificationTargets.ToArray(), m.Abbreviation, m.PositionType, m.IsSubstitution, m.UnimodAccession, false)
+                        { ID = id, ModificationKind = ModificationKind.Fixed };
+                return copy;
+            }
+        }
     }
 }
