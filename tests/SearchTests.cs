@@ -16,10 +16,12 @@ namespace GARSANO.Tests
 {
     public class SearchTests
     {
-        [Fact]
-        public void SearchStepFindsEachSpectrumsPeptideAsRankOneWithItsProtein()
+        [Theory]
+        [InlineData(new object[] { new string[0] })]
+        [InlineData(new object[] { new[] { "EnzymeParam=Trypsin (FullySpecific)" } })]
+        public void SearchStepFindsEachSpectrumsPeptideAsRankOneWithItsProtein(string[] args)
         {
-            var run = HostRun.FromArguments(new string[0]);
+            var run = HostRun.FromArguments(args);
             run.Out = new StringWriter();
             SearchStep.Run(run);
 
@@ -42,6 +44,8 @@ namespace GARSANO.Tests
                 Assert.All(psms.DecoyPsms.Where(d => d.SpectrumID == spectrum.Header.SpectrumID),
                     d => Assert.True(d.Match.Scores[scoreId] < rankOne[0].Match.Scores[scoreId]));
             }
+            // full specificity: every candidate, target or decoy, ends at a cleavage site
+            Assert.All(psms.AllPsms, p => Assert.Contains(p.Match.Sequence.Last(), "KR"));
             // the persisted target PSMs are the PSM table of the result store
             Assert.Equal(psms.TargetPsms.Count, run.EntityDataService.CreateEntityItemReader().ReadAll<TargetPeptideSpectrumMatch>().Count());
         }

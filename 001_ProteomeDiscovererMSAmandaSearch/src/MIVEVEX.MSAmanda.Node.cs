@@ -1132,7 +1132,7 @@ namespace ProteomeDiscoverer.MSAmandaSearch
 				enzyme.Specificity = MSAmanda.Utils.Enzyme.CLEAVAGE_SPECIFICITY.SEMI_CLEAVAGE_SITE;
 			}
 			else if (enzymeParam.CleavageSpecificity == CleavageSpecificity.FullySpecific) {
-				enzyme.Specificity = MSAmanda.Utils.Enzyme.CLEAVAGE_SPECIFICITY.SEMI;
+				enzyme.Specificity = MSAmanda.Utils.Enzyme.CLEAVAGE_SPECIFICITY.FULL;
 			}
 			else if (enzymeParam.CleavageSpecificity == CleavageSpecificity.None) {
 				// An empty cleavage-site string is used for unspecific digestion.
