@@ -32,6 +32,8 @@ namespace GARSANO.Peakjuggler.Node2
 	{
 		#region internal routines
 
+		private volatile bool _itemsWriterRunning;
+
 		/// <summary>
 		/// Worker loop run by each of the WorkingThreads.Value tasks. It drains finishedItems in
 		/// batches of 100, computes trace areas per batch, and pushes the results into
@@ -53,10 +55,11 @@ namespace GARSANO.Peakjuggler.Node2
 				{
 					_itemlist.Add(item);
 
-					// Backpressure applies only when score components are computed. A worker
+					// Backpressure applies only when score components are computed and a writer
+					// drains calculatedItems. A worker
 					// stalls in 10 s steps while calculatedItems holds more than
 					// MaxItemsInQueue.Value items.
-					while (calculatedItems.Count > MaxItemsInQueue.Value && calcScoreComponents)
+					while (_itemsWriterRunning && calculatedItems.Count > MaxItemsInQueue.Value && calcScoreComponents)
 					{
 						Thread.Sleep(10000);
 						SendDebugMessage(string.Format("Worker {0} is waiting", i));
@@ -90,7 +93,7 @@ namespace GARSANO.Peakjuggler.Node2
 			{
 				_itemlist.Add(item);
 
-				while (calculatedItems.Count > MaxItemsInQueue.Value && calcScoreComponents)
+				while (_itemsWriterRunning && calculatedItems.Count > MaxItemsInQueue.Value && calcScoreComponents)
 				{
 					Thread.Sleep(10000);
 					SendDebugMessage(string.Format("Worker {0} is waiting", i));
@@ -389,6 +392,7 @@ namespace GARSANO.Peakjuggler.Node2
 		{
 			finishedItems = new BlockingCollection<SearchItem>();
 			calculatedItems = new BlockingCollection<SearchItem>();
+			_itemsWriterRunning = persistItems;
 			var proccessItemsTasks = new Task[WorkingThreads.Value];
 			Task writeItemsTask = null;
 			// The writer starts before the workers so calculatedItems is drained while they fill
