@@ -42,12 +42,12 @@ namespace GARSANO.Peakjuggler.Node2
             {
                 // The Batch factor marks fractions and Treatment, or Condition when Treatment is
                 // absent, marks the grouping used to pair neighbouring fractions.
-                var fractionFactor = _currCore.QuantificationFactorCollection.factors.FirstOrDefault(q => q.ValueString.Equals("Batch")).ParentFactor;
+                var fractionFactor = _currCore.QuantificationFactorCollection.factors.FirstOrDefault(q => q.ValueString.Equals("Batch"))?.ParentFactor;
                 var groupingFactor = (_currCore.SelectedQuantificationFactors.FirstOrDefault(q => q.ValueString.Equals("Treatment")) != null)
                                 ? _currCore.SelectedQuantificationFactors.FirstOrDefault(q => q.ValueString.Equals("Treatment")).ParentFactor
-                                : _currCore.SelectedQuantificationFactors.FirstOrDefault(q => q.ValueString.Equals("Condition")).ParentFactor;
+                                : _currCore.SelectedQuantificationFactors.FirstOrDefault(q => q.ValueString.Equals("Condition"))?.ParentFactor;
 
-                if (_currCore.SelectedQuantificationFactors.Any(q => q.ParentFactor.Equals(fractionFactor)))
+                if (fractionFactor != null && groupingFactor != null && _currCore.SelectedQuantificationFactors.Any(q => q.ParentFactor.Equals(fractionFactor)))
                 {
                     // The map from file name to its fraction option and grouping option is filled
                     // only when the fraction factor is among the selected factors; an empty map
@@ -95,16 +95,16 @@ namespace GARSANO.Peakjuggler.Node2
                         var filter = new SpectrumFilter();
                         filter.SetMSOrderFilter(EqualityConditionOperator.EqualTo, MSOrderType.MS);
                         // Items with charge zero or below are dropped before any window is built;
-                        // this reassigns the captured list for this file's task only, so later
+                        // this builds a new list for this file's task only, so later
                         // removals touch this task's copy.
-                        items = items.Where(q => q.Charge > 0).ToList();
+                        var fileItems = items.Where(q => q.Charge > 0).ToList();
 
                         var queryRTs = new Dictionary<SearchItem, Tuple<double, double>>();
                         if (_currCore.AlignmentMethod == null)
                         {
                             // Without alignment each item is searched within 2 of its own
                             // retention time, so an item at 40.0 gives 38.0 to 42.0.
-                            queryRTs = items.ToDictionary(q => q, q => new Tuple<double, double>(q.RetentionTime - 2, q.RetentionTime + 2));
+                            queryRTs = fileItems.ToDictionary(q => q, q => new Tuple<double, double>(q.RetentionTime - 2, q.RetentionTime + 2));
                         }
                         else
                         {
@@ -112,7 +112,7 @@ namespace GARSANO.Peakjuggler.Node2
                             {
                                 var feature1f = fileFractionDictionary[filename];
 
-                                foreach (var item in items)
+                                foreach (var item in fileItems)
                                 {
                                     var otherRTs = new List<double>();
                                     otherRTs.AddRange(item.GetPeaks().Where(q => q.SpectrumFile.Equals(filename)).Select(q => q.RetentionTime));
@@ -124,8 +124,8 @@ namespace GARSANO.Peakjuggler.Node2
                                         // share the first factor option and their second option
                                         // values, parsed as integers, differ by at most one.
                                         // Example: values 3 and 4 match, 3 and 5 do not. A
-                                        // non-numeric value makes int.Parse throw.
-                                        if (feature1f.Item1 == feature2f.Item1 && Math.Abs(int.Parse(feature1f.Item2.ValueString) - int.Parse(feature2f.Item2.ValueString)) <= 1)
+                                        // non-numeric value does not match.
+                                        if (feature1f.Item1 == feature2f.Item1 && int.TryParse(feature1f.Item2.ValueString, out var group1) && int.TryParse(feature2f.Item2.ValueString, out var group2) && Math.Abs(group1 - group2) <= 1)
                                         {
                                             otherRTs.Add(_currCore.AlignmentMethod.CalcOtherRt(peak.SpectrumFile, filename, peak.RetentionTime));
                                         }
@@ -139,13 +139,17 @@ namespace GARSANO.Peakjuggler.Node2
                                         // neighbouring fraction of the same group gets no window
                                         // here, but still counts this file as done so it can reach
                                         // files.Count.
-                                        item.Finished++;
+                                        if (Interlocked.Increment(ref item.Finished) == files.Count)
+                                        {
+                                            finishedItems.Add(item);
+                                            finished++;
+                                        }
                                     }
                                 }
                             }
                             else
                             {
-                                foreach (var item in items)
+                                foreach (var item in fileItems)
                                 {
                                     var otherRTs = item.GetPeaks().Select(q => q.SpectrumFile.Equals(filename)
                                         ? q.RetentionTime
@@ -159,7 +163,8 @@ namespace GARSANO.Peakjuggler.Node2
                         }
 
                         // The reader is limited to the span from the earliest window start to the
-                        // latest window end. Min and Max throw if queryRTs is empty.
+                        // latest window end. The filter is set only when queryRTs is not empty.
+                        if (queryRTs.Any())
                         filter.SetRetentionTimeFilter(EqualityConditionOperator.EqualTo,
                             new Thermo.Magellan.Utilities.Range<double>(queryRTs.Values.Min(q => q.Item1),
                             queryRTs.Values.Max(q => q.Item2)));
@@ -235,26 +240,27 @@ namespace GARSANO.Peakjuggler.Node2
                                     // Finished is shared by all file tasks running in parallel, so
                                     // it is raised atomically; the item leaves this file's window
                                     // map so it is not counted twice.
-                                    Interlocked.Increment(ref item.Finished);
+                                    if (Interlocked.Increment(ref item.Finished) == files.Count)
+                                        toFinish.Add(item);
                                     queryRTs.Remove(item);
                                 }
 
-                                toFinish.AddRange(itemsTmp);
                                 // An item is handed to the workers only once every file has
-                                // counted it, that is when Finished reaches files.Count; one
+                                // counted it, that is when Finished reaches files.Count, by the
+                                // file whose increment reaches it; one
                                 // increment comes from each file, either here or in the leftover
                                 // loop after the read.
                                 foreach (var item in toFinish.Where(q => q.Finished >= files.Count).ToList())
                                 {
-                                    items.Remove(item);
+                                    fileItems.Remove(item);
                                     toFinish.Remove(item);
                                     finishedItems.Add(item);
                                     finished++;
                                 }
 
 
-                                // Items closed here but still waiting for other files are held in
-                                // toFinish; reading stalls while more than MaxItemsInQueue of them
+                                // Items left in toFinish are held there; reading stalls while more
+                                // than MaxItemsInQueue of them
                                 // wait, and they are re-checked every five seconds.
                                 while (toFinish.Count > MaxItemsInQueue.Value)
                                 {
@@ -262,7 +268,7 @@ namespace GARSANO.Peakjuggler.Node2
                                     Thread.Sleep(5000);
                                     foreach (var item in toFinish.Where(q => q.Finished >= files.Count).ToList())
                                     {
-                                        items.Remove(item);
+                                        fileItems.Remove(item);
                                         toFinish.Remove(item);
                                         finishedItems.Add(item);
                                         finished++;
@@ -283,9 +289,9 @@ namespace GARSANO.Peakjuggler.Node2
                         {
                             foreach (var item in queryRTs.Select(q => q.Key).ToList())
                             {
-                                Interlocked.Increment(ref item.Finished);
+                                var counted = Interlocked.Increment(ref item.Finished);
                                 queryRTs.Remove(item);
-                                if (item.Finished >= files.Count)
+                                if (counted == files.Count)
                                 {
                                     finishedItems.Add(item);
                                     finished++;
