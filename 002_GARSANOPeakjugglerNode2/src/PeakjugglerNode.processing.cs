@@ -229,10 +229,10 @@ namespace GARSANO.Peakjuggler.Node2
                                             q => q.Value.Item1.RetentionTime >= from && q.Value.Item1.RetentionTime <= to);
 
                                     if(inter.Any()){
-                                    // Items are ordered ascending by the weaker of the two
+                                    // Items are ordered descending by the weaker of the two
                                     // matches' main scores before taking 10.
                                     var taken =
-                                        inter.OrderBy(q=>Math.Min(q.Value.Item1.MainScore,q.Value.Item2.MainScore)).Take(10);
+                                        inter.OrderByDescending(q=>Math.Min(q.Value.Item1.MainScore,q.Value.Item2.MainScore)).Take(10);
 
                                         var items= taken.SelectMany(q=>new List<Peak>{q.Value.Item1,q.Value.Item2});
 
