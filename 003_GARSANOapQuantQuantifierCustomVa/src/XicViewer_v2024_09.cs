@@ -111,9 +111,8 @@ namespace GARSANO.apQuant.Quantifier.CustomValueEditors {
 
                 List<double> psmRts = new List<double>();
                 List<double> interpolatedPsmRts = new List<double>();
-                // Split never returns an empty array, so this check is always true; an empty id
-                // string still reaches Int32.Parse and throws.
-                var pepIdsRaw = feature.PeptideIds.Split(';');
+                // Empty entries are dropped, so a feature without identifications gets no markers.
+                var pepIdsRaw = feature.PeptideIds.Split(new[] { ';' }, StringSplitOptions.RemoveEmptyEntries);
                 if(pepIdsRaw.Any())
                     foreach(var idString in pepIdsRaw) {
                         var contribPeptideId = Int32.Parse(idString);
