@@ -156,7 +156,7 @@ namespace MSAmanda.Core
             for (int i = maxIndex; i >= 0; i--)
             {
                //no need to check Terminal, is done in CheckCombination
-               if (occurrences[i] < MaxModifs && dynModifCounter < MaxDynModifs && ((!Modifications[i].CTerminal && !Modifications[i].NTerminal) || occurrences[i] == 0))
+               if (occurrences[i] < MaxModifs && (Modifications[i].Fixed || dynModifCounter < MaxDynModifs) && ((!Modifications[i].CTerminal && !Modifications[i].NTerminal) || occurrences[i] == 0))
                {
                   if (!Modifications[i].Fixed)
                   {
