@@ -24,6 +24,11 @@ namespace GARSANO.Peakjuggler.Core.Alignment
 
                     List<SearchItem> mySearchItems = items.Where(q => q.GetPeaks().Any(w => w.SpectrumFile.Equals(fileA) && q.GetPeaks().Any(x => x.SpectrumFile.Equals(fileB)))).ToList();
                     List<SearchItem> resultItems = new List<SearchItem>();
+                    if (mySearchItems.Count == 0)
+                    {
+                        data.Add(new System.Tuple<string, string>(fileA, fileB), resultItems);
+                        continue;
+                    }
                     // Min throws InvalidOperationException when no item has peaks in both files.
                     double rtMin = mySearchItems.SelectMany(q => q.GetPeaks().Select(w => w.RetentionTime)).Min();
                     double rtMax = mySearchItems.SelectMany(q => q.GetPeaks().Select(w => w.RetentionTime)).Max();
