@@ -103,7 +103,7 @@ namespace GARSANO.Peakjuggler.Core.Alignment
                     // points, e.g. (10, 11) and (20, 23) give [-1, 1.2].
                     for (int i = 0; i < ys.Length-1; i++)
                     {
-                        parameters.Add(new Tuple<double, double[]>(x[i], Fit.Line(new[] {x[i], x[i+1]}, new[] {ys[i], ys[i+1]})));
+                        parameters.Add(new Tuple<double, double[]>(x[i], Fit.Polynomial(new[] {x[i], x[i+1]}, new[] {ys[i], ys[i+1]}, 1)));
                     }
 
                     _parameters.Add(p.Key, parameters);
