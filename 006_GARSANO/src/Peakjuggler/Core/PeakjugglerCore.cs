@@ -209,10 +209,9 @@ namespace GARSANO.Peakjuggler.Core
                     {
                         foreach (var otherFeat in item.Features)
                         {
-                            if(feat.Key.Equals(otherFeat.Key)) continue;
-                            // Throws if any feature's light apex was never computed, for example
-                            // one whose IdSource is neither MS/MS nor MBR; that exception is not
-                            // caught here.
+                            if(feat.Key.Equals(otherFeat.Key) || otherFeat.Value.ApexC12 == null) continue;
+                            // Features whose light apex was never computed, for example one whose
+                            // IdSource is neither MS/MS nor MBR, are skipped here.
                             var otherTime = otherFeat.Value.ApexC12.ApexRetentionTime;
                             if (_settings.RtCorrection && AlignmentMethod != null)
                             {
