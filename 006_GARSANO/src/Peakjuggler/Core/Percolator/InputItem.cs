@@ -1,4 +1,5 @@
 using System.Collections.Generic;
+using System.Globalization;
 using System.Linq;
 using System.Text;
 using GARSANO.Tools.Csv;
@@ -90,10 +91,10 @@ namespace GARSANO.Peakjuggler.Core.Percolator
         {
             StringBuilder sb = new StringBuilder();
             sb.Append($"{Id}\t{Label}\t{ScanNr}\t");
-            // Values are formatted with the current culture, so a comma decimal separator would
-            // change the text that gets written.
-            sb.Append(string.Join("\t", Features.Values));
-            sb.Append($"\t{Score}\t{Peptide}\t{Proteins}\t{Confidence}\t{RawFile}\t{SearchName}");
+            // Values are formatted with the invariant culture, so the decimal separator is always a
+            // period regardless of the machine's culture.
+            sb.Append(string.Join("\t", Features.Values.Select(v => v.ToString(CultureInfo.InvariantCulture))));
+            sb.Append($"\t{Score.ToString(CultureInfo.InvariantCulture)}\t{Peptide}\t{Proteins}\t{Confidence}\t{RawFile}\t{SearchName}");
 
             return sb.ToString();
         }
