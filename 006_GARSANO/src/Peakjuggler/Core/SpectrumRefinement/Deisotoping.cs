@@ -31,6 +31,8 @@ namespace GARSANO.Peakjuggler.Core.SpectrumRefinement
             int i = left, j = right;
             // The pivot is copied before swapping starts, so moving its slot does not change the
             // value being compared.
+            if (left >= right)
+                return;
             MassCentroid pivot = centroids[(left + right) / 2];
             if (asc == true)
             {
