@@ -31,6 +31,11 @@ namespace GARSANO.apQuant.Core.Alignment
                     {
                         var found = (from q in allItemsList where q.GetPeaks().Any(w=>{ if (w.SpectrumFileId.Equals(file1Id)) { return q.GetPeaks().Any(x => x.SpectrumFileId.Equals(file2Id)); } return false; }) select q).ToList();
                         var foundFiltered = new List<SearchItem>();
+                        if (found.Count == 0)
+                        {
+                            result.Add(new Tuple<int, int>(file1Id, file2Id), foundFiltered);
+                            continue;
+                        }
 
                         var minHit = found.SelectMany(x => x.GetPeaks().Select(q => q.RetentionTime)).Min();
                         var maxHit = found.SelectMany(x => x.GetPeaks().Select(q => q.RetentionTime)).Max();
