@@ -76,7 +76,8 @@ namespace GARSANO.apQuant.Core
                     var apexTimes = new Dictionary<int, double>();
 
                     foreach (var feature in item.Features.Where(q => q.Value.IdSource == "MS/MS" ||
-                        (Settings.MatchBetweenRuns && q.Value.IdSource == "MBR")))
+                        (Settings.MatchBetweenRuns && q.Value.IdSource == "MBR"))
+                        .OrderBy(q => q.Value.IdSource == "MBR"))
                     {
                         try
                         {
@@ -123,6 +124,8 @@ namespace GARSANO.apQuant.Core
                                         // before taking the median. For example, apexes of 20.1,
                                         // 20.4 and 21.0 minutes in three runs give a start of
                                         // 20.4.
+                                        if (apexTimes.Count == 0)
+                                            throw new InvalidOperationException("No MS/MS apex time available for this MBR feature.");
                                         startTime = Settings.RtCorrection && AlignmentMethod != null ?
                                             apexTimes.Select(q => AlignmentMethod.CalcOtherRt(q.Key, fileId, q.Value))
                                                 .Median() :
