@@ -47,6 +47,8 @@ namespace GARSANO.apQuant.Core.FeatureScorer
                 {
                     throw new Exception("Failed to start FeatureScorer.", ex);
                 }
+                process.BeginOutputReadLine();
+                process.BeginErrorReadLine();
                 process.WaitForExit();
 
                 if(process.ExitCode != 0)
