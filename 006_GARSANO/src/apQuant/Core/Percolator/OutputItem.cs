@@ -2,6 +2,7 @@ using GARSANO.Tools.Csv;
 using GARSANO.Tools.Csv.Attributes;
 using System;
 using System.Collections.Generic;
+using System.Globalization;
 using System.Linq;
 using System.Text;
 
@@ -51,9 +52,9 @@ namespace GARSANO.apQuant.Core.Percolator
         {
             StringBuilder result = new StringBuilder();
             result.Append($"{ Id }\t{ Label }\t{ ScanNr }\t");
-            // NaN is written as "NA"; the other values use the current culture's format.
-            result.Append(String.Join("\t", Features.Values.Select(val => double.IsNaN(val) ? "NA" : val.ToString())));
-            result.Append($"\t{ Score }\t{ Peptide }\t{ Proteins }\t{ Confidence }\t{ RawFile }\t{ SearchName }");
+            // NaN is written as "NA"; the other values use the invariant culture's format.
+            result.Append(String.Join("\t", Features.Values.Select(val => double.IsNaN(val) ? "NA" : val.ToString(CultureInfo.InvariantCulture))));
+            result.Append($"\t{ Score.ToString(CultureInfo.InvariantCulture) }\t{ Peptide }\t{ Proteins }\t{ Confidence }\t{ RawFile }\t{ SearchName }");
             return result.ToString();
         }
     }
