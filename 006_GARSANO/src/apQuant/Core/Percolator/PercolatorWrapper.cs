@@ -56,10 +56,11 @@ namespace GARSANO.apQuant.Core.Percolator
             process.BeginErrorReadLine();
             if (process == null)
                 throw new PercolatorException($"Could not start percolator. Path: { PercolatorPath } Command: { string.Join(" ", arguments) }");
+            // stdout is read to the end before waiting for exit, so large stdout output cannot
+            // block the child before it exits.
+            var output = process.StandardOutput.ReadToEnd();
             process.WaitForExit();
-            // stdout is read only after the process exits, so very large stdout output could block
-            // the child before it exits.
-            Console.WriteLine(process.StandardOutput.ReadToEnd());
+            Console.WriteLine(output);
             // Callers decide success from the exit code; no exception is thrown for a nonzero
             // exit.
             return process.ExitCode;
