@@ -109,6 +109,7 @@ namespace GARSANO.apQuant.Core.SpectrumRefinement
             double mOverZThreshold = 0;
             for (int i = 0; i < centroids.Count; i++)
             {
+                var intensityI = centroids[i].Intensity;
                 // j starts at i, but a centroid compared with itself has a gap of 0, which never
                 // matches a neutron spacing.
                 for (int j = i; j < centroids.Count; j++)
@@ -120,7 +121,7 @@ namespace GARSANO.apQuant.Core.SpectrumRefinement
                         // A peak i counts as a heavier isotope when it sits one neutron mass
                         // divided by c above peak j and j has at least half of i's intensity. With
                         // a ratio of 0.5 the divisor is 2, so i at 1000 needs j at 500 or more.
-                        if (Math.Abs(centroids[i].Position - centroids[j].Position - FileTypes.Static.Neutron / c) <= tolerance && centroids[j].Intensity >= centroids[i].Intensity / (1 / maxIntensityRatio) && centroids[i].Position > mOverZThreshold)
+                        if (Math.Abs(centroids[i].Position - centroids[j].Position - FileTypes.Static.Neutron / c) <= tolerance && centroids[j].Intensity >= intensityI / (1 / maxIntensityRatio) && centroids[i].Position > mOverZThreshold)
                         {
                             // A zero intensity marks the centroid for removal after the loop, so
                             // indices stay stable while scanning.
