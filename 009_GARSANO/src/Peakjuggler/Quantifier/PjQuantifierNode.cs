@@ -1067,8 +1067,8 @@ namespace GARSANO.Peakjuggler.Quantifier
                         }
                     }
                     // With a 10-residue protein, a single cut at index 3 and offset 1, cutIndicies
-                    // is [0, 4, 9]. That gives theoretical peptide lengths 4 and 5.
-                    cutIndicies.Add(item.Item1.Sequence.Length - 1);
+                    // is [0, 4, 10]. That gives theoretical peptide lengths 4 and 6.
+                    cutIndicies.Add(item.Item1.Sequence.Length);
                     var numPeptides = new List<int>();
                     for (var i = 1; i < cutIndicies.Count; i++)
                     {
@@ -1076,7 +1076,7 @@ namespace GARSANO.Peakjuggler.Quantifier
                         numPeptides.Add(peptideLength);
                     }
                     // The divisor is the number of theoretical peptides at least NumberOfAAs long,
-                    // floored at 1. With the lengths 4 and 5 above and the default minimum 7, none
+                    // floored at 1. With the lengths 4 and 6 above and the default minimum 7, none
                     // qualify, so minPep is 1 and division by zero cannot occur.
                     minPep = Math.Max(numPeptides.Count(q => q >= NumberOfAAs.Value), 1);
                 }
