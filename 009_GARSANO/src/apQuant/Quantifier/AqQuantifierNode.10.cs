@@ -17,7 +17,7 @@ namespace GARSANO.apQuant.Quantifier {
 		/// <summary>
 		/// Scores target features of type T against decoy features of type D with Percolator. Falls
 		/// back to the summed score if Percolator fails or returns a non-zero exit code. Any other
-		/// exception is only logged, and the run goes on.
+		/// exception is logged and also falls back to the summed score.
 		/// </summary>
 		private void ScoreFeaturesPercolator<T,D>(ScoreConfig config) where T : aQFeatureBase where D : aQDecoyFeatureBase {
 			SendAndLogMessage("Calculating Scores", true);
@@ -91,7 +91,7 @@ namespace GARSANO.apQuant.Quantifier {
 				var options = new GARSANO.Tools.Csv.Options() { HasHeader = true, Separator = '\t', UseQuotes = false };
 				using (var output = new StreamWriter(Path.Combine(NodeScratchDirectory, "percoInput.txt"))) {
 					// This throws if nothing was read. The outer catch then logs a warning, and
-					// the scores from the summed pass stay in place.
+					// the summed scores are written again.
 					output.WriteLine(target.First().GetTitleLine());
 					foreach (var t in target) {
 						output.WriteLine(t.GetLine());
@@ -131,7 +131,7 @@ namespace GARSANO.apQuant.Quantifier {
 				resultsTarget.ForEach((q) => q.Target = true);
 				resultsTarget.AddRange(GARSANO.Tools.Csv.Serializer.Read<GARSANO.apQuant.Core.Percolator.PercolatorResult>(Path.Combine(NodeScratchDirectory, "percoOutput_Decoy.txt"), options));
 				// ToDictionary throws on a duplicate PsmId. That lands in the outer catch and
-				// leaves the summed scores in the store.
+				// falls back to the summed scores.
 				var results = resultsTarget.ToDictionary((q) => q.PsmId, (q) => q);
 
 				var propScore = EntityDataService.GetProperties<T>().First((q)=>q.PropertyDescription.UniqueId == "55BA83C4-6D82-4FD6-B32D-F36262E78CE2");
@@ -179,6 +179,9 @@ namespace GARSANO.apQuant.Quantifier {
 					SendAndLogVerboseMessage(x.InnerException.Message, true);
 					SendAndLogVerboseMessage(x.InnerException.StackTrace, true);
 				}
+				config.ForwardScores.Clear();
+				config.DecoyScores.Clear();
+				ScoreFeaturesSum<T,D>(config, true);
 			}
 		}
 
