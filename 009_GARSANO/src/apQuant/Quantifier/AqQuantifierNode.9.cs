@@ -139,7 +139,7 @@ namespace GARSANO.apQuant.Quantifier
 						var score = config.ScoreComponents.Select((sc) => new
 						{
 							sc = sc,
-							val = PDUtils.GetValue(aqQuanResultScoreMap, mapScoreAccessor, sc.Name, feature) ?? 0
+							val = sc.Name == "RMSD" ? (feature.RMSD == null ? double.NaN : feature.RMSD.Value) : (PDUtils.GetValue(aqQuanResultScoreMap, mapScoreAccessor, sc.Name, feature) ?? 0)
 						}).Select(b =>
 							UseRobustMethods.Value ? b.sc.RobustNormalizingMethod.Normalize(b.val, ScoreReplacementValue.Value) : b.sc.NormalizingMethod.Normalize(b.val, ScoreReplacementValue.Value)
 						).ToList();
