@@ -81,7 +81,7 @@ namespace GARSANO.apQuant.Quantifier.CustomValueEditors
 
         public void OnButtonPressed(object cellContents)
         {
-            if (m_entityDataService == null || !(cellContents is string))
+            if (m_entityDataService == null || m_entityDataService.Count == 0 || !(cellContents is string))
             {
                 this.ShowCouldNotShowSpectrumError("Unexpected data");
                 return;
@@ -104,8 +104,8 @@ namespace GARSANO.apQuant.Quantifier.CustomValueEditors
                 data = tmp[1];
             }
 
-            // Without a GUID the first registered service is used; First throws if no report has
-            // been prepared yet.
+            // Without a GUID the first registered service is used; the check above ensures a
+            // report has been prepared.
             IEntityDataService entityDataService = this.m_entityDataService.Values.First();
             // With a GUID the matching service replaces the default, and an unknown GUID is
             // rejected rather than silently using another report.
