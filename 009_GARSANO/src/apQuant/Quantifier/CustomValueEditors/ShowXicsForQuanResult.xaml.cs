@@ -163,12 +163,12 @@ namespace GARSANO.apQuant.Quantifier.CustomValueEditors
                 // Next, RT information
                 List<double> RTAccurate = new List<double>();
                 List<double> RTFromMatching = new List<double>();
-                string[] peptideIdsArray = aqResult.PeptideIds.Split(';');
+                string[] peptideIdsArray = aqResult.PeptideIds.Split(new[] { ';' }, StringSplitOptions.RemoveEmptyEntries);
                 if (peptideIdsArray.Any())
                 {
                     foreach (var strpepID in peptideIdsArray)
                     {
-                        // A non-numeric or empty entry in PeptideIds throws here. The exception
+                        // A non-numeric entry in PeptideIds throws here. The exception
                         // reaches the catch in OnButtonPressed and shows the error box, and no
                         // window opens.
                         int pepid = int.Parse(strpepID);
