@@ -133,7 +133,7 @@ namespace GARSANO.apQuant.Quantifier {
             Range<double> range = Range.Create(minValue, maxValue);
             // A lower limit of zero or less starts the scale at 10^0.
             int lowExp = (range.LowerLimit > 0.0) ? Convert.ToInt32(Math.Floor(Math.Log10(range.LowerLimit))) : 0;
-            int upExp = Convert.ToInt32(Math.Floor(Math.Log10(range.UpperLimit))) + 1;
+            int upExp = (range.UpperLimit > 0.0) ? Convert.ToInt32(Math.Floor(Math.Log10(range.UpperLimit))) + 1 : 0;
 
             List<double> exponents = new List<double>();
             // Ranges narrower than six decades also get a 1.5x point per decade for finer colour
