@@ -21,6 +21,7 @@ namespace GARSANO.apQuant.Node {
         #region Preparation
 
         public override void OnParentNodeFinished (IProcessingNode sender, ResultsArguments eventArgs) {
+            bool waiting = false;
             try {
                 // Only parents registered in _hasNode count toward the wait; others are ignored
                 // here.
@@ -48,8 +49,10 @@ namespace GARSANO.apQuant.Node {
                 // finished, so this call stops here and a later parent's notification resumes the
                 // work.
                 foreach (var b in _hasNode.Values)
-                    if (!b)
+                    if (!b) {
+                        waiting = true;
                         return;
+                    }
                 // Crosslink spectrum matches alone are enough to go on; otherwise at least one
                 // database search node with a main score must exist.
                 if (!EntityDataService.ContainsEntity<CrosslinkSpectrumMatch>() &&
@@ -75,12 +78,14 @@ namespace GARSANO.apQuant.Node {
                 _currCore.WriteException(e);
                 _currConfig.AllowCleanup = true;
             } finally {
-                Cleanup();
-                // The barrier is set in finally so that waiters are released even when
-                // quantification fails or this call returns early.
-                SingleBarrierJustOneInstance.Set();
-                FireProcessingFinishedEvent(new ResultsArguments(new[] {
-                    "http://thermo.magellan.com/owl/DataTypes/Events"}));
+                if (!waiting) {
+                    Cleanup();
+                    // The barrier is set in finally so that waiters are released even when
+                    // quantification fails.
+                    SingleBarrierJustOneInstance.Set();
+                    FireProcessingFinishedEvent(new ResultsArguments(new[] {
+                        "http://thermo.magellan.com/owl/DataTypes/Events"}));
+                }
             }
 
         }
