@@ -115,17 +115,17 @@ namespace GARSANO.apQuant.Node {
                     // order, but only to fill whichever of m/z or charge is still zero. The loop
                     // stops once both are positive or the next numbered field is missing.
                     while (row.AdditionalValues.PropertyNames.Contains("Precursormz" + num)) {
-                        if (Math.Abs((double)pmz) < double.Epsilon) {
+                        if (pmz == null || Math.Abs((double)pmz) < double.Epsilon) {
                             row.TryGetValue("Precursormz" + num, out pmz);
                         }
 
-                        if ((int)charge == 0) {
+                        if (charge == null || (int)charge == 0) {
                             row.TryGetValue("PrecursorCharge" + num, out charge);
                         }
 
                         num += 1;
 
-                        if ((double)pmz > 0 && (int)charge > 0) {
+                        if (pmz != null && charge != null && (double)pmz > 0 && (int)charge > 0) {
                             break;
                         }
                     }
