@@ -45,12 +45,12 @@ namespace GARSANO.apQuant.Node
                         : Path.GetFileName(q.FullPhysicalFileName));
                 var bigPeakList = new StringBuilder();
                 var bigPeakListSmooth = new StringBuilder();
-                // The headers list six columns, but every data row below writes seven fields,
-                // because the modifications field follows the sequence.
+                // The headers list seven columns, matching every data row below, where the
+                // modifications field follows the sequence.
                 if (this.ExportPeak3d.Value)
                 {
-                    bigPeakList.AppendLine(string.Join("\t","Raw File", "Sequence", "t/d", "RT", "m/z", "Intensity"));
-                    bigPeakListSmooth.AppendLine(string.Join("\t","Raw File", "Sequence", "t/d", "RT", "m/z", "Intensity"));
+                    bigPeakList.AppendLine(string.Join("\t","Raw File", "Sequence", "Modifications", "t/d", "RT", "m/z", "Intensity"));
+                    bigPeakListSmooth.AppendLine(string.Join("\t","Raw File", "Sequence", "Modifications", "t/d", "RT", "m/z", "Intensity"));
                 }
 
                 if (decoy == false)
@@ -345,9 +345,7 @@ namespace GARSANO.apQuant.Node
                                     CompVoltage = searchItem.CompVoltage
                                 };
                                 decoyList.Add(item);
-                                // The outer loop adds one score value per component for the same
-                                // item, so a feature with n components adds n entries.
-                                foreach (var component in _currConfig.ScoreComponents)
+                                // One score value holding all components is added per item.
                                 {
                                     var apexValue = _currConfig.DecoyScoreAccessor.Map.CreateValue(defID);
                                     for (var i = 0; i < _currConfig.ScoreComponents.Count; i++)
