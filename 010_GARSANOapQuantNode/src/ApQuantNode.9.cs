@@ -255,8 +255,9 @@ namespace GARSANO.apQuant.Node
                 {
                     ExportDataToMsf<T, CSMAqFeature, CSMAqDecoyFeature, CSMAqAlignment>(items, decoy);
                 }
-                // Items are disposed once exported, but the list itself is not cleared here.
+                // Items are disposed once exported, and the list is cleared for the next batch.
                 items.ForEach(si => si.Dispose());
+                items.Clear();
                 GC.Collect();
             }
         }
