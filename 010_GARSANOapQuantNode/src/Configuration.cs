@@ -66,6 +66,7 @@ namespace GARSANO.apQuant.Node
 
             ScoreComponents.Clear();
             ScoreAccessor = null;
+            DecoyScoreAccessor = null;
             AreaAccessor = null;
             IdAccessor = null;
             ConfAccessor = null;
