@@ -148,5 +148,20 @@ namespace GARSANO.Tests
             // the node turns the probability into the Amanda score -10 log10 p
             Assert.True(-10 * Math.Log10(all) > 100);
         }
+
+        [Fact]
+        public void InternalFragmentsAreTheInnerResiduesPlusAProton()
+        {
+            const string sequence = "PEPTIDEK";
+            double mass = sequence.Sum(c => ChemicalUtils.AminoAcids[c].MonoisotopicMass) + 2 * 1.00782503207 + 15.99491461956;
+            var peptide = new Peptide(mass, sequence, 1, new MSAmanda.Utils.Modification[sequence.Length + 2], 0, "1", new int[0], 0, 1, 2,
+                100, 1100, 0.04, 100, InstrumentSetting.Parse("int"), ChemicalUtils.AminoAcids, true, new Dictionary<int, char>());
+            // EPTIDE (without the first and the last residue) and PTID
+            foreach (string inner in new[] { "EPTIDE", "PTID" })
+            {
+                double expected = inner.Sum(c => ChemicalUtils.AminoAcids[c].MonoisotopicMass) + ChemicalUtils.Chemicals["p"].MonoMass;
+                Assert.Contains(peptide.Ions, m => Math.Abs(m - expected) < 1e-6);
+            }
+        }
     }
 }

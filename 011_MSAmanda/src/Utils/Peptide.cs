@@ -619,14 +619,15 @@ namespace MSAmanda.Utils
                             // Internal fragment at i == 0: removing the first residue (m minus the
                             // N-terminal base) and the last residue (cMass minus the C-terminal
                             // base) from the precursor-derived total leaves the middle stretch.
-                            cMasses = cMasses - (m - cMass);                            
+                            cMasses = cMasses - (m - massH - massx) - (cMass - massH - massO - massx)
+                                + (mods[i + 1] != null ? (mono ? mods[i + 1].MonoMass : mods[i + 1].AvgMass) : 0.0)
+                                + (mods[j + 1] != null ? (mono ? mods[j + 1].MonoMass : mods[j + 1].AvgMass) : 0.0);
 
                             //Subtract modification masses
                             if (mods[i + 1] != null)
                             {
-                                // The m - cMass difference includes the residue modifications at
-                                // both ends, which adds them back, so they are subtracted
-                                // explicitly here.
+                                // The line above adds the residue modifications at both ends
+                                // back, so they are subtracted explicitly here.
                                 if (mono)
                                 {
                                     cMasses -= mods[i+1].MonoMass;
