@@ -690,6 +690,7 @@ Research in the Protein Chemistry Facility has been financially supported by the
                         {
                             parameter3.targetOneLetter = (from c in parameter.Acids
                                                           select (c.OneLetterCode)).ToList<char>();
+                            this.m_scoredModification[list3[0].Key] = parameter3;
                         }
                         foreach (AAModificationTarget target in from w in parameter.Modification.ModificationTargets
                                                                 where (w.NeutralLosses != null) && (w.NeutralLosses.Count > 0)
