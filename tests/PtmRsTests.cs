@@ -35,10 +35,13 @@ namespace GARSANO.Tests
             return new ModificationManagement(null, modifications.ToList());
         }
 
-        [Fact]
-        public void LocalisesThePhosphoSitesOfTheExampleRun()
+        [Theory]
+        [InlineData(new object[] { new string[0] })]
+        // the node's own fragment tolerance, given in mmu
+        [InlineData(new object[] { new[] { "UseDefaultTolerance=false", "FragmentTolerance=20 mmu" } })]
+        public void LocalisesThePhosphoSitesOfTheExampleRun(string[] args)
         {
-            var run = HostRun.FromArguments(new string[0]);
+            var run = HostRun.FromArguments(args);
             run.Out = new StringWriter();
             SearchStep.Run(run);
             PtmRsStep.Run(run);

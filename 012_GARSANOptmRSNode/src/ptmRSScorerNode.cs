@@ -989,7 +989,7 @@ namespace GARSANO.ptmRSNode
         // tolerance becomes an absolute value.
         private double GetMassTolerance(ProcessingNodeInfo searchNode)
         {
-            var tolerance = FragmentTolerance.Value.Tolerance;
+            var tolerance = FragmentTolerance.Value.GetToleranceInU(1000);
 
             if (UseDefaultTolerance.Value)
                 foreach (var moduleParam in searchNode.Parameters.Where(param => param.Value.IntendedPurpose == ParameterPurpose.FragmentMassTolerance))
@@ -1252,7 +1252,7 @@ namespace GARSANO.ptmRSNode
             // The earlier mapping of this node, if there is one, is read so that the new mapping
             // is merged with it instead of replacing it.
             string prevModificationMap = string.Empty;
-            if (existingData.Count > 0)
+            if (existingData.Count > 0 && existingData.ContainsKey(ProcessingNodeNumber))
                 prevModificationMap = existingData[ProcessingNodeNumber];
             
 
