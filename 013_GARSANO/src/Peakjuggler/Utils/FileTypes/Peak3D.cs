@@ -344,8 +344,8 @@ namespace GARSANO.Peakjuggler.Utils.FileTypes
                 {
                     // The Savitzky-Golay output drops the first 4 points, so adding 4 maps
                     // smoothed indices back to indices in Peaks2D.
-                    Times = new Tuple<int, int>(startIndex + 4, Math.Min(endIndex + 4, Peaks2D.Count - 1));
-                    return new Tuple<int, int>(startIndex + 4, Math.Min(endIndex + 4, Peaks2D.Count - 1));
+                    Times = new Tuple<int, int>(Math.Min(startIndex + 4, Peaks2D.Count - 1), Math.Min(endIndex + 4, Peaks2D.Count - 1));
+                    return new Tuple<int, int>(Math.Min(startIndex + 4, Peaks2D.Count - 1), Math.Min(endIndex + 4, Peaks2D.Count - 1));
                 }
             }
             catch (Exception)
