@@ -54,24 +54,22 @@ namespace GARSANO.Peakjuggler.Utils.Output
                 bits[i] = BitConverter.ToDouble(bytes, i*8);
             }
 
-            // With fewer than 8 bytes the array is empty, and bits[0] throws
-            // IndexOutOfRangeException.
-            Console.WriteLine(bits[0]);
+            // With fewer than 8 bytes the array is empty and nothing is printed.
+            if (bits.Length > 0) Console.WriteLine(bits[0]);
 
             return new List<double>(bits);
         }
 
         public static List<double> Base64DecodeWith32BitPrecision(this byte[] bytes)
         {
-            // Each 4-byte single is widened to double. Fewer than 4 bytes makes bits[0] below
-            // throw.
+            // Each 4-byte single is widened to double. Fewer than 4 bytes prints nothing below.
             var bits = new double[bytes.Length / 4]; // 32 bit floats
             for (int i = 0; i < bits.Length; i++)
             {
                 bits[i] = BitConverter.ToSingle(bytes, i * 4);
             }
 
-            Console.WriteLine(bits[0]);
+            if (bits.Length > 0) Console.WriteLine(bits[0]);
 
             return new List<double>(bits);
         }
@@ -84,7 +82,7 @@ namespace GARSANO.Peakjuggler.Utils.Output
                 bits[i] = BitConverter.ToDouble(base64EncodedBytes, i * 8);
             }
 
-            Console.WriteLine(bits[0]);
+            if (bits.Length > 0) Console.WriteLine(bits[0]);
 
             return new List<double>(bits);
         }
@@ -98,7 +96,7 @@ namespace GARSANO.Peakjuggler.Utils.Output
                 bits[i] = BitConverter.ToSingle(bytes, i * 4);
             }
 
-            Console.WriteLine(bits[0]);
+            if (bits.Length > 0) Console.WriteLine(bits[0]);
 
             return new List<double>(bits);
         }
@@ -106,13 +104,13 @@ namespace GARSANO.Peakjuggler.Utils.Output
         public static List<double> Base32Decode(this string base32EncodedData)
         {
             var bytes = Convert.FromBase64String(base32EncodedData);
-            var bits = new double[bytes.Length / 4]; // 64-bit floats
+            var bits = new double[bytes.Length / 8]; // 64-bit floats
             for (int i = 0; i < bits.Length; i++)
             {
-                bits[i] = BitConverter.ToDouble(bytes, i * 4);
+                bits[i] = BitConverter.ToDouble(bytes, i * 8);
             }
 
-            Console.WriteLine(bits[0]);
+            if (bits.Length > 0) Console.WriteLine(bits[0]);
 
             return new List<double>(bits);
         }
