@@ -72,9 +72,6 @@ p = writePNG(r, raw()) # raw PNG bytes");
             using (var chartImage = new MemoryStream())
             {
                 chart.SaveImage(chartImage, ChartImageFormat.Png);
-                // Also writes the chart definition to a fixed path on disk every time it is
-                // called.
-                chart.Serializer.Save(@"C:\temp\test.xml");
                 // GetBuffer returns the whole internal buffer, which can be longer than the
                 // written PNG.
                 return Convert.ToBase64String(chartImage.GetBuffer());
@@ -109,9 +106,9 @@ p = writePNG(r, raw()) # raw PNG bytes");
                 var maxX = Math.Ceiling(dataPoints.Max(q => q.Item1));
                 var maxy = Math.Ceiling(dataPoints.Max(q => q.Item2));
                 area.AxisX.Maximum = maxX;
-                // Both axes use maxX as their Maximum and zoom over 0..maxy.
-                area.AxisX.ScaleView.Zoom(0, maxy);
-                area.AxisY.Maximum = maxX;
+                // Each axis uses its own rounded maximum and zooms over 0 to that maximum.
+                area.AxisX.ScaleView.Zoom(0, maxX);
+                area.AxisY.Maximum = maxy;
                 area.AxisY.ScaleView.Zoom(0, maxy);
 
                 area.AxisX.Title = file1;
