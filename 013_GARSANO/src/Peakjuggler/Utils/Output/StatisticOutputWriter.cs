@@ -51,6 +51,7 @@ namespace GARSANO.Peakjuggler.Utils.Output {
                 _engine.Evaluate("library(\"ggplot2\")");
             } catch (ParseException) {
                 _engine.Evaluate("install.packages(\"ggplot2\")");
+                _engine.Evaluate("library(\"ggplot2\")");
             } catch (ApplicationException e) {
                 Console.WriteLine("R is not installed");
                 WriteException(e);
@@ -317,10 +318,10 @@ namespace GARSANO.Peakjuggler.Utils.Output {
                 Directory.CreateDirectory(Path.Combine(Tempoutpath, "peaks", Regex.Replace(filename, ";|:", "_")));
             }
 
-            // If R throws, the mutex is never released, so later plots from other threads will
+            // The mutex is released even if R throws, so later plots from other threads do not
             // block.
+            _m.WaitOne();
             try {
-                _m.WaitOne();
                 _engine.SetSymbol("times", _engine.CreateNumericVector(times)); // Set the value of a symbol.
                 _engine.SetSymbol("intensities", _engine.CreateNumericVector(intensities));
                 
@@ -341,9 +342,10 @@ namespace GARSANO.Peakjuggler.Utils.Output {
                     _engine.Evaluate("print(q)");
                 }
                 _engine.Evaluate("dev.off()");
-                _m.ReleaseMutex();
             } catch (Exception e) {
                 throw new Exception("R failed",e);
+            } finally {
+                _m.ReleaseMutex();
             }
             
             
