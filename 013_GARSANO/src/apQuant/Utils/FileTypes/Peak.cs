@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Globalization;
 using System.Linq;
 using System.Text;
 using System.Text.RegularExpressions;
@@ -54,6 +55,8 @@ namespace GARSANO.apQuant.Utils.FileTypes
             RetentionTime = otherPeak.RetentionTime;
             Sequence = otherPeak.Sequence;
             SpectrumFileId = otherPeak.SpectrumFileId;
+            ScanNumber = otherPeak.ScanNumber;
+            TheoreticalMass = otherPeak.TheoreticalMass;
             CompVoltage = otherPeak.CompVoltage;
         }
 
@@ -84,6 +87,7 @@ namespace GARSANO.apQuant.Utils.FileTypes
             RetentionTime = otherPeak.RetentionTime + deltaT;
             Sequence = otherPeak.Sequence;
             SpectrumFileId = otherPeak.SpectrumFileId;
+            ScanNumber = otherPeak.ScanNumber;
             TheoreticalMass = otherPeak.TheoreticalMass + Static.CalculatePpm(otherPeak.TheoreticalMass, deltaM);
             CompVoltage = otherPeak.CompVoltage;
         }
@@ -186,7 +190,7 @@ namespace GARSANO.apQuant.Utils.FileTypes
                 string name = Regex.Match(s, @"\(([^)]*)\)").Groups[1].Value;
                 name.Replace("(", String.Empty);
                 name.Replace(")", String.Empty);
-                float probability = float.Parse(Regex.Match(s, @":\s([0-9.]+)").Groups[1].Value);
+                float probability = float.Parse(Regex.Match(s, @":\s([0-9.]+)").Groups[1].Value, CultureInfo.InvariantCulture);
 
                 // If a site already exists at this position, only its probability is overwritten
                 // and no second entry is added. If several share the position, only the first is
