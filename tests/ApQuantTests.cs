@@ -174,6 +174,8 @@ namespace GARSANO.Tests
 
             Assert.Equal(5.0, peak.ApexRetentionTime, 1);
             Assert.True(peak.PeakStart < peak.ApexRetentionTime && peak.ApexRetentionTime < peak.PeakEnd);
+            // the bounds of a symmetric peak lie symmetric about its apex, with either smoothing
+            Assert.Equal(peak.ApexRetentionTime - peak.PeakStart, peak.PeakEnd - peak.ApexRetentionTime, 3);
             Assert.InRange(peak.Area, 0.9 * 1.504e7, 1.1 * 1.504e7);
             Assert.InRange(peak.Fwhm.Value, 12, 16); // 2.355 σ, in seconds
         }

@@ -232,9 +232,7 @@ namespace GARSANO.apQuant.Utils.FileTypes {
                 ApexRetentionTime = apex.Time;
                 ApexIntensity = apex.Intensity;
                 DeltaMomentumRetentionTime = selectedPeaks.Any() ? Math.Sqrt(selectedPeaks.Sum(q => q.Intensity * Math.Pow(MomentumRetentionTime - q.Time, 2)) / selectedPeaks.Sum(q => q.Intensity)) : 0;
-                // RetentionTime is never assigned from data in this class, so it stays at its
-                // default.
-                DeltaApexRetentionTime = selectedPeaks.Any() ? Math.Sqrt(selectedPeaks.Sum(q => q.Intensity * Math.Pow(RetentionTime - q.Time, 2)) / selectedPeaks.Sum(q => q.Intensity)) : 0;
+                DeltaApexRetentionTime = selectedPeaks.Any() ? Math.Sqrt(selectedPeaks.Sum(q => q.Intensity * Math.Pow(ApexRetentionTime - q.Time, 2)) / selectedPeaks.Sum(q => q.Intensity)) : 0;
             }
 
             // Any area up to 30000 counts as no peak; the area is zeroed and the apex time and m/z
@@ -346,7 +344,7 @@ namespace GARSANO.apQuant.Utils.FileTypes {
 
                     missedPeaks = 0;
                     // Same walk, going right from the last PSM point.
-                    for (var i = psm2; i < SmoothenedPeaks.Count; i++) {
+                    for (var i = psm2; i >= 0 && i < SmoothenedPeaks.Count; i++) {
                         if (SmoothenedPeaks[i].Intensity <= peakParameters.MinIntensity ||
                         SmoothenedPeaks[i].Intensity < (peakParameters.PercentageCutoff) * (maximum / 100.0)) {
                             missedPeaks++;
@@ -482,9 +480,7 @@ namespace GARSANO.apQuant.Utils.FileTypes {
             //remove peaks below min peak time
             for (var i = possiblePeaks.Count - 1; i >= 0; i--) {
                 var boundaries = possiblePeaks[i];
-                // The indices here are smoothed indices but are used on Peaks2D. They line up only
-                // when LOESS is used, since that keeps every point.
-                if (Peaks2D[boundaries.Item2].Time - Peaks2D[boundaries.Item1].Time < peakParameters.MinTime) {
+                if (SmoothenedPeaks[boundaries.Item2].Time - SmoothenedPeaks[boundaries.Item1].Time < peakParameters.MinTime) {
                     possiblePeaks.RemoveAt(i);
                 }
             }
@@ -505,7 +501,8 @@ namespace GARSANO.apQuant.Utils.FileTypes {
                     return;
                 }
 
-                var psmIndex = Peaks2D.FindLastIndex(q => q.Time < psm);
+                var offset = peakParameters.LoessSmoothing ? 0 : 4;
+                var psmIndex = SmoothenedPeaks.FindLastIndex(q => q.Time < psm);
                 if (psmIndex < 0) {
                     psmIndex = 0;
                 }
@@ -513,7 +510,7 @@ namespace GARSANO.apQuant.Utils.FileTypes {
                 // A segment containing the PSM index is preferred.
                 var overlappingPeaks = _possiblePeaks.FirstOrDefault(q => q.Item1 <= psmIndex && !(q.Item2 < psmIndex));
                 if (overlappingPeaks != null) {
-                    Times = overlappingPeaks;
+                    Times = new Tuple<int, int>(overlappingPeaks.Item1 + offset, overlappingPeaks.Item2 + offset);
                     return;
                 }
 
@@ -524,10 +521,10 @@ namespace GARSANO.apQuant.Utils.FileTypes {
                     Times = null;
                     return;
                 }
-                if ((overlappingPeaks.Item1 > psmIndex && Peaks2D[overlappingPeaks.Item1].Time - Peaks2D[psmIndex].Time < peakParameters.RtTolerance) ||
-                    (psmIndex > overlappingPeaks.Item2 && Peaks2D[psmIndex].Time - Peaks2D[overlappingPeaks.Item2].Time < peakParameters.RtTolerance)) {
+                if ((overlappingPeaks.Item1 > psmIndex && SmoothenedPeaks[overlappingPeaks.Item1].Time - SmoothenedPeaks[psmIndex].Time < peakParameters.RtTolerance) ||
+                    (psmIndex > overlappingPeaks.Item2 && SmoothenedPeaks[psmIndex].Time - SmoothenedPeaks[overlappingPeaks.Item2].Time < peakParameters.RtTolerance)) {
 
-                    Times = overlappingPeaks;
+                    Times = new Tuple<int, int>(overlappingPeaks.Item1 + offset, overlappingPeaks.Item2 + offset);
                     return;
                 }
                 Times = null;
