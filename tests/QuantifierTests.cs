@@ -211,10 +211,10 @@ namespace GARSANO.Tests
             Assert.Equal(22e6, medR.Sum(), 3);
             Assert.Equal(2.0, medR[1] / medR[0], 6);
 
-            // robust iBAQ: the total intensity split by the fitted sample ratios (robust least squares with intercept).
+            // robust iBAQ: the total intensity split by the fitted sample ratios (robust least squares, no intercept).
             var robust = new IbaqRobustInference().InferProteinValuesAverage(Areas, 1, out _);
             Assert.Equal(22e6, robust.Sum(), 3);
-            Assert.True(robust[1] > 1.5 * robust[0]);
+            Assert.Equal(2.0, robust[1] / robust[0], 6);
             // NiBAQ: the ratio between the samples (2 for every shared peptide) is kept.
             var nibaq = new NibaqInference().InferProteinValuesAverage(Areas, 1, out _);
             Assert.Equal(2.0, nibaq[1] / nibaq[0], 3);

@@ -85,7 +85,7 @@ namespace GARSANO.apQuant.Utils.Inference
                     return values.Select(v => v.Sum() / topX).ToList();
                 }
 
-                var ols = new OrdinaryLeastSquares() { IsRobust = true };
+                var ols = new OrdinaryLeastSquares() { UseIntercept = false, IsRobust = true };
                 var reg = ols.Learn(logRatios.ToArray(), ys.ToArray());
 
                 // copy over weights to all experiments, setting to 0 for experimenets with no values (had to be removed for regression)
