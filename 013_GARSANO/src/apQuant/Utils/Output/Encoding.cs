@@ -46,8 +46,8 @@ namespace GARSANO.apQuant.Utils.Output
         }
 
         /// <summary>
-        /// Trailing bytes that do not fill a whole double are ignored. result[0] throws on input
-        /// shorter than 8 bytes.
+        /// Trailing bytes that do not fill a whole double are ignored. Input shorter than 8 bytes
+        /// gives an empty list.
         /// </summary>
         public static List<double> Base64Decode(this string base64EncodedData)
         {
@@ -58,15 +58,15 @@ namespace GARSANO.apQuant.Utils.Output
                 result[i] = BitConverter.ToDouble(base64EncodedBytes, i * 8);
             }
 
-            Console.WriteLine(result[0]);
+            if (result.Length > 0) Console.WriteLine(result[0]);
 
             return new List<double>(result);
         }
 
 
         /// <summary>
-        /// Reads 4-byte floats and widens them to double; input shorter than 4 bytes throws at
-        /// result[0].
+        /// Reads 4-byte floats and widens them to double; input shorter than 4 bytes gives
+        /// an empty list.
         /// </summary>
         public static List<double> Base64DecodeWith32BitPrecision(this byte[] bytes)
         {
@@ -77,7 +77,7 @@ namespace GARSANO.apQuant.Utils.Output
                 result[i] = BitConverter.ToSingle(bytes, i * 4);
             }
 
-            Console.WriteLine(result[0]);
+            if (result.Length > 0) Console.WriteLine(result[0]);
             return new List<double>(result);
         }
 
@@ -90,7 +90,7 @@ namespace GARSANO.apQuant.Utils.Output
                 result[i] = BitConverter.ToDouble(base64EncodedBytes, i * 8);
             }
 
-            Console.WriteLine(result[0]);
+            if (result.Length > 0) Console.WriteLine(result[0]);
 
             return new List<double>(result);
         }
@@ -107,7 +107,7 @@ namespace GARSANO.apQuant.Utils.Output
                 result[i] = BitConverter.ToSingle(base64EncodedBytes, i * 4);
             }
 
-            Console.WriteLine(result[0]);
+            if (result.Length > 0) Console.WriteLine(result[0]);
 
             return new List<double>(result);
         }
@@ -125,7 +125,7 @@ namespace GARSANO.apQuant.Utils.Output
                 result[i] = BitConverter.ToSingle(base64EncodedBytes, i * 4);
             }
 
-            Console.WriteLine(result[0]);
+            if (result.Length > 0) Console.WriteLine(result[0]);
 
             return new List<double>(result);
         }
