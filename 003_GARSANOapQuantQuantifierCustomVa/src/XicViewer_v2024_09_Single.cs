@@ -114,7 +114,7 @@ namespace GARSANO.apQuant.Quantifier.CustomValueEditors {
             // A failing peptide lookup shows its own message but still returns a view, only
             // without identification markers.
             try {
-                var pepIdsRaw = feature.PeptideIds.Split(';');
+                var pepIdsRaw = feature.PeptideIds.Split(new[] { ';' }, StringSplitOptions.RemoveEmptyEntries);
                 if(pepIdsRaw.Any())
                     foreach(var idString in pepIdsRaw) {
                         var contribPeptideId = Int32.Parse(idString);
@@ -169,7 +169,7 @@ namespace GARSANO.apQuant.Quantifier.CustomValueEditors {
             List<double> interpolatedPsmRts = new List<double>();
 
             try {
-                var pepIdsRaw = feature.PeptideIds.Split(';');
+                var pepIdsRaw = feature.PeptideIds.Split(new[] { ';' }, StringSplitOptions.RemoveEmptyEntries);
                 if(pepIdsRaw.Any())
                     foreach(var idString in pepIdsRaw) {
                         var contribPeptideId = Int32.Parse(idString);
