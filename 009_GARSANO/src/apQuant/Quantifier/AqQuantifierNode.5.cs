@@ -378,7 +378,7 @@ namespace GARSANO.apQuant.Quantifier
 
                         if (advancedMethod)
                         {
-                            // Sites start at 0 and end at the last index. The distances between
+                            // Sites start at 0 and end at the sequence length. The distances between
                             // neighbouring sites then cover the whole sequence.
                             var sites = new List<int> { 0 };
                             for (var ind = 0; ind < prot.Sequence.Length; ind++)
@@ -399,7 +399,7 @@ namespace GARSANO.apQuant.Quantifier
                                     }
                                 }
                             }
-                            sites.Add(prot.Sequence.Length - 1);
+                            sites.Add(prot.Sequence.Length);
                             var distBetween = new List<int>();
                             for (int i = 1; i < sites.Count; i++)
                             {
@@ -410,7 +410,7 @@ namespace GARSANO.apQuant.Quantifier
                             // For the iBAQ-type methods, the cutoff is the number of theoretical
                             // fragments at least NumberOfAAs long, and never less than 1. Example
                             // with sequence length 10, a cleavage residue at index 3 and offset 1:
-                            // sites are 0, 4, 9 and distances are 4, 5. With NumberOfAAs 5 the
+                            // sites are 0, 4, 10 and distances are 4, 6. With NumberOfAAs 5 the
                             // cutoff is 1.
                             cutoffInRows = Math.Max(distBetween.Count(q => q >= NumberOfAAs.Value), 1);
                         }
