@@ -92,6 +92,11 @@ namespace GARSANO.apQuant.Core.Alignment
                         resultparams.Add(new Tuple<double, double[]>(xS[i], new double[] { fp.Item1, fp.Item2 }));
                     }
 
+                    // Fewer than two common points give no segment; the fallback below is used then.
+                    if (resultparams.Count == 0)
+                    {
+                        throw new InvalidOperationException("Too few common points for alignment");
+                    }
                     _parameters.Add(pair.Key, resultparams);
 
                 }
