@@ -119,16 +119,16 @@ namespace GARSANO.apQuant.Node
 
                         if (pairsInRange.Any())
                         {
-                            // Pairs are ranked by the weaker of their two scores, so a pair counts
-                            // as low-scoring when either side is low. At most 10 pairs, meaning 20
-                            // peaks, are kept per range. Duplicates across file pairs are not
-                            // removed here.
-                            var lowestPeaks = pairsInRange
-                                .OrderBy(q => Math.Min(q.Value.Item1.MainScore, q.Value.Item2.MainScore))
+                            // Pairs are ranked by the weaker of their two scores, highest first, so
+                            // a pair counts as low-scoring when either side is low. At most 10
+                            // pairs, meaning 20 peaks, are kept per range. Duplicates across file
+                            // pairs are not removed here.
+                            var highestPeaks = pairsInRange
+                                .OrderByDescending(q => Math.Min(q.Value.Item1.MainScore, q.Value.Item2.MainScore))
                                 .Take(10)
                                 .SelectMany(q => new List<Peak> { q.Value.Item1, q.Value.Item2 });
 
-                            minPeaks.AddRange(lowestPeaks);
+                            minPeaks.AddRange(highestPeaks);
                         }
                     }
                 }
