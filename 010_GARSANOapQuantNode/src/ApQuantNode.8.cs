@@ -89,7 +89,8 @@ namespace GARSANO.apQuant.Node
                     retentionTimes.AddRange(f.GetPeaks().Where(q => 
                         !q.SpectrumFileId.Equals(fileId)).Select(peak => new { peak, other = fileFractionDictionary[peak.SpectrumFileId] })
                         .Where(f => fractionA == f.other.Item1 
-                                    && !(Math.Abs(int.Parse(fractionB.ValueString) - int.Parse(f.other.Item2.ValueString)) > 1))
+                                    && int.TryParse(fractionB.ValueString, out var fraction1) && int.TryParse(f.other.Item2.ValueString, out var fraction2)
+                                    && !(Math.Abs(fraction1 - fraction2) > 1))
                     .Select(f => _currCore.AlignmentMethod.CalcOtherRt(f.peak.SpectrumFileId, fileId, f.peak.RetentionTime)));
 
                     if (retentionTimes.Any())
@@ -99,9 +100,11 @@ namespace GARSANO.apQuant.Node
                     else
                     {
                         // Counts this file as done for an item with no peak in a compatible
-                        // fraction, so the completion check against the file count can still be
-                        // met.
-                        f.Finished++;
+                        // fraction; the file whose count completes the item hands it on.
+                        if (Interlocked.Increment(ref f.Finished) >= fileToId.Keys.Count)
+                        {
+                            _finishedItems.Add(f);
+                        }
                     }
                 }
                 
@@ -114,7 +117,8 @@ namespace GARSANO.apQuant.Node
                         f.GetPeaks().Where(q => 
                         !q.SpectrumFileId.Equals(fileId)).Select(peak => new { peak, other = fileFractionDictionary[peak.SpectrumFileId] })
                             .Where(f => fractionA == f.other.Item1
-                                && !(Math.Abs(int.Parse(fractionB.ValueString) - int.Parse(f.other.Item2.ValueString)) > 1))
+                                && int.TryParse(fractionB.ValueString, out var fraction1) && int.TryParse(f.other.Item2.ValueString, out var fraction2)
+                                && !(Math.Abs(fraction1 - fraction2) > 1))
                     .Select(f => _currCore.AlignmentMethod.CalcOtherRt(f.peak.SpectrumFileId, fileId, f.peak.RetentionTime)));
 
                     if (retentionTimes.Any())
@@ -123,7 +127,10 @@ namespace GARSANO.apQuant.Node
                     }
                     else
                     {
-                        f.Finished++;
+                        if (Interlocked.Increment(ref f.Finished) >= fileToId.Keys.Count)
+                        {
+                            _finishedDecoyItems.Add(f);
+                        }
                     }
                 }
             }
@@ -327,16 +334,7 @@ namespace GARSANO.apQuant.Node
                                     .Where(q => q.Item1.Finished >= fileToId.Keys.Count)
                                     .ToList())
                         {
-                            if (f.Item2)
-                            {
-                                items.Remove(f.Item1);
-                                _finishedItems.Add(f.Item1);
-                            }
-                            else
-                            {
-                                items.Remove(f.Item1);
-                                _finishedDecoyItems.Add(f.Item1);
-                            }
+                            // The file whose count completed the item has already handed it on.
                             removeKeys.Remove(f);
                         }
                     }
