@@ -97,7 +97,7 @@ namespace GARSANO.apQuant.Quantifier.CustomValueEditors
 		/// <param name="cellContents"></param>
 		public void OnButtonPressed(object cellContents)
 		{
-			if (m_entityDataService == null || cellContents is not string)
+			if (m_entityDataService == null || m_entityDataService.Count == 0 || cellContents is not string)
 			{
 				ShowCouldNotShowSpectrumError("Unexpected data");
 				return;
@@ -120,8 +120,8 @@ namespace GARSANO.apQuant.Quantifier.CustomValueEditors
 				ids = segments[1];
 			}
 
-			// Bare ids with no GUID fall back to the first cached service; with an empty
-			// dictionary First throws InvalidOperationException.
+			// Bare ids with no GUID fall back to the first cached service; the check above ensures
+			// there is one.
 			var eds = m_entityDataService.Values.First();
 			// TryGetValue sets eds to null when the GUID is missing, so the early return is
 			// required before eds is used.
