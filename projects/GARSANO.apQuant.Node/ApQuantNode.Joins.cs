@@ -1,5 +1,5 @@
-// Joins for the build: members ApQuantNode.2.cs/.8.cs/.10.cs call that no file of the node defines (the bodies
-// of the alignment's peak filters were left as closure classes in ApQuantNode.10.cs without their other halves).
+// Joins for the build: members ApQuantNode.Processing.cs/.FileExtraction.cs/.Scopes.cs call that no file of the node defines (the bodies
+// of the alignment's peak filters were left as closure classes in ApQuantNode.Scopes.cs without their other halves).
 // Written from the callers; each member does only what its name and its callers say.
 using System;
 using System.Collections.Generic;
@@ -33,7 +33,7 @@ namespace GARSANO.apQuant.Node
             }
         }
 
-        /// <summary>The second file of a file pair (FindBestPeakPair and IsInFileAboveCutoff are in ApQuantNode.10.cs).</summary>
+        /// <summary>The second file of a file pair (FindBestPeakPair and IsInFileAboveCutoff are in ApQuantNode.Scopes.cs).</summary>
         private sealed partial class FilePairScope<T> where T : class
         {
             public FileScope<T> FileFilter;

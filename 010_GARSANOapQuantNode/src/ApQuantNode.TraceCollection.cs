@@ -285,7 +285,7 @@ namespace GARSANO.apQuant.Node
                 Tuple<FactorOption, FactorOption> tup;
                 // The result of the lookup is not used by the file collectors called below.
                 var ok = fileFractionDictionary.TryGetValue(fileToId[fileName], out tup);
-                // Reads the file's MS1 spectra and collects the traces (per-file body in ApQuantNode.10.cs);
+                // Reads the file's MS1 spectra and collects the traces (per-file body in ApQuantNode.Scopes.cs);
                 // peptide and cross-link items differ only by T.
                 new FileProcessingContext<T>
                 {
