@@ -12,7 +12,7 @@ using Xunit;
 
 namespace GARSANO.Tests
 {
-    /// <summary>The FeatureScorer program (007) as the build places it for the quantifier
+    /// <summary>The FeatureScorer program as the build places it for the quantifier
     /// (&lt;ToolsDirectory&gt;/apQuant/FeatureScorer), and the rules it rests on.</summary>
     public class FeatureScorerTests
     {

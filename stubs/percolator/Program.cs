@@ -1,5 +1,5 @@
 // Stand-in of the percolator program (cannot be had here; not its code): a small semi-supervised
-// target/decoy learner with the command line and file formats PercolatorWrapper (006 apQuant core) uses.
+// target/decoy learner with the command line and file formats PercolatorWrapper (apQuant core) uses.
 //   percolator.exe <input.txt> -m <target output> -M <decoy output> [-U] [-Y]
 // Input: tab-separated, header "PSMid Label ScanNr <features…> Peptide Proteins …", Label 1 = target,
 // -1 = decoy; the feature columns are those between ScanNr and Peptide ("NA" = missing).
