@@ -346,16 +346,14 @@ namespace GARSANO.apQuant.Node
                                 };
                                 decoyList.Add(item);
                                 // One score value holding all components is added per item.
+                                var apexValue = _currConfig.DecoyScoreAccessor.Map.CreateValue(defID);
+                                for (var i = 0; i < _currConfig.ScoreComponents.Count; i++)
                                 {
-                                    var apexValue = _currConfig.DecoyScoreAccessor.Map.CreateValue(defID);
-                                    for (var i = 0; i < _currConfig.ScoreComponents.Count; i++)
-                                    {
-                                        _currConfig.DecoyScoreAccessor.Map.SetValue(apexValue, i + 1,
-                                            feature.ScoreComponents[_currConfig.ScoreComponents[i]]);
-                                    }
-
-                                    _currConfig.DecoyScoreAccessor.Values.Add(item, apexValue);
+                                    _currConfig.DecoyScoreAccessor.Map.SetValue(apexValue, i + 1,
+                                        feature.ScoreComponents[_currConfig.ScoreComponents[i]]);
                                 }
+
+                                _currConfig.DecoyScoreAccessor.Values.Add(item, apexValue);
 
                                 if (this.ExportPeak3d.Value)
                                 {
