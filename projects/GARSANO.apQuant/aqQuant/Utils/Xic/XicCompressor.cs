@@ -479,9 +479,7 @@ namespace GARSANO.aqQuant.Utils.Xic
             var finalTime = timeData.Select((x, i) => (x, i)).Where(x => !skipIndices.Contains(x.Item2))
                 .Select(x => x.Item1).ToList();
 
-            var xxx = CompressTime(finalTime, timeTolerance);
-
-            var timeDescriptor = xxx;
+            var timeDescriptor = CompressTime(finalTime, timeTolerance);
 
             var intensityDescriptor = new XicCompressedIntensityDescriptor(intensityRleInformation.ScalingFactor,
                 finalIntensity);
