@@ -45,12 +45,12 @@ namespace GARSANO.Peakjuggler.Core.Percolator
            };
             process.ErrorDataReceived += (s, e) => System.Console.WriteLine(e.Data);
             process.Start();
-            // Stderr is read asynchronously while stdout is read only after the process exits.
+            // Stderr is read asynchronously and stdout is read to the end before waiting for exit.
             process.BeginErrorReadLine();
             if (process == null) throw new PercolatorException(message:$"Could not start percolator. Path: {PercolatorPath} Command: {string.Join(" ", options)}");
 
-            process.WaitForExit();
             string outputInformation = process.StandardOutput.ReadToEnd();
+            process.WaitForExit();
             System.Console.WriteLine(outputInformation);
             MessageBroker?.SendDebugMessage(content:outputInformation);
 
