@@ -32,7 +32,7 @@ namespace GARSANO.Peakjuggler.Utils.FileTypes
 
         /// <summary>
         /// The Modifications list is shared with otherPeak, not copied. Adding to or removing from
-        /// one list changes the other. TheoreticalMass and ScanNumber keep their defaults here.
+        /// one list changes the other.
         /// </summary>
         public Peak(Peak otherPeak)
         {
@@ -54,6 +54,8 @@ namespace GARSANO.Peakjuggler.Utils.FileTypes
             this.RetentionTime = otherPeak.RetentionTime;
             this.Sequence = otherPeak.Sequence;
             this.SpectrumFile = otherPeak.SpectrumFile;
+            this.ScanNumber = otherPeak.ScanNumber;
+            this.TheoreticalMass = otherPeak.TheoreticalMass;
         }
 
         /// <summary>
@@ -81,6 +83,7 @@ namespace GARSANO.Peakjuggler.Utils.FileTypes
             this.RetentionTime = otherPeak.RetentionTime + deltaT;
             this.Sequence = otherPeak.Sequence;
             this.SpectrumFile = otherPeak.SpectrumFile;
+            this.ScanNumber = otherPeak.ScanNumber;
             this.TheoreticalMass = otherPeak.TheoreticalMass + Static.CalculatePpm(otherPeak.TheoreticalMass, deltaM);
         }
 
