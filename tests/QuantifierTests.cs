@@ -160,6 +160,23 @@ namespace GARSANO.Tests
             Assert.Contains("protein 1 S2: 2.125e6 -> 2.833e6", output);
         }
 
+        [Fact]
+        public void AGroupingFactorSumsTheFilesOfItsOwnOptionOnly()
+        {
+            var run = ProcessingResult();
+            var study = run.Services.CurrentWorkflow.Workflow.AnalysisDefinition.StudyDefinition;
+            var factor = new Factor { Name = "Condition", IsGroupingFactor = true };
+            factor.FactorOptions.AddRange(new[] { new FactorOption { ValueString = "g1" }, new FactorOption { ValueString = "g2" } });
+            study.Factors.Add(factor);
+            for (int i = 0; i < 2; i++)
+            {
+                study.Samples[i].IsVirtual = true;
+                study.Samples[i].FactorValues.Add(new FactorValue(factor, factor.FactorOptions[i]));
+            }
+            QuantifierStep.Run(run);
+            Assert.Equal(new Dictionary<string, double> { ["g1"] = 2e6, ["g2"] = 4e6, ["S1"] = 2e6, ["S2"] = 4e6 }, AreasOf<TargetPeptideGroup>(run, "GGGGGGGR", PeptideGroupAreas, g => g.Sequence));
+        }
+
         // ---- q-values and confidence cut-offs (the node's FDR rules) ----
 
         static T CallStatic<T>(string name, params object[] args) =>
@@ -218,6 +235,10 @@ namespace GARSANO.Tests
             // NiBAQ: the ratio between the samples (2 for every shared peptide) is kept.
             var nibaq = new NibaqInference().InferProteinValuesAverage(Areas, 1, out _);
             Assert.Equal(2.0, nibaq[1] / nibaq[0], 3);
+            // ... a sample without any area gets 0 and leaves the others' ratio as it is.
+            var withEmpty = new NibaqInference().InferProteinValuesAverage(new List<List<double>> { Areas[0], new List<double> { 0, 0, 0, 0 }, Areas[1] }, 1, out _);
+            Assert.Equal(0.0, withEmpty[1]);
+            Assert.Equal(2.0, withEmpty[2] / withEmpty[0], 3);
         }
 
         // ---- normalizers of the score components ----

@@ -50,8 +50,8 @@ namespace GARSANO.apQuant.Utils.Inference
                         }
                     }
 
-                    // get rid of columns nan
-                    adjmat = adjmat.Where(column => !column.All(elem => double.IsNaN(elem))).ToList();
+                    // get rid of columns nan (the run index at position 0 is left out of the check)
+                    adjmat = adjmat.Where(column => !column.Skip(1).All(elem => double.IsNaN(elem))).ToList();
 
                     // sorting columns
                     adjmat = adjmat.OrderBy(x => x.Count(elem => double.IsNaN(elem))).Reverse().ToList();
