@@ -70,9 +70,10 @@ namespace GARSANO.apQuant.Quantifier {
             FactorValues = { new FactorValue(factor, option) }
           };
 
-          // Every virtual sample's files are added to every factor-option sample. The virtual
-          // samples themselves are also appended afterwards, so their files are reached twice.
-          foreach (Sample vSample in samples.Where(s => s.IsVirtual)) {
+          // The files of the virtual samples with this option are added to the factor-option
+          // sample. The virtual samples themselves are also appended afterwards, so their files
+          // are reached twice.
+          foreach (Sample vSample in samples.Where(s => s.IsVirtual && s.FactorValues.Any(v => v.Factor == factor && v.OptionValue == option))) {
             foreach (SampleFile vFile in vSample.FileSet.Files) {
               sample.FileSet.AddFile(vFile);
             }
