@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.Linq;
 using System.Windows;
 using System.Windows.Controls;
@@ -20,10 +21,9 @@ namespace GARSANO.apQuant.Quantifier.CustomValueEditors
     public partial class ShowAlignment : CustomValueEditor, ICustomValueEditor
     {
         /// <summary>
-        /// Only one service is kept: the last PrepareEditorDataField call that has options wins for
-        /// every row.
+        /// Keyed by report GUID as text, so several open reports can share one editor instance.
         /// </summary>
-        private IEntityDataService m_entityDataService;
+        private Dictionary<string, IEntityDataService> m_entityDataService = new Dictionary<string, IEntityDataService>();
 
         public ShowAlignment()
         {
@@ -42,7 +42,7 @@ namespace GARSANO.apQuant.Quantifier.CustomValueEditors
             PrepareEditorStyle<ShowAlignment>(dataField);
             if (customValueEditorOptions != null)
             {
-                m_entityDataService = customValueEditorOptions.EntityDataService;
+                m_entityDataService[customValueEditorOptions.EntityDataService.ReportFile.ReportGuid.ToString()] = customValueEditorOptions.EntityDataService;
             }
         }
 
@@ -58,14 +58,22 @@ namespace GARSANO.apQuant.Quantifier.CustomValueEditors
 
         public void OnButtonPressed(object cellContents)
         {
-            if (m_entityDataService == null || !(cellContents is string))
+            if (m_entityDataService.Count == 0 || !(cellContents is string))
             {
                 ShowCouldNotShowSpectrumError("Unexpected data");
                 return;
             }
 
-            // No "guid|" prefix here; the cell must be two or three ';'-separated parts.
-            string[] idList = ((string)cellContents).Split(';');
+            // "guid|ids" reads from that report's service, bare "ids" from the first one; the ids
+            // must be two or three ';'-separated parts.
+            string[] segments = ((string)cellContents).Split('|');
+            IEntityDataService entityDataService = m_entityDataService.Values.First();
+            if (segments.Length > 2 || (segments.Length == 2 && !m_entityDataService.TryGetValue(segments[0], out entityDataService)))
+            {
+                ShowCouldNotShowSpectrumError("Unexpected data");
+                return;
+            }
+            string[] idList = segments.Last().Split(';');
 
             if (idList.Count() < 2 || idList.Count() > 3)
             {
@@ -89,7 +97,7 @@ namespace GARSANO.apQuant.Quantifier.CustomValueEditors
                 return;
             }
 
-            EntityItemReader q = m_entityDataService.CreateEntityItemReader();
+            EntityItemReader q = entityDataService.CreateEntityItemReader();
             if (!isCSM) 
             {
                 AqAlignment alignment = q.Read<AqAlignment>(infoIds, null, null);

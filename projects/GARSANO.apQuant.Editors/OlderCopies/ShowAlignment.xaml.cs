@@ -2,6 +2,7 @@ namespace GARSANO.apQuant.Quantifier.CustomValueEditors
 {
     using System.Windows.Controls;
     using System;
+    using System.Collections.Generic;
     using System.Linq;
 
     using Infrastructure.Composite;
@@ -24,10 +25,10 @@ namespace GARSANO.apQuant.Quantifier.CustomValueEditors
     {
 
         /// <summary>
-        /// Set only by PrepareEditorDataField; while it is null every button press ends in the
-        /// "Unexpected data" message.
+        /// Set only by PrepareEditorDataField, keyed by report GUID as text; while it is empty
+        /// every button press ends in the "Unexpected data" message.
         /// </summary>
-        private IEntityDataService m_entityDataService;
+        private Dictionary<string, IEntityDataService> m_entityDataService = new Dictionary<string, IEntityDataService>();
 
         public ShowAlignment():base()
         {
@@ -64,7 +65,7 @@ namespace GARSANO.apQuant.Quantifier.CustomValueEditors
         {
             this.PrepareEditorStyle<ShowAlignment>(dataField);
             if (customValueEditorOptions != null)
-                m_entityDataService = customValueEditorOptions.EntityDataService;
+                m_entityDataService[customValueEditorOptions.EntityDataService.ReportFile.ReportGuid.ToString()] = customValueEditorOptions.EntityDataService;
         }
 
         public override bool CanEditType(Type type)
@@ -78,18 +79,26 @@ namespace GARSANO.apQuant.Quantifier.CustomValueEditors
         }
 
         /// <summary>
-        /// Cell text is "id1;id2" or "id1;id2;flag"; only the first two parts become integer keys,
+        /// Cell text is "id1;id2" or "id1;id2;flag", optionally after "guid|"; only the first two parts become integer keys,
         /// and a third part of exactly "1" selects the CSM record type.
         /// </summary>
         public void OnButtonPressed(object cellContents)
         {
-            if (m_entityDataService == null || !(cellContents is string))
+            if (m_entityDataService.Count == 0 || !(cellContents is string))
             {
                 this.ShowCouldNotShowSpectrumError("Unexpected data");
                 return;
             }
 
-            string[] idStrings = ((string)cellContents).Split(';');
+            // "guid|ids" reads from that report's service, bare "ids" from the first one.
+            string[] segments = ((string)cellContents).Split('|');
+            IEntityDataService entityDataService = m_entityDataService.Values.First();
+            if (segments.Length > 2 || (segments.Length == 2 && !m_entityDataService.TryGetValue(segments[0], out entityDataService)))
+            {
+                this.ShowCouldNotShowSpectrumError("Unexpected data");
+                return;
+            }
+            string[] idStrings = segments.Last().Split(';');
             // Two IDs form the record key; a third part may only be the flag, so any other count
             // is rejected before parsing.
             if (idStrings.Count() < 2 || idStrings.Count() > 3)
@@ -113,7 +122,7 @@ namespace GARSANO.apQuant.Quantifier.CustomValueEditors
                 return;
             }
 
-            EntityItemReader reader = m_entityDataService.CreateEntityItemReader();
+            EntityItemReader reader = entityDataService.CreateEntityItemReader();
 
             if (!csm)
             {
