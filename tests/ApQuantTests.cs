@@ -130,6 +130,12 @@ namespace GARSANO.Tests
         }
 
         [Fact]
+        public void SplineAlignmentRunsThroughTheMatchedItems()
+        {
+            Assert.Equal(1.02 * 6.0 + 0.5, Aligned(AlignmentMethod.Spline, 15, new Broker()).CalcOtherRt(1, 2, 6.0), 2);
+        }
+
+        [Fact]
         public void RlmGivesSlopeAndOffsetAndFallsBackToIdentityWithTenPairsOrFewer()
         {
             var rlm = Aligned(AlignmentMethod.Rlm, 15, new Broker());

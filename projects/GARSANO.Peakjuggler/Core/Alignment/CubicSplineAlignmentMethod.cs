@@ -34,6 +34,12 @@ namespace GARSANO.Peakjuggler.Core.Alignment
                 string targetFile = kvp.Key.Item2;
                 foreach (var searchItem in kvp.Value)
                 {
+                    var feats = searchItem.Features;
+                    if (feats.ContainsKey(sourceFile) && feats[sourceFile] != null && feats.ContainsKey(targetFile) && feats[targetFile] != null
+                        && feats[sourceFile].ApexC12.ApexRetentionTime != 0 && feats[sourceFile].IdSource == "MS/MS" && !data.ContainsKey(feats[sourceFile].ApexC12.ApexRetentionTime))
+                    {
+                        data.Add(feats[sourceFile].ApexC12.ApexRetentionTime, feats[targetFile].ApexC12.ApexRetentionTime);
+                    }
                 }
                 if (addFirstAndLast)
                     data.Add(_maxTimes[sourceFile], _maxTimes[targetFile]);

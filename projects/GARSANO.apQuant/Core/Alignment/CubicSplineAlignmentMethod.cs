@@ -10,9 +10,10 @@ namespace GARSANO.apQuant.Core.Alignment
         private Dictionary<int, double> _maxTimes = new Dictionary<int, double>();
 
         /// <summary>
-        /// With addFirstAndLast, SetMaxTime must already have been called for both files of every
-        /// pair, or the lookup throws. A max time of 0 collides with the origin point and Add
-        /// throws. Initialising a pair twice also throws.
+        /// The spline runs through the apex times of the items identified by MS/MS in the first
+        /// file. With addFirstAndLast, SetMaxTime must already have been called for both files of
+        /// every pair, or the lookup throws. A max time of 0 collides with the origin point and
+        /// Add throws. Initialising a pair twice also throws.
         /// </summary>
         public void Init(Dictionary<int, string> idToFile, Dictionary<Tuple<int, int>, List<SearchItem>> itemsToInit, bool addFirstAndLast = true)
         {
@@ -31,6 +32,16 @@ namespace GARSANO.apQuant.Core.Alignment
                 if (addFirstAndLast)
                 {
                     points.Add(_maxTimes[file1], _maxTimes[file2]);
+                }
+
+                foreach (var searchItem in itemToInit.Value)
+                {
+                    var features = searchItem.Features;
+                    if (features.ContainsKey(file1) && features[file1] != null && features.ContainsKey(file2) && features[file2] != null
+                        && features[file1].ApexC12.ApexRetentionTime != 0.0 && features[file1].IdSource == "MS/MS" && !points.ContainsKey(features[file1].ApexC12.ApexRetentionTime))
+                    {
+                        points.Add(features[file1].ApexC12.ApexRetentionTime, features[file2].ApexC12.ApexRetentionTime);
+                    }
                 }
                 _splineInterpolators.Add(new Tuple<int, int>(file1, file2), new SplineInterpolator(points));
             }
