@@ -94,8 +94,8 @@ namespace GARSANO.apQuant.Quantifier
                             }
                         }
                     }
-                    connents.Add(connent);
                 }
+                connents.Add(connent);
             }
             // Values and connections are written in bulk only after every feature has been read.
             EntityDataService.UpdateItems(propertyValuesArea);

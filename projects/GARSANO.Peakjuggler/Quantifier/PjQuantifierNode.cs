@@ -496,8 +496,8 @@ namespace GARSANO.Peakjuggler.Quantifier
                     int psmValue = (int)psmProperty.GetValue(item);
                     // Zero QuanIds are skipped, but the feature's connection list is still added.
                     if (psmValue != 0) connectionItemList.AddConnection(item.WorkflowID, psmValue);
-                    connections.Add(connectionItemList);
                 }
+                connections.Add(connectionItemList);
             }
             EntityDataService.ConnectItems(connections);
         }
@@ -526,8 +526,8 @@ namespace GARSANO.Peakjuggler.Quantifier
                         int idint = 0;
                         if (int.TryParse(id, out idint) && idint != 0) connectionItemList.AddConnection(item.WorkflowID, idint);
                     }
-                    connections.Add(connectionItemList);
                 }
+                connections.Add(connectionItemList);
             }
             EntityDataService.ConnectItems(connections);
         }
@@ -564,8 +564,8 @@ namespace GARSANO.Peakjuggler.Quantifier
                             list.Add(idint);
                         }
                     }
-                    connections.Add(connectionItemList);
                 }
+                connections.Add(connectionItemList);
             }
             EntityDataService.ConnectItems(connections);
 
