@@ -169,6 +169,11 @@ namespace GARSANO.apQuant.Node
                 }
             }
             
+            // No item has a window in this file (all were counted above), so there is nothing to read.
+            if (!searchItems.Any())
+            {
+                return inFeature;
+            }
 
             //create filter for spectra to read
             spectrumFilter.SetRetentionTimeFilter(EqualityConditionOperator.GreaterOrEqual,
