@@ -79,8 +79,8 @@ namespace GARSANO.apQuant.Quantifier.CustomValueEditors
         }
 
         /// <summary>
-        /// Cell text is "id1;id2" or "id1;id2;flag", optionally after "guid|"; only the first two parts become integer keys,
-        /// and a third part of exactly "1" selects the CSM record type.
+        /// Cell text is "id1;id2" or "id1;id2;flag", optionally after "guid|"; only the first two
+        /// parts become integer keys, and a third part of exactly "1" selects the CSM record type.
         /// </summary>
         public void OnButtonPressed(object cellContents)
         {
